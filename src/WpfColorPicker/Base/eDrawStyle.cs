@@ -1,0 +1,4 @@
+namespace WpfColorPicker.Base
+{
+    public enum eDrawStyle { Hue, Saturation, Brightness, Red, Green, Blue, Temperature, XY };
+}

@@ -265,7 +265,7 @@ namespace Dalie64.DcaApp {
 			}
             while (mItems.Count > maxItems) { mItems.RemoveAt(mItems.Count-1); }
             while (mItems.Count < maxItems) {
-                mItems.Add(new EtsInstance(this, mItems.Count, DevInputInstance.InstanceEnumType.Freestanding));
+                mItems.Add(new EtsInstance(this, mItems.Count, DevInputInstance.InstanceEnumType.PushButton));
             }
 
 			NotifyPropertyChanged("NumberOfInstances");
@@ -343,7 +343,7 @@ namespace Dalie64.DcaApp {
                 theInstanceNum = itemsCount - ipi;
 
                 while (--theInstanceNum >= 0) {
-                    if (mItems[ipi + theInstanceNum].CommissionFlag <= ItemCommission.IN_MEMORY) {
+                    if (mItems[ipi + theInstanceNum].CommissionFlag <= ControllerItem.CommissioningFlag.NotAssigned) {
                         result = theInstanceNum;
                         break;
                     }
@@ -372,7 +372,7 @@ namespace Dalie64.DcaApp {
                         var item = mItems[i];
                         // Only items commissioned beyond IN_MEMORY are carried over. All others
                         // are dropped here and recreated as unassigned below.
-                        if (item != null && item.CommissionFlag > ItemCommission.IN_MEMORY) {
+                        if (item != null && item.CommissionFlag > ControllerItem.CommissioningFlag.NotAssigned) {
                             var instNum  = i % mOldNumberOfInstances;
                             var keyNum = i / mOldNumberOfInstances;
 
@@ -400,14 +400,14 @@ namespace Dalie64.DcaApp {
                     // Empty slots are filled with unassigned instances numbered by their slot.
                     for (int n=0; n<etmp.Length; ++n) {
                         if (etmp[n] == null) {
-                            etmp[n] = new EtsInstance(this, n, EtsInstance.ETS_ADDR_UNASSIGNED, DevInputInstance.InstanceEnumType.Freestanding);
+                            etmp[n] = new EtsInstance(this, n, EtsInstance.ETS_ADDR_UNASSIGNED, DevInputInstance.InstanceEnumType.PushButton);
                         }
                         mItems.Add(etmp[n]);
                     }
                 }
 
                 while (mItems.Count < itemsCount) { 
-                    mItems.Add(new EtsInstance(this, mItems.Count, EtsInstance.ETS_ADDR_UNASSIGNED, DevInputInstance.InstanceEnumType.Freestanding)); 
+                    mItems.Add(new EtsInstance(this, mItems.Count, EtsInstance.ETS_ADDR_UNASSIGNED, DevInputInstance.InstanceEnumType.PushButton)); 
                     prop_changed = true;
                 }
 

@@ -34,7 +34,11 @@ namespace Dalie64.DcaApp
       [Description("Backup")]
       Backup = 5,
       [Description("Plan(X)")]
-      PlanExchange = 6
+      PlanExchange = 6,
+      [Description("Plan(C)")]
+      ChangeAssign = 7,
+      [Description("Plan")]
+      ControllerAssign = 8
     }
 
     #endregion

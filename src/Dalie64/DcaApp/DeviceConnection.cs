@@ -253,18 +253,18 @@ namespace Dalie64.DcaApp
                     return Group.MAX_GROUP_COUNT * ByteCount(theType);
 
                 case PropertyType.PropertyTypeScene_Name:
-                    return DeviceWrapper.MAX_SCENES * ByteCount(theType);
+                    return ChannelManager.MAX_SCENES * ByteCount(theType);
 
                 case PropertyType.PropertyTypeScene_KnxMap:
-                    return DeviceWrapper.MAX_SCENES * ByteCount(theType);
+                    return ChannelManager.MAX_SCENES * ByteCount(theType);
 
                 case PropertyType.PropertyTypeScene_DimmTime:
-                    return DeviceWrapper.MAX_SCENES * ByteCount(theType);
+                    return ChannelManager.MAX_SCENES * ByteCount(theType);
 
                 case PropertyType.PropertyTypeScene_ItemValue:
                     // This is a two-level table with one 8-byte entry for each scene and ECG pair.
                     // For example, with 16 scenes and 64 ECGs it is 16 * 64 * 8 = 8192 bytes.
-                    return DeviceWrapper.MAX_SCENES * DevECG.MAX_ECG_COUNT * ByteCount(theType);
+                    return ChannelManager.MAX_SCENES * DevECG.MAX_ECG_COUNT * ByteCount(theType);
 
                 case PropertyType.PropertyTypeEFX_Step:
                     // The step count of 500 is fixed here and is not taken from a MAX_ constant.
@@ -272,7 +272,7 @@ namespace Dalie64.DcaApp
                     return 500 * ByteCount(theType);
 
                 case PropertyType.PropertyTypeEFX_Mode:
-                    return DeviceWrapper.MAX_EFFECTS * ByteCount(theType);
+                    return ChannelManager.MAX_EFFECTS * ByteCount(theType);
 
                 case PropertyType.PropertyTypeCommand:
                     // The command table has a single entry, so its total equals the size of one
@@ -293,10 +293,10 @@ namespace Dalie64.DcaApp
                     return DevECG.MAX_ECG_COUNT * ByteCount(theType);
 
                 case PropertyType.PropertyTypeColourC_Event:
-                    return DeviceWrapper.MAX_TPL_COMMANDS * ByteCount(theType);
+                    return ChannelManager.MAX_TPL_COMMANDS * ByteCount(theType);
 
                 case PropertyType.PropertyTypeColourC_Assign:
-                    return DeviceWrapper.MAX_TEMPLATES * ByteCount(theType);
+                    return ChannelManager.MAX_TEMPLATES * ByteCount(theType);
 
                 case PropertyType.PropertyTypeExtCommand:
                     // The extended command table has a single entry of 8 bytes.

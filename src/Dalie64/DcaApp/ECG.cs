@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using Dalie64.Diagnostics;
-using Dalie64.InterApp;
 using Dalie64.Localization;
 using static WpfColorPicker.Base.ColorSpaces;
 using Knx.Ets.Sdk.Project;
@@ -91,17 +90,17 @@ namespace Dalie64.DcaApp
                 // the parameter is missing or inactive.
                 switch (Convert.ToUInt32(parameter.Value))
                 {
-                    case (uint)ETSParameters.EtsColorType.CT:
+                    case (uint)ETSParameters.EtsColorType.ColorTemperature:
                         return ColorValueType.ColorTemperature;
-                    case (uint)ETSParameters.EtsColorType.XY:
+                    case (uint)ETSParameters.EtsColorType.ColorXY:
                         return ColorValueType.ColorXY;
-                    case (uint)ETSParameters.EtsColorType.RGBW:
+                    case (uint)ETSParameters.EtsColorType.ColorRGBW:
                         return ColorValueType.ColorRGBW;
-                    case (uint)ETSParameters.EtsColorType.RGB:
+                    case (uint)ETSParameters.EtsColorType.ColorRGB:
                         return ColorValueType.ColorRGB;
-                    case (uint)ETSParameters.EtsColorType.HSV:
+                    case (uint)ETSParameters.EtsColorType.ColorHSV:
                         return ColorValueType.ColorHSV;
-                    case (uint)ETSParameters.EtsColorType.HSVW:
+                    case (uint)ETSParameters.EtsColorType.ColorHSVW:
                         return ColorValueType.ColorHSVW;
                 }
                 return ColorValueType.NoColor;
@@ -123,7 +122,7 @@ namespace Dalie64.DcaApp
             {
                 // Values above MAX are ignored. DefaultColorType is notified as well, because its
                 // display depends on the colour setting.
-                if (value != mEtsColorSetting && value <= ETSParameters.EtsColorType.MAX)
+                if (value != mEtsColorSetting && value <= ETSParameters.EtsColorType.ColorHSVW)
                 {
                     mEtsColorSetting = value;
                     NotifyPropertyChanged("EtsColorSetting");
@@ -608,7 +607,7 @@ namespace Dalie64.DcaApp
                         Description = theParameter.Value as string;
 
                     if (theName.Equals(ETSParameters.NORM_PARAM_CCT))
-                        EtsColorSetting = theParameter.IsActive ? (ETSParameters.EtsColorType)Convert.ToInt32(theParameter.Value) : ETSParameters.EtsColorType.NONE;
+                        EtsColorSetting = theParameter.IsActive ? (ETSParameters.EtsColorType)Convert.ToInt32(theParameter.Value) : ETSParameters.EtsColorType.NoColor;
                 }
             }
             return null;
@@ -884,7 +883,7 @@ namespace Dalie64.DcaApp
             {
                 var theParameter = e.Parameter;
                 if (Utils.ExtractParamName(theParameter).Equals(ETSParameters.NORM_PARAM_CCT))
-                    EtsColorSetting = theParameter.IsActive ? (ETSParameters.EtsColorType)Convert.ToInt32(theParameter.Value) : ETSParameters.EtsColorType.NONE;
+                    EtsColorSetting = theParameter.IsActive ? (ETSParameters.EtsColorType)Convert.ToInt32(theParameter.Value) : ETSParameters.EtsColorType.NoColor;
 
                 return true;
             }
@@ -892,7 +891,7 @@ namespace Dalie64.DcaApp
         }
 
         /// <summary>Save/restore the actual known settings in working store of topology with view settings of colored luminaires.</summary>
-        /// <param name="theColorType">Colour type as known from ETS topology, or EtsColorType.NONE.</param>
+        /// <param name="theColorType">Colour type as known from ETS topology, or EtsColorType.NoColor.</param>
         private void WriteBackEtsColourType(ETSParameters.EtsColorType theColorType)
         {
             // Raise the guard before writing the parameter so that EtsParameters_OnPropertyChanged
@@ -906,7 +905,7 @@ namespace Dalie64.DcaApp
                 {
                     // Only types in the range (NONE, MAX] reach the ETS parameter. Any other value
                     // writes 0.
-                    if (theColorType > ETSParameters.EtsColorType.NONE && theColorType <= ETSParameters.EtsColorType.MAX)
+                    if (theColorType > ETSParameters.EtsColorType.NoColor && theColorType <= ETSParameters.EtsColorType.ColorHSVW)
                         theParameter.Value = (int)theColorType;
                     else
                         theParameter.Value = 0;

@@ -1071,20 +1071,20 @@ namespace Dalie64.DcaApp
     /// <summary>
     /// EventArgs des ETS Plugins
     /// </summary>
-    public class EtsPropertyChangedEventArgs : EventArgs
+    public class ValueChangedEventArgs : EventArgs
     {
         /// <summary>
         /// Old and new values are optional and stay null when the caller only knows the parameter.
         /// </summary>
-        public EtsPropertyChangedEventArgs(ParameterInstanceRef theParameter, object theOldValue = null, object theNewValue = null)
+        public ValueChangedEventArgs(ParameterInstanceRef theParameter, object theOldValue = null, object theNewValue = null)
         {
-            this.ParameterRef = theParameter;
+            this.Parameter = theParameter;
             this.OldValue = theOldValue;
             this.NewValue = theNewValue;
         }
 
         public virtual object NewValue { get; private set; }
         public virtual object OldValue { get; private set; }
-        public virtual ParameterInstanceRef ParameterRef { get; private set; }
+        public virtual ParameterInstanceRef Parameter { get; private set; }
     }
 }

@@ -33,6 +33,14 @@ namespace Dalie64.DcaApp
         { }
 
         /// <summary>
+        /// Create a generic sensor instance coupled with a controller
+        /// </summary>
+        /// <param name="theController">Parent controller</param>
+        /// <param name="theIndex">Index of new item</param>
+        internal EtsInstance(EtsInputController theController, int theIndex) : this(theController, theIndex, DevInputInstance.InstanceEnumType.GenericSensor)
+        { }
+
+        /// <summary>
         /// Create instance coupled with a controller
         /// </summary>
         /// <param name="theController">Parent controller</param>
@@ -544,6 +552,21 @@ namespace Dalie64.DcaApp
 
             NotifyPropertyChanged("CommissionFlag");
             NotifyPropertyChanged("RefIndex");
+        }
+
+        /// <summary>
+        /// An instance holds no ETS parameters of its own: they belong to its controller.
+        /// </summary>
+        public ParameterInstanceRef AddParameter(string theName, ParameterInstanceRef theParameter, DeviceWrapper theDevice = null)
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// The properties of an instance follow its controller, so there is nothing to read here.
+        /// </summary>
+        public void InitProperties()
+        {
         }
 
         public virtual void SetCodedInstanceCount(byte theCode)

@@ -7,7 +7,7 @@ using System.Xml;
 using Dalie64.Localization;
 using Knx.Ets.Sdk.Project;
 using WpfColorPicker.Base;
-using WpfColorPicker.Base.ColorSpaces;
+using static WpfColorPicker.Base.ColorSpaces;
 using static Dalie64.DcaApp.ETSParameters;
 
 namespace Dalie64.DcaApp

@@ -4,7 +4,6 @@ using System.Xml;
 using Knx.Ets.Sdk.Project;
 using Dalie64.Localization;
 using Dalie64.DcaApp.Converters;
-using Dalie64.Windows.Controls.Windows;
 using System.Windows;
 
 

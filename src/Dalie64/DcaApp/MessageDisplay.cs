@@ -1,6 +1,5 @@
 using System.Windows;
 
-using Knx.Ets.Sdk.AddIn;
 
 namespace Dalie64.DcaApp
 {

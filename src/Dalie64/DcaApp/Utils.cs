@@ -10,7 +10,7 @@ using Knx.Ets.Sdk.Project;
 using Knx.Ets.Common.Types;
 using Knx.Ets.Sdk.AddIns;
 using Dalie64.Localization;
-using Dalie64.DcaApp.ETSParameters;
+using static Dalie64.DcaApp.ETSParameters;
 using Dalie64.DcaApp.Templates;
 using WpfColorPicker.Base;
 

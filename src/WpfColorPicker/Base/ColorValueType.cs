@@ -27,5 +27,20 @@ namespace WpfColorPicker.Base
         [Description("Colour HSVW")]
         ColorHSVW = 0x20,
         ColorXYZ = 0x40,
+        /// <summary>
+        /// Every colour type that the device handles (XY, temperature, RGB, RGBW, HSV, HSVW).
+        /// Used for a template command that is not restricted to one colour type.
+        /// </summary>
+        [Description("All Colours")]
+        All = ColorXY | ColorTemperature | ColorRGB | ColorRGBW | ColorHSV | ColorHSVW,
+        /// <summary>
+        /// The default type of a target that carries no colour value. It is the same value as
+        /// NoColor (the scene item's check against ColorMode is the effect step's check against
+        /// NoColor). Being a second zero-valued name of a [Flags] enum, it appears in the
+        /// ToString text of combined or non-zero values, for example "ColorMode, ColorRGB"; use
+        /// the numeric value, not the text, to store or compare a type.
+        /// </summary>
+        [Description("No Colour")]
+        ColorMode = NoColor,
     }
 }

@@ -6,6 +6,7 @@ using System.Windows.Input;
 using Media = System.Windows.Media;
 
 using Dalie64.DcaApp;
+using Dalie64.Localization;
 
 using WpfColorPicker.Base;
 
@@ -41,11 +42,8 @@ namespace WpfColorPicker.Controls
 		{
 			mIgnoreEvents = true;
 
-            textInfo.Text = Translator.DoTranslate("CPICK_XY_PANELTEXT",
+            textInfo.Text = XmlLangDictionary.Get("CPICK_XY_PANELTEXT",
                                                    "The RGB colour calculated by X,Y values is an estimation and does not reflect the real lighting.");
-
-			valX.PreviewKeyDown += val_PreviewKeyDown;
-			valY.PreviewKeyDown += val_PreviewKeyDown;
 
             valX.LostFocus += Val_LostFocus;
             valY.LostFocus += Val_LostFocus;
@@ -60,9 +58,6 @@ namespace WpfColorPicker.Controls
 
 		private void ColorXYPanel_Unloaded(object sender, RoutedEventArgs e)
 		{
-			valX.PreviewKeyDown -= val_PreviewKeyDown;
-			valY.PreviewKeyDown -= val_PreviewKeyDown;
-
             valX.LostFocus -= Val_LostFocus;
             valY.LostFocus -= Val_LostFocus;
 

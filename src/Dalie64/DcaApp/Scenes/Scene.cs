@@ -1,5 +1,5 @@
 using Dalie64.Localization;
-using ETSParameters;
+using static Dalie64.DcaApp.ETSParameters;
 using Knx.Ets.Sdk.Api;
 using Knx.Ets.Sdk.Api.Communication;
 using Knx.Ets.Sdk.AddIns.AddInViews;

@@ -1,4 +1,4 @@
-using ETSParameters;
+using static Dalie64.DcaApp.ETSParameters;
 using Knx.Ets.Sdk.Api;
 using Knx.Ets.Sdk.Api.Communication;
 using Knx.Ets.Sdk.AddIns.AddInViews;
@@ -124,7 +124,7 @@ namespace Dalie64.DcaApp.Scenes
         {
             get
             {
-                return (mItem is IColorItem) && (Item as IColorItem).EtsColorSetting != EtsColorSetting.None;
+                return (mItem is IColorItem) && (Item as IColorItem).EtsColorSetting != EtsColorType.NoColor;
             }
         }
 

@@ -145,6 +145,8 @@ namespace Lordefen.Dalie64.DcaApp
                         {
                             DataContext = dialogContext
                         };
+                        mDcaContext.View.IsVisibleChanged += DcaPanel_IsVisibleChanged;
+                        mDcaContext.View.Unloaded += DcaPanel_Unloaded;
                         
                         // This runs after the view has its DataContext, so the device sees a fully
                         // wired view model when it initializes.

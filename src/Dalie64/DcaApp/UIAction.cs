@@ -27,7 +27,7 @@ namespace Dalie64.DcaApp
             }
             else
             {
-                dispatcher.Invoke(theAction);
+                dispatcher.Invoke(DispatcherPriority.Normal, theAction);
             }
         }
     }

@@ -33,14 +33,5 @@ namespace WpfColorPicker.Base
         /// </summary>
         [Description("All Colours")]
         All = ColorXY | ColorTemperature | ColorRGB | ColorRGBW | ColorHSV | ColorHSVW,
-        /// <summary>
-        /// The default type of a target that carries no colour value. It is the same value as
-        /// NoColor (the scene item's check against ColorMode is the effect step's check against
-        /// NoColor). Being a second zero-valued name of a [Flags] enum, it appears in the
-        /// ToString text of combined or non-zero values, for example "ColorMode, ColorRGB"; use
-        /// the numeric value, not the text, to store or compare a type.
-        /// </summary>
-        [Description("No Colour")]
-        ColorMode = NoColor,
     }
 }

@@ -600,7 +600,7 @@ namespace Dalie64.DcaApp.Scenes
                         // When the target's default becomes ColorMode, the colour is cleared. If a
                         // real colour was set before, the flags are reset too, which drops
                         // KeepValue, KeepColor and the alternate colour.
-                        if (mColorValue.CurrentType == ColorValueType.ColorMode)
+                        if (mColorValue.CurrentType == ColorValueType.NoColor)
                         {
                             mColorValue.CurrentType = ColorValueType.None;
                             if (theCurrentType >= ColorValueType.ColorTemperature && theCurrentType != ColorValueType.None)
@@ -611,7 +611,7 @@ namespace Dalie64.DcaApp.Scenes
                         }
                         // When the item had no colour before and the target now defaults to a real
                         // colour type, the target's initial colour is adopted.
-                        if (theCurrentType == ColorValueType.ColorMode || theCurrentType == ColorValueType.None)
+                        if (theCurrentType == ColorValueType.NoColor || theCurrentType == ColorValueType.None)
                         {
                             if (theIColorItem.DefaultColorType >= ColorValueType.ColorTemperature && theIColorItem.DefaultColorType != ColorValueType.None)
                             {

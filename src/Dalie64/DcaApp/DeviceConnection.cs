@@ -63,11 +63,11 @@ namespace Dalie64.DcaApp
             {
                 case PropertyType.PropertyFirmware:
                     {
-                        return 2;
+                        return 3;
                     }
                 case PropertyType.PropertyHawkFirmware:
                     {
-                        return 3;
+                        return 2;
                     }
                 case PropertyType.PropertyTypeEVG_Name:
                     {
@@ -216,13 +216,11 @@ namespace Dalie64.DcaApp
             switch (theType)
             {
                 case PropertyType.PropertyFirmware:
-                    // This fixed value is not derived from ByteCount, which gives 2 for this type.
-                    // Both numbers have to be changed on purpose and kept apart.
+                    // One entry of [major][middle][low].
                     return 3;
 
                 case PropertyType.PropertyHawkFirmware:
-                    // Here too the fixed total (2) differs from the per-entry size (3) that
-                    // ByteCount gives.
+                    // One entry of the packed version [major:5|middle:5|low:6].
                     return 2;
 
                 case PropertyType.PropertyTypeEVG_Name:

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Dalie64.Localization;
 
 namespace Dalie64.DcaApp
@@ -11,12 +12,33 @@ namespace Dalie64.DcaApp
     /// </summary>
     public partial class MainDialog : UserControl, IMessageDisplay, IDisposable
     {
+        public static readonly Command CmdUpload = Command.Create("CmdUpload", ModifierKeys.None, Key.None);
+        public static readonly Command CmdReadNames = Command.Create("CmdReadNames", ModifierKeys.None, Key.None);
+        public static readonly Command CmdWriteNames = Command.Create("CmdWriteNames", ModifierKeys.None, Key.None);
+        public static readonly Command CmdReadScenes = Command.Create("CmdReadScenes", ModifierKeys.None, Key.None);
+        public static readonly Command CmdReadFx = Command.Create("CmdReadFx", ModifierKeys.None, Key.None);
+        public static readonly Command CmdReadTpl = Command.Create("CmdReadTpl", ModifierKeys.None, Key.None);
+        public static readonly Command CmdClearXml = Command.Create("CmdClearXml", ModifierKeys.None, Key.None);
+        public static readonly Command CmdInputSettings = Command.Create("CmdInputSettings", ModifierKeys.None, Key.None);
+        public static readonly Command CmdHelp = Command.Create("CmdHelp", ModifierKeys.None, Key.None);
+
         public MainDialog()
         {
             InitializeComponent();
             // Model events raised from worker threads are handed to this view's thread.
             UIAction.Dispatcher = Dispatcher;
+            Command.RegisterBindings(this);
 
+            chkIpTransfer.Content = XmlLangDictionary.Get("CHECKBOX_IPTRANSFER", "IP transfer");
+            btnUpload.Content = XmlLangDictionary.Get("BUTTON_UPLOAD", "Upload");
+            btnReadNames.Content = XmlLangDictionary.Get("BUTTON_READNAMES", "Read names");
+            btnWriteNames.Content = XmlLangDictionary.Get("BUTTON_WRITENAMES", "Write names");
+            btnReadScenes.Content = XmlLangDictionary.Get("BUTTON_READSCENES", "Read scenes");
+            btnReadFx.Content = XmlLangDictionary.Get("BUTTON_READFX", "Read effects");
+            btnReadTpl.Content = XmlLangDictionary.Get("BUTTON_READTPL", "Read templates");
+            btnClearXml.Content = XmlLangDictionary.Get("BUTTON_CLEARXML", "Clear");
+            btnInputSettings.Content = XmlLangDictionary.Get("BUTTON_INPUTSETTINGS", "Input settings");
+            btnHelp.Content = XmlLangDictionary.Get("BUTTON_HELP", "Help");
             btnAbout.Content = XmlLangDictionary.Get("BUTTON_ABOUT", "About");
             tabCommissioning.Header = XmlLangDictionary.Get("TAB_COMMISSIONING", "Commissioning");
             tabReport.Header = XmlLangDictionary.Get("TAB_REPORT", "Report");
@@ -41,6 +63,90 @@ namespace Dalie64.DcaApp
         {
             new About() { Owner = Window.GetWindow(this) }.ShowDialog();
         }
+
+        #region Device operations
+        /// <summary>
+        /// Runs a device operation of the channel manager in the background with the view model as
+        /// progress indicator. The view is disabled until the operation has ended, so no second
+        /// operation can start meanwhile.
+        /// </summary>
+        private void RunDeviceTask(Action<ChannelManager, IProgressIndicator> theWork)
+        {
+            var vm = DataContext as DaliDcaVM;
+            if (vm != null)
+            {
+                var task = new ProgressTask(vm);
+                task.DoWork += (worker, args) => theWork(vm.ActiveDevice, worker as IProgressIndicator);
+                task.RunWorkerCompleted += (worker, args) => IsEnabled = true;
+                task.RunWorkerAsync();
+                IsEnabled = false;
+            }
+        }
+
+        private void CmdUpload_Execute(object sender, ExecutedRoutedEventArgs e)
+        {
+            RunDeviceTask((mgr, indicator) => mgr.Upload(indicator));
+        }
+
+        private void CmdReadNames_Execute(object sender, ExecutedRoutedEventArgs e)
+        {
+            RunDeviceTask((mgr, indicator) => mgr.ReadNames(indicator));
+        }
+
+        private void CmdWriteNames_Execute(object sender, ExecutedRoutedEventArgs e)
+        {
+            RunDeviceTask((mgr, indicator) => mgr.WriteNames(indicator));
+        }
+
+        private void CmdReadScenes_Execute(object sender, ExecutedRoutedEventArgs e)
+        {
+            RunDeviceTask((mgr, indicator) => mgr.ReadScenes(indicator));
+        }
+
+        private void CmdReadFx_Execute(object sender, ExecutedRoutedEventArgs e)
+        {
+            RunDeviceTask((mgr, indicator) => mgr.ReadFx(indicator));
+        }
+
+        private void CmdReadTpl_Execute(object sender, ExecutedRoutedEventArgs e)
+        {
+            RunDeviceTask((mgr, indicator) => mgr.ReadTpl(indicator));
+        }
+
+        /// <summary>
+        /// Deletes the add-in's data of every channel from the project, after the user confirmed it.
+        /// </summary>
+        private void CmdClearXml_Execute(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (ShowMessageBox(XmlLangDictionary.Get("MSGBOX_CLEAR_CONFIRM", "All configuration data of the device will be deleted from the project!\nAre you sure?"),
+                               XmlLangDictionary.Get("MSGBOX_TITLE_CONFIRM", "Confirmation"), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+            {
+                RunDeviceTask((mgr, indicator) => mgr.ClearXML(indicator));
+            }
+        }
+
+        /// <summary>
+        /// Opens the memory bank settings of the DALI input given as command parameter.
+        /// </summary>
+        private void CmdInputSettings_Execute(object sender, ExecutedRoutedEventArgs e)
+        {
+            var vm = DataContext as DaliDcaVM;
+            if (vm != null)
+            {
+                new CustomSettings(e.Parameter as DevInput, vm.ActiveDevice) { Owner = Window.GetWindow(this) }.ShowDialog();
+            }
+        }
+
+        private void CmdInputSettings_CanExecute(object sender, CanExecuteRoutedEventArgs e)
+        {
+            e.CanExecute = e.Parameter is DevInput;
+        }
+
+        private void CmdHelp_Execute(object sender, ExecutedRoutedEventArgs e)
+        {
+            (DataContext as DaliDcaVM)?.ActiveDevice.Context?.ShowAppHelp();
+        }
+        #endregion
 
         /// <summary>
         /// Detaches the view from its model and from the UI thread helper.

@@ -381,6 +381,19 @@ namespace Stubs.Gateway
         }
 
         /// <summary>
+        /// PrepareRestore: empties every gear slot and the commissioning sync table, so that the tables
+        /// the add-in writes next are all the line holds; the gears keep their short addresses.
+        /// </summary>
+        private static void PrepareRestore(Line theLine)
+        {
+            for (var i = 0; i < 64; i++)
+            {
+                ClearSlot(theLine, i);
+                theLine[Pid.ComissionSync].SetEntry(i + 1, new byte[] { 0xFF, 0xFF });
+            }
+        }
+
+        /// <summary>
         /// MDNewInstallation (isNew) / MDPostInstallation: addresses the answering inputs and enters them
         /// into 230-233 and 237 (65..128). New: all tables rebuilt, answer P1 = inputs, P2 = instances.
         /// Post: inputs not in 230 yet are appended, answer P1 = 0, P2 = inputs found.

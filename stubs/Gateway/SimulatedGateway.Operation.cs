@@ -19,7 +19,7 @@ namespace Stubs.Gateway
             public const byte None = 0x00, NewInstallation = 0x01, PostInstallation = 0x02, Blink = 0x04,
                 SetGroupValue = 0x08, SetCalibrationValue = 0x09, SetAllEcg = 0x0A, SetEcgValue = 0x0B,
                 EasyReplacement = 0x13, ConverterTest = 0x14, ShortDurationTest = 0x15, LongDurationTest = 0x16,
-                BatteryTest = 0x17, RemoveShortAdr = 0x1C, ConverterInhibit = 0x1D,
+                BatteryTest = 0x17, RemoveShortAdr = 0x1C, ConverterInhibit = 0x1D, PrepareRestore = 0x21,
                 MDNewInstallation = 0x30, MDPostInstallation = 0x31;
         }
 
@@ -59,6 +59,9 @@ namespace Stubs.Gateway
                     break;
                 case Cmd.RemoveShortAdr:
                     RemoveShortAddress(theLine, theParam1);
+                    break;
+                case Cmd.PrepareRestore:
+                    PrepareRestore(theLine);
                     break;
                 case Cmd.MDNewInstallation:
                     InputInstallation(theLine, true, out theP1, out theP2);

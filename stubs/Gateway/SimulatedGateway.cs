@@ -90,6 +90,8 @@
 // holds a higher level), a level equal to a stored side's level goes to that side.
 // A write to 224 ComissionSync ([etsIndex][groupIdx]) copies both into the 203 slot when the slot
 // holds a gear and groupIdx ≠ 0xFF.
+// PrepareRestore 0x21 empties every gear slot and 224 (the gears keep their short addresses), ready for
+// the add-in to write its stored tables back.
 
 using System;
 using System.Collections.Generic;

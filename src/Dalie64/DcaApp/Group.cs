@@ -380,6 +380,23 @@ namespace Dalie64.DcaApp
             }
         }
 
+        public byte LampCount
+        {
+            get
+            {
+                return mLampCount;
+            }
+            set
+            {
+                if (mLampCount != value)
+                {
+                    mLampCount = value;
+                    NotifyPropertyChanged("LampCount");
+                    NotifyPropertyChanged("LampInfo");
+                }
+            }
+        }
+
         public byte EcgCount
         {
             get

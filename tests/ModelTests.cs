@@ -1,0 +1,245 @@
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Xml;
+using Dalie64.DcaApp.Effects;
+using Dalie64.DcaApp.Scenes;
+using Dalie64.DcaApp.Templates;
+using Knx.Ets.Sdk.Product;
+using Knx.Ets.Sdk.Project;
+using Stubs.Gateway;
+using Xunit;
+
+namespace Dalie64.DcaApp.Tests
+{
+    /// <summary>
+    /// The channel model as ChannelManager joins it: ETS parameter links, ECG assignment and
+    /// grouping, and the project snapshot.
+    /// </summary>
+    public class ModelTests
+    {
+        private static ChannelManager Manager(Device theDevice)
+        {
+            SimulatedGateway gateway;
+            return TestProject.CreateManager(theDevice, out gateway);
+        }
+
+        /// <summary>Runs the link step of ChannelManager.Initialize (private; Initialize itself needs WPF).</summary>
+        private static void LinkModules(ChannelManager theManager)
+        {
+            typeof(ChannelManager).GetMethod("LinkModuleParameter", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(theManager, null);
+        }
+
+        private static ModuleInstance EcgModule(int theNumber, params ParameterInstanceRef[] theParameters)
+        {
+            var module = new ModuleInstance("ModuleECG", new ModuleArgument("Index", theNumber));
+            foreach (var p in theParameters)
+            {
+                module.ParameterInstanceRefs.Add(p);
+            }
+            return module;
+        }
+
+        /// <summary>Makes the gear at the short address present, as read from the gateway.</summary>
+        private static DevECG Gear(DeviceWrapper theChannel, int theAddress)
+        {
+            var gear = theChannel.DevECGs[theAddress];
+            gear.Type = 6;
+            gear.GroupIndex = Group.GROUP_UNASSIGNED;
+            gear.LongAddress = 0x100000 + theAddress;
+            return gear;
+        }
+
+        [Fact]
+        public void ModuleParametersLinkAndEditsGoBothWays()
+        {
+            var groupDesc = new ParameterInstanceRef("M-0001_A-0001-01-0000_GRP-3_P-1_R-1", "DCA-GRP-" + ETSParameters.ETS_PARAM_DESCRIPTION, "Hall", new ParameterTypeText(160));
+            var grp = new ModuleInstance("ModuleGRP", new ModuleArgument("Index", 3));
+            grp.ParameterInstanceRefs.Add(groupDesc);
+            var assign1 = TestProject.Param("DCE-ECG-" + ETSParameters.ETS_PARAM_GROUPASSIGN, 2);
+            var device = TestProject.CreateDevice(1);
+            device.ModuleInstances.Add(grp);
+            device.ModuleInstances.Add(EcgModule(1, assign1));
+            var mgr = Manager(device);
+            var channel = mgr.DaliChannels[0];
+
+            LinkModules(mgr);
+            Assert.Equal("Hall", channel.Groups[2].Description);
+            // The group assignment of ETS puts the ECG into its group.
+            Assert.Same(channel.Groups[2], channel.ECGs[0].Group);
+            Assert.Equal(8, channel.PBs.Count);
+
+            // A module added in ETS is linked, and edits of its parameters reach the ECG.
+            var desc2 = TestProject.Param("DCE-ECG-" + ETSParameters.ETS_PARAM_DESCRIPTION, "Desk");
+            var cct2 = TestProject.Param("DCE-ECG-CC-ColourControlType", 0);
+            device.ModuleInstances.Add(EcgModule(2, desc2, cct2));
+            var ecg2 = channel.ECGs[1];
+            Assert.Equal("Desk", ecg2.Description);
+            desc2.Value = "Window";
+            Assert.Equal("Window", ecg2.Description);
+            cct2.Value = (int)ETSParameters.EtsColorType.ColorTemperature;
+            Assert.Equal(ETSParameters.EtsColorType.ColorTemperature, ecg2.EtsColorSetting);
+            assign1.Value = 5;
+            Assert.Same(channel.Groups[5], channel.ECGs[0].Group);
+            Assert.DoesNotContain(channel.ECGs[0], channel.Groups[2].ECGList);
+            assign1.Value = Group.GROUP_UNASSIGNED;
+            Assert.Null(channel.ECGs[0].Group);
+
+            // Model edits are written back.
+            channel.Groups[2].Description = "Lobby";
+            Assert.Equal("Lobby", groupDesc.Value);
+
+            // After disposal ETS edits no longer reach the items.
+            mgr.Dispose();
+            desc2.Value = "Gone";
+            Assert.NotEqual("Gone", ecg2.Description);
+        }
+
+        [Fact]
+        public void AssignmentAndGroupingWriteTheGroupParameter()
+        {
+            var assign = TestProject.Param("DCE-ECG-" + ETSParameters.ETS_PARAM_GROUPASSIGN, Group.GROUP_UNASSIGNED);
+            var device = TestProject.CreateDevice(1);
+            device.ModuleInstances.Add(EcgModule(1, assign));
+            var mgr = Manager(device);
+            LinkModules(mgr);
+            var channel = mgr.DaliChannels[0];
+            var ecg = channel.ECGs[0];
+            var gear = Gear(channel, 5);
+            var other = Gear(channel, 9);
+            channel.RefreshDeviceEcgs();
+            Assert.Equal(new[] { gear, other }, channel.DeviceEcgs);
+
+            channel.AssignEcg(ecg, gear);
+            Assert.Same(gear, ecg.DeviceEcg);
+            Assert.Equal(0, gear.EtsIndex);
+            Assert.Equal(Group.GROUP_SINGLE, assign.Value);
+            Assert.Equal(new[] { other }, channel.DeviceEcgs);
+
+            channel.Groups[3].AddECG(ecg);
+            Assert.Equal(3, assign.Value);
+            Assert.Equal(3, gear.GroupIndex);
+            ecg.UnlinkGroup();
+            Assert.Equal(Group.GROUP_SINGLE, assign.Value);
+
+            // Another gear on the same slot sends the first one back to the device tree.
+            channel.AssignEcg(ecg, other);
+            Assert.Equal(new[] { gear }, channel.DeviceEcgs);
+            Assert.Equal(DevECG.UNASSIGNED_ADDR, gear.EtsIndex);
+
+            channel.UnassignEcg(ecg, true);
+            Assert.Null(ecg.DeviceEcg);
+            Assert.Equal(Group.GROUP_UNASSIGNED, assign.Value);
+            Assert.Equal(new[] { gear, other }, channel.DeviceEcgs);
+        }
+
+        [Fact]
+        public void DummiesFillTheFreeSlotsAndDeletingFreesOne()
+        {
+            var channel = Manager(TestProject.CreateDevice(1)).DaliChannels[0];
+            var gear = Gear(channel, 0);
+            channel.AssignEcg(channel.ECGs[4], gear);
+            Assert.Equal(63, channel.FreeDevEcgSlots);
+
+            for (int i = 0; i < 63; i++)
+            {
+                Assert.True(channel.CreateDummyEcg());
+            }
+            Assert.False(channel.CreateDummyEcg());
+            Assert.Equal(0, channel.FreeDevEcgSlots);
+            Assert.True(channel.DevECGs[1].IsDummy);
+            Assert.Equal(63, channel.DeviceEcgs.Count);
+
+            channel.DeleteDeviceECG(gear);
+            Assert.Null(channel.ECGs[4].DeviceEcg);
+            Assert.Equal(1, channel.FreeDevEcgSlots);
+            Assert.DoesNotContain(gear, channel.DeviceEcgs);
+        }
+
+        [Fact]
+        public void SnapshotSurvivesTheProjectBlob()
+        {
+            var device = TestProject.CreateDevice(1);
+            var mgr = Manager(device);
+            var channel = mgr.DaliChannels[0];
+            channel.CanRestore = true;
+            channel.Groups[2].Description = "Hall";
+            channel.AssignEcg(channel.ECGs[0], Gear(channel, 5));
+            channel.Groups[2].AddECG(channel.ECGs[0]);
+            channel.AssignEcg(channel.ECGs[1], Gear(channel, 6));
+            channel.CreateDummyEcg();
+            channel.AssignEcg(channel.ECGs[2], channel.DevECGs[0]);
+            Gear(channel, 7);
+            var scene = channel.Scenes[3];
+            scene.KnxSceneNumber = 12;
+            scene.Items.Add(new SceneItem { Item = channel.Groups[2], ItemValue = ItemValueEnum.Percent50 });
+            var step = new EffectStep { Item = channel.ECGs[1], Delay = TimeSpanEnum.TimeSpan5 };
+            channel.Effects[1].Steps.Add(step);
+            channel.Effects[1].Mode = 2;
+            var tpl = channel.Templates[0];
+            tpl.Mode = TplMode.Controlled;
+            tpl.Description = "Night";
+            tpl.Members.Add(channel.Groups[2]);
+            var md = new MdInput(channel, 0);
+            channel.MDs.Add(md);
+            md.Description = "Corridor";
+
+            mgr.PersistData(channel);
+
+            // Read back the way InitDevice does.
+            var bytes = device.BinaryDatas[DeviceWrapper.BACKUP_STORE].Data;
+            var doc = new XmlDocument();
+            doc.InnerXml = Encoding.Unicode.GetString(bytes);
+            var copy = Manager(device).DaliChannels[0];
+            copy.Initialize(doc.DocumentElement, null);
+
+            Assert.Equal(channel.Serialize(false).InnerXml, copy.Serialize(false).InnerXml);
+            Assert.True(copy.CanRestore);
+            Assert.Same(copy.DevECGs[5], copy.ECGs[0].DeviceEcg);
+            Assert.Equal(new[] { copy.ECGs[0] }, copy.Groups[2].ECGList);
+            Assert.True(copy.ECGs[2].DeviceEcg.IsDummy);
+            Assert.Equal(new[] { copy.DevECGs[7] }, copy.DeviceEcgs);
+            Assert.Same(copy.Groups[2], copy.Scenes[3].Items.Single().Item);
+            Assert.Same(copy.ECGs[1], copy.Effects[1].Steps.Single().Item);
+            Assert.Equal(new ControllerItem[] { copy.Groups[2] }, copy.Templates[0].Members);
+            Assert.Equal("Corridor", copy.MDs[0].Description);
+
+            // Clear empties what the snapshot held.
+            copy.Clear();
+            Assert.All(copy.ECGs, ecg => Assert.Null(ecg.DeviceEcg));
+            Assert.Empty(copy.Groups[2].ECGList);
+            Assert.Empty(copy.DeviceEcgs);
+            Assert.Equal(64, copy.FreeDevEcgSlots);
+            Assert.Empty(copy.Scenes[3].Items);
+            Assert.Empty(copy.Effects[1].Steps);
+            Assert.Empty(copy.Templates[0].Members);
+            Assert.False(copy.CanRestore);
+        }
+
+        [Fact]
+        public void OldSnapshotGoesToTheOldReadersAndUnknownElementsAreSkipped()
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml(
+                "<device><extra/><groups><Group index='1' description='Old'/><Group index='40'/></groups>" +
+                "<ecgs><ECG index='3' groupindex='1' deviceecgindex='7' address='1193046' type='6'/><Unknown index='4'/></ecgs>" +
+                "<scenes><Scene index='0' dimmTime='TimeSpan10'><SceneItem itemtype='Dalie64.Group' itemindex='1' value='50'/></Scene></scenes>" +
+                "<effects><Effect index='0'><EffectStep itemtype='X.ECG' itemindex='3' value='100'/><EffectStep itemtype='X.Delay' time='TimeSpan8'/></Effect></effects></device>");
+            var channel = Manager(TestProject.CreateDevice(1)).DaliChannels[0];
+
+            channel.Initialize(doc.DocumentElement, null);
+
+            var ecg = channel.ECGs[3];
+            Assert.Same(channel.DevECGs[7], ecg.DeviceEcg);
+            Assert.Equal(0x123456, ecg.DeviceEcg.LongAddress);
+            Assert.Same(channel.Groups[1], ecg.Group);
+            Assert.Equal("Old", channel.Groups[1].Description);
+            Assert.Empty(channel.DeviceEcgs);
+            Assert.Equal(ColourFadeIn.CFadeIn10, channel.Scenes[0].ColorFadeTime);
+            Assert.Same(channel.Groups[1], channel.Scenes[0].Items.Single().Item);
+            var step = channel.Effects[0].Steps.Single();
+            Assert.Same(ecg, step.Item);
+            Assert.Equal(TimeSpanEnum.TimeSpan8, step.Delay);
+        }
+    }
+}

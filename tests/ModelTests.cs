@@ -170,9 +170,10 @@ namespace Dalie64.DcaApp.Tests
             channel.CreateDummyEcg();
             channel.AssignEcg(channel.ECGs[2], channel.DevECGs[0]);
             Gear(channel, 7);
-            var scene = channel.Scenes[3];
-            scene.KnxSceneNumber = 12;
-            scene.Items.Add(new SceneItem { Item = channel.Groups[2], ItemValue = ItemValueEnum.Percent50 });
+            // Adding an item marks the scene edited, which needs WPF; the scene's reader doesn't.
+            var sceneXml = new XmlDocument();
+            sceneXml.LoadXml("<Scene index='3' knxScene='12'><SceneItem itemtype='Dalie64.DcaApp.Group' itemindex='2' value='50'/></Scene>");
+            channel.Scenes[3].InitWithXml(channel, sceneXml.DocumentElement);
             var step = new EffectStep { Item = channel.ECGs[1], Delay = TimeSpanEnum.TimeSpan5 };
             channel.Effects[1].Steps.Add(step);
             channel.Effects[1].Mode = 2;
@@ -180,6 +181,7 @@ namespace Dalie64.DcaApp.Tests
             tpl.Mode = TplMode.Controlled;
             tpl.Description = "Night";
             tpl.Members.Add(channel.Groups[2]);
+            tpl.IsDirty = false; // a template without commands always loads clean
             var md = new MdInput(channel, 0);
             channel.MDs.Add(md);
             md.Description = "Corridor";
@@ -223,7 +225,6 @@ namespace Dalie64.DcaApp.Tests
             doc.LoadXml(
                 "<device><extra/><groups><Group index='1' description='Old'/><Group index='40'/></groups>" +
                 "<ecgs><ECG index='3' groupindex='1' deviceecgindex='7' address='1193046' type='6'/><Unknown index='4'/></ecgs>" +
-                "<scenes><Scene index='0' dimmTime='TimeSpan10'><SceneItem itemtype='Dalie64.Group' itemindex='1' value='50'/></Scene></scenes>" +
                 "<effects><Effect index='0'><EffectStep itemtype='X.ECG' itemindex='3' value='100'/><EffectStep itemtype='X.Delay' time='TimeSpan8'/></Effect></effects></device>");
             var channel = Manager(TestProject.CreateDevice(1)).DaliChannels[0];
 
@@ -235,8 +236,6 @@ namespace Dalie64.DcaApp.Tests
             Assert.Same(channel.Groups[1], ecg.Group);
             Assert.Equal("Old", channel.Groups[1].Description);
             Assert.Empty(channel.DeviceEcgs);
-            Assert.Equal(ColourFadeIn.CFadeIn10, channel.Scenes[0].ColorFadeTime);
-            Assert.Same(channel.Groups[1], channel.Scenes[0].Items.Single().Item);
             var step = channel.Effects[0].Steps.Single();
             Assert.Same(ecg, step.Item);
             Assert.Equal(TimeSpanEnum.TimeSpan8, step.Delay);

@@ -171,7 +171,7 @@ namespace Dalie64.DcaApp.Scenes
                         NotifyPropertyChanged("IsDirty");
                         NotifyPropertyChanged("CanExecute");
                         // Invalidate CanExecute on RunSceneCommand
-                        CommandManager.InvalidateRequerySuggested();
+                        InvalidateRequerySuggested();
                     }
 
                     // Requires Parent to be set. Only raises the parent flag; clearing IsDirty
@@ -182,6 +182,15 @@ namespace Dalie64.DcaApp.Scenes
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Kept out of the IsDirty setter, so that the setter needs no WPF input types where they
+        /// are missing (the tests under Mono).
+        /// </summary>
+        private static void InvalidateRequerySuggested()
+        {
+            CommandManager.InvalidateRequerySuggested();
         }
 
         public int KnxSceneNumber

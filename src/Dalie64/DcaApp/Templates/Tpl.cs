@@ -628,7 +628,7 @@ namespace Dalie64.DcaApp.Templates
 									}
 									else if (theDevice.TemplateCountExceeds)
 									{
-										theDevice.ChannelManager.Context.View.ShowMessageBox(XmlLangDictionary.Get("MSGBOX_TPLCMD_EXCEEDS", "The number of template commands exceeds the maximum."), XmlLangDictionary.Get("DIALOG_CAPTION_INFO", "Information"), MessageBoxButton.OK, MessageBoxImage.Information);
+										ShowCommandLimitMessage(theDevice);
 										break;
 									}
 								}
@@ -684,6 +684,15 @@ namespace Dalie64.DcaApp.Templates
 			{
 				// swallow any exceptions
 			}
+		}
+
+		/// <summary>
+		/// Kept out of the loader, so that loading needs no WPF types where they are missing (the
+		/// tests under Mono).
+		/// </summary>
+		private static void ShowCommandLimitMessage(DeviceWrapper theDevice)
+		{
+			theDevice.ChannelManager.Context.View.ShowMessageBox(XmlLangDictionary.Get("MSGBOX_TPLCMD_EXCEEDS", "The number of template commands exceeds the maximum."), XmlLangDictionary.Get("DIALOG_CAPTION_INFO", "Information"), MessageBoxButton.OK, MessageBoxImage.Information);
 		}
 
 		// sync function

@@ -62,7 +62,7 @@ namespace Dalie64.DcaApp.Tests
         /// <summary>Assigns a gear to an ECG slot and the slot to a group (null: single), as the view's drag and drop does.</summary>
         private void Assign(int theEcg, int theGear, int? theGroup)
         {
-            mChannel.ECGs[theEcg].DeviceEcg = mChannel.DevECGs[theGear];
+            mChannel.AssignEcg(mChannel.ECGs[theEcg], mChannel.DevECGs[theGear]);
             if (theGroup.HasValue)
             {
                 mChannel.Groups[theGroup.Value].AddECG(mChannel.ECGs[theEcg]);
@@ -92,6 +92,7 @@ namespace Dalie64.DcaApp.Tests
             Assert.All(new[] { led, colour, emergency }, g => Assert.Equal(DevECG.UNASSIGNED_ADDR, g.EtsIndex));
             Assert.False(mChannel.DevECGs[3].Exists);
             Assert.Null(mChannel.ECGs[4].DeviceEcg);
+            Assert.Equal(new[] { led, colour, emergency }, mChannel.DeviceEcgs);
         }
 
         [Fact]
@@ -109,16 +110,18 @@ namespace Dalie64.DcaApp.Tests
         }
 
         [Fact]
-        public void PostInstallationDeletesTheFailedGearAndItsLink()
+        public void PostInstallationDeletesTheFailedGearAndItsLinkButKeepsDummies()
         {
             NewInstall(0, 0);
             Assign(4, 1, 2);
             Run(conn => mChannel.Commissioning(conn, null, false));
             mGateway.SetGearFailure(0, COLOUR, false, true);
+            Assert.True(mChannel.CreateDummyEcg());
 
             PostInstall(2, 0);
 
             Assert.False(mChannel.DevECGs[1].Exists);
+            Assert.True(mChannel.DevECGs[3].IsDummy);
             Assert.Null(mChannel.ECGs[4].DeviceEcg);
             Assert.True(mChannel.DevECGs[2].Exists);
         }
@@ -138,6 +141,7 @@ namespace Dalie64.DcaApp.Tests
             Assert.Equal(ControllerItem.CommissioningFlag.Assigned, mChannel.ECGs[7].StateFlag);
             Assert.Equal(new[] { 7, 5, 1, (int)EMERGENCY }, new[] { gear.EtsIndex, gear.GroupIndex, gear.Type, gear.LongAddress });
             Assert.Equal(Group.GROUP_UNASSIGNED, mChannel.DevECGs[0].GroupIndex);
+            Assert.DoesNotContain(gear, mChannel.DeviceEcgs);
         }
 
         [Fact]
@@ -159,9 +163,12 @@ namespace Dalie64.DcaApp.Tests
         }
 
         [Fact]
-        public void StatusReadsGearsGroupsAndFailures()
+        public void StatusReadsGearsGroupsFailuresAndInputs()
         {
             NewInstall(0, 3);
+            mGateway.AddInput(0, 0x400000, new byte[] { 0, 1 }, 4012345000073);
+            mGateway.RunCommand(0, (byte)DeviceCommand.MDNewInstallation, 0, 0);
+            mGateway.SetEntry(0, 233, 2, new byte[] { 0x01, 0x2C, 0x01, 0, 0 });
             mGateway.RunCommand(0, (byte)DeviceCommand.SetAllEcg, 255, 0);
             mGateway.AdvanceRunTime(TimeSpan.FromHours(5));
             mGateway.SetGearFailure(0, LED, true, false);
@@ -179,6 +186,7 @@ namespace Dalie64.DcaApp.Tests
             Assert.Equal(100, group.Value);
             Assert.Equal("5", group.OperationHours);
             Assert.Equal(new[] { "3 (1)", "3 (1)", "1 (0)" }, new[] { group.LampInfo, group.EcgInfo, group.ConverterInfo });
+            Assert.Equal(new[] { 1, 300 }, new[] { (int)mChannel.DevInstance(1).Error, mChannel.DevInstance(1).Status });
         }
 
         [Fact]

@@ -37,7 +37,7 @@ namespace Dalie64.DcaApp
         /// <summary>
         /// Reads the gateway's gears (EVG_Prop, EVG_Static, GTIN) into DevECGs and links the ECG slots
         /// to the gears the gateway has assigned to them. A linked gear takes the group that its ECG
-        /// slot has in ETS.
+        /// slot has in ETS; a dummy gear stays where the gateway has no gear.
         /// </summary>
         /// <param name="theConnection">The open connection.</param>
         /// <param name="theIndicator">Shows the progress, or null.</param>
@@ -67,7 +67,11 @@ namespace Dalie64.DcaApp
                 var prop = props[i].ToStructure<EcgProp>();
                 if (prop.GroupIndex == Group.GROUP_MISSING)
                 {
-                    gear.Init();
+                    // A dummy that has not been commissioned yet is only known to the model.
+                    if (!gear.IsDummy)
+                    {
+                        gear.Init();
+                    }
                     continue;
                 }
                 var etsIndex = (int)prop.EtsEcgIndex;
@@ -88,8 +92,9 @@ namespace Dalie64.DcaApp
             }
             foreach (var ecg in ECGs.Where(e => e.DeviceEcg == null && e.StateFlag == ControllerItem.CommissioningFlag.Assigned))
             {
-                ecg.StateFlag = ControllerItem.CommissioningFlag.NotAssigned;
+                ecg.StateFlag = ecg.Group != null ? ControllerItem.CommissioningFlag.PlanAssign : ControllerItem.CommissioningFlag.NotAssigned;
             }
+            RefreshDeviceEcgs();
             indicator?.ShowProgress(100, text);
         }
         #endregion

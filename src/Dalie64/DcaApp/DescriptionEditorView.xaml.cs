@@ -314,10 +314,9 @@ namespace Dalie64.DcaApp
                     // The format is chosen only by the file extension, ignoring case. Any name not
                     // ending in .xml is written as text, whatever filter was selected.
                     bool xmlFormatted = Path.GetExtension(saveDialog.FileName).Equals(".xml", StringComparison.CurrentCultureIgnoreCase);
-                    // The grid is passed as the worker argument, and its ItemsSource is
-                    // mEditableItems. An ObservableCollection is a Collection, so this cast
-                    // matches.
-                    var items = (param.Argument as DataGrid).ItemsSource as Collection<ControllerItem>;
+                    // The grid's items (mEditableItems) are passed as the worker argument: the grid
+                    // itself can't be read off the UI thread.
+                    var items = param.Argument as Collection<ControllerItem>;
 
                     // create XML oder text export
                     if (xmlFormatted)
@@ -369,7 +368,7 @@ namespace Dalie64.DcaApp
                 };
 
                 exportTask.RunWorkerCompleted += BackgroundWork_Completed;
-                exportTask.RunWorkerAsync(dataGrid1);
+                exportTask.RunWorkerAsync(mEditableItems);
 
                 // The view stays disabled while the task runs, so list switches and edits cannot
                 // change the collection mid-save. BackgroundWork_Completed enables it again.
@@ -401,7 +400,7 @@ namespace Dalie64.DcaApp
                     importTask.DoWork += (worker, param) =>
                     {
                         bool xmlFormatted = Path.GetExtension(openDialog.FileName).Equals(".xml", StringComparison.CurrentCultureIgnoreCase);
-                        var items = (param.Argument as DataGrid).ItemsSource as Collection<ControllerItem>;
+                        var items = param.Argument as Collection<ControllerItem>;
 
                         // read XML or text import
                         if (xmlFormatted)
@@ -475,7 +474,7 @@ namespace Dalie64.DcaApp
                     };
 
                     importTask.RunWorkerCompleted += BackgroundWork_Completed;
-                    importTask.RunWorkerAsync(dataGrid1);
+                    importTask.RunWorkerAsync(mEditableItems);
 
                     IsEnabled = false;
                 }

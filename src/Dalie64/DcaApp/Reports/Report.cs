@@ -210,9 +210,8 @@ namespace Dalie64.DcaApp.Reports
                 NotifyPropertyChanged("ConverterErrorCount");
                 NotifyPropertyChanged("LampFailRate");
                 NotifyPropertyChanged("EcgFailRate");
-                // No notification is raised for TotalFailRate, so bindings to it are not refreshed
-                // by this method.
                 NotifyPropertyChanged("ConverterFailRate");
+                NotifyPropertyChanged("TotalFailRate");
             }
             NotifyPropertyChanged("HasItems");
             NotifyPropertyChanged("Items");

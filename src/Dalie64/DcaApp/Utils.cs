@@ -276,9 +276,9 @@ namespace Dalie64.DcaApp
 					lBytes[3] = 0;
 					break;
 				case ColorValueType.ColorXY:
-					// This reads XYZ.X and XYZ.Y, while ColorToProperty reads XY.X and XY.Y2.
-					ushort lu16X = (ushort)Math.Round(TheValue.XYZ.X * 65535f);
-					ushort lu16Y = (ushort)Math.Round(TheValue.XYZ.Y * 65535f);
+					// The chromaticity x and y (XY.X, XY.Y2), as ColorToProperty writes them.
+					ushort lu16X = (ushort)Math.Round(TheValue.XY.X * 65535f);
+					ushort lu16Y = (ushort)Math.Round(TheValue.XY.Y2 * 65535f);
 					lBytes[0] = (byte)(lu16X & 0x00FF);
 					lBytes[1] = (byte)((lu16X & 0xFF00) >> 8);
 					lBytes[2] = (byte)(lu16Y & 0x00FF);

@@ -282,8 +282,14 @@ namespace WpfColorPicker
                             this.ColorPanel = mEditorPanels[1];
                             selectedColor.Visibility = Visibility.Visible;
 
-                            // HSV has precedence, if both HSV or RGB are set white value will be disposed..
-                            mColorValue.CurrentType = mColorValue.SupportedTypes & ~ColorValueType.ColorTemperature;
+                            // One type for OK to store: the current one if it is RGB, RGBW, HSV or HSVW
+                            // (the caller's active type), else the first of them that SupportedTypes
+                            // allows, in SelectPanelByColorType's order.
+                            ColorValueType[] lRgbTypes = { ColorValueType.ColorRGB, ColorValueType.ColorRGBW, ColorValueType.ColorHSV, ColorValueType.ColorHSVW };
+                            if (!lRgbTypes.Contains(mColorValue.CurrentType))
+                            {
+                                mColorValue.CurrentType = lRgbTypes.FirstOrDefault(t => (mColorValue.SupportedTypes & t) != 0);
+                            }
 
                             // Cleaning is controlled by caller if previous object was destroyed
                             (ColorPanel as ColorRGBWPanel).RGBW = mColorValue.RGBW;

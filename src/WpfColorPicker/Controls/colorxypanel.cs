@@ -61,11 +61,8 @@ namespace WpfColorPicker.Controls
             valX.LostFocus -= Val_LostFocus;
             valY.LostFocus -= Val_LostFocus;
 
-            // Detaches every handler wired in code so the panel holds no references once unloaded.
-            this.SizeChanged -= ColorXYPanel_SizeChanged;
-            this.Unloaded -= ColorXYPanel_Unloaded;
-            this.Loaded -= ColorXYPanel_Loaded;
-
+            // Loaded, Unloaded and SizeChanged stay attached: the dialog reuses the panel, and
+            // Loaded wires the boxes again when it is shown again.
             valX.Tag = null;
 			valY.Tag = null;
 		}

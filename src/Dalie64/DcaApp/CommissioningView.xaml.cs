@@ -1224,7 +1224,7 @@ namespace Dalie64.DcaApp
                     }
                     catch (Exception ex)
                     {
-                        (sender as IProgressIndicator).ShowMessageBox(ex.Message,
+                        mgr.Context.View.ShowMessageBox(ex.Message,
                                                                       XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"),
                                                                       MessageBoxButton.OK,
                                                                       MessageBoxImage.Error);
@@ -1271,7 +1271,7 @@ namespace Dalie64.DcaApp
             }
             catch (Exception ex)
             {
-                (sender as IProgressIndicator).ShowMessageBox(ex.Message,
+                mgr.Context.View.ShowMessageBox(ex.Message,
                                                               XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"),
                                                               MessageBoxButton.OK,
                                                               MessageBoxImage.Error);

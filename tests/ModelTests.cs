@@ -57,14 +57,19 @@ namespace Dalie64.DcaApp.Tests
             var grp = new ModuleInstance("ModuleGRP", new ModuleArgument("Index", 3));
             grp.ParameterInstanceRefs.Add(groupDesc);
             var assign1 = TestProject.Param("DCE-ECG-" + ETSParameters.ETS_PARAM_GROUPASSIGN, 2);
-            var device = TestProject.CreateDevice(1);
+            // A parameter pair (same id up to the last '-') serves the two DALI channels.
+            var pair0 = new ParameterInstanceRef("M-0001_A-0001-01-0000_ECG-1_P-90_R-1", "DCE-ECG-" + ETSParameters.ETS_PARAM_DESCRIPTION, "Line 1");
+            var pair1 = new ParameterInstanceRef("M-0001_A-0001-01-0000_ECG-1_P-90_R-2", "DCE-ECG-" + ETSParameters.ETS_PARAM_DESCRIPTION, "Line 2");
+            var device = TestProject.CreateDevice(2);
             device.ModuleInstances.Add(grp);
-            device.ModuleInstances.Add(EcgModule(1, assign1));
+            device.ModuleInstances.Add(EcgModule(1, assign1, pair0, pair1));
             var mgr = Manager(device);
             var channel = mgr.DaliChannels[0];
 
             LinkModules(mgr);
             Assert.Equal("Hall", channel.Groups[2].Description);
+            Assert.Equal("Line 1", channel.ECGs[0].Description);
+            Assert.Equal("Line 2", mgr.DaliChannels[1].ECGs[0].Description);
             // The group assignment of ETS puts the ECG into its group.
             Assert.Same(channel.Groups[2], channel.ECGs[0].Group);
             Assert.Equal(8, channel.PBs.Count);

@@ -190,15 +190,23 @@ namespace Dalie64.DcaApp
             return Groups[theIndex - 1].AddParameter(theName, theParameter, this);
         }
 
+        /// <summary>
+        /// Links an ECG module parameter to the ECG. Returns the parameter the ECG already holds
+        /// under that name (null when it was free), as the other Add*Parameter members do, so that
+        /// ChannelManager gives the second parameter of a channel pair to the next channel
+        /// (ECG.AddParameter itself always returns null).
+        /// </summary>
         public ParameterInstanceRef AddEcgParameter(int theIndex, string theName, ParameterInstanceRef theParameter)
         {
-            var theResult = ECGs[theIndex - 1].AddParameter(theName, theParameter, this);
+            var theEcg = ECGs[theIndex - 1];
+            var theExisting = theEcg.ETSParameter[theName];
+            theEcg.AddParameter(theName, theParameter, this);
             // The group assignment configured in ETS decides the ECG's group.
-            if (ETSParameters.NORM_PARAM_GROUPASSIGN.Equals(theName))
+            if ((theExisting == null) && ETSParameters.NORM_PARAM_GROUPASSIGN.Equals(theName))
             {
-                ApplyGroupAssign(ECGs[theIndex - 1], theParameter);
+                ApplyGroupAssign(theEcg, theParameter);
             }
-            return theResult;
+            return theExisting;
         }
 
         public ParameterInstanceRef AddMdParameter(int theIndex, string theName, ParameterInstanceRef theParameter)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -126,20 +127,21 @@ namespace Dalie64.DcaApp
         }
 
         /// <summary>
-        /// Opens the memory bank settings of the DALI input given as command parameter.
+        /// The first DALI input of the active channel that the gateway reported, or null.
+        /// </summary>
+        private DevInput FirstDevInput => (DataContext as DaliDcaVM)?.ActiveDevice.ActiveChannel.DevInputs.FirstOrDefault(theInput => theInput.HasInstances);
+
+        /// <summary>
+        /// Opens the memory bank settings of the first DALI input of the active channel.
         /// </summary>
         private void CmdInputSettings_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            var vm = DataContext as DaliDcaVM;
-            if (vm != null)
-            {
-                new CustomSettings(e.Parameter as DevInput, vm.ActiveDevice) { Owner = Window.GetWindow(this) }.ShowDialog();
-            }
+            new CustomSettings(FirstDevInput, (DataContext as DaliDcaVM).ActiveDevice) { Owner = Window.GetWindow(this) }.ShowDialog();
         }
 
         private void CmdInputSettings_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = e.Parameter is DevInput;
+            e.CanExecute = FirstDevInput != null;
         }
 
         private void CmdHelp_Execute(object sender, ExecutedRoutedEventArgs e)

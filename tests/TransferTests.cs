@@ -1,4 +1,6 @@
+using System.Xml;
 using Dalie64.DcaApp;
+using Dalie64.DcaApp.Effects;
 using Dalie64.DcaApp.Scenes;
 using Dalie64.DcaApp.Templates;
 using Stubs.Gateway;
@@ -10,11 +12,47 @@ namespace Dalie64.DcaApp.Tests
     public class TransferTests
     {
         [Fact]
-        public void UploadedScenesAndTemplatesReadBackIntoAFreshModel()
+        public void UploadedScenesReadBackIntoAFreshModel()
         {
             SimulatedGateway gateway;
             var mgr = TestProject.CreateManager(TestProject.CreateDevice(), out gateway);
             var channel = mgr.DaliChannels[0];
+            var scene = channel.Scenes[2];
+            scene.KnxSceneNumber = 40;
+            scene.ColorFadeTime = ColourFadeIn.CFadeIn10;
+            scene.Items.Add(new SceneItem { Item = channel.Groups[3], ItemValue = ItemValueEnum.Percent50, KeepValue = true });
+            scene.Items.Add(new SceneItem { Item = channel.ECGs[5], ItemValue = ItemValueEnum.Percent100 });
+            using (var conn = mgr.GetConnection(true))
+            {
+                channel.Upload(conn, null);
+                Assert.Equal(2, conn.ReadPropertyTableSize(PropertyType.PropertyTypeScene_ItemValue));
+
+                var fresh = new DeviceWrapper(mgr, 0);
+                fresh.ReadScenes(conn, null, true);
+
+                var read = fresh.Scenes[2];
+                Assert.Equal(40, read.KnxSceneNumber);
+                Assert.Equal(ColourFadeIn.CFadeIn10, read.ColorFadeTime);
+                Assert.Equal(2, read.Items.Count);
+                Assert.Same(fresh.Groups[3], read.Items[0].Item);
+                Assert.Equal(ItemValueEnum.Percent50, read.Items[0].ItemValue);
+                Assert.True(read.Items[0].KeepValue);
+                Assert.Same(fresh.ECGs[5], read.Items[1].Item);
+                Assert.Equal(ItemValueEnum.Percent100, read.Items[1].ItemValue);
+                Assert.Empty(fresh.Scenes[0].Items);
+            }
+        }
+
+        [Fact]
+        public void UploadedEffectsAndTemplatesReadBackIntoAFreshModel()
+        {
+            SimulatedGateway gateway;
+            var mgr = TestProject.CreateManager(TestProject.CreateDevice(), out gateway);
+            var channel = mgr.DaliChannels[0];
+            var effect = channel.Effects[1];
+            effect.Mode = 2;
+            effect.Steps.Add(new EffectStep { Item = channel.ECGs[1], ItemValue = ItemValueEnum.Percent30, Delay = TimeSpanEnum.TimeSpan5, ColorFadeTime = ColourFadeIn.CFadeIn5 });
+            effect.Steps.Add(new EffectStep { Item = channel.Groups[4], ItemValue = ItemValueEnum.Percent100, KeepColor = true });
             var tpl = channel.Templates[1];
             tpl.Mode = TplMode.Controlled;
             tpl.IsOverwritable = true;
@@ -29,10 +67,23 @@ namespace Dalie64.DcaApp.Tests
             using (var conn = mgr.GetConnection(true))
             {
                 channel.Upload(conn, null);
+                Assert.Equal(2, conn.ReadPropertyTableSize(PropertyType.PropertyTypeEFX_Step));
                 Assert.Equal(2, conn.ReadPropertyTableSize(PropertyType.PropertyTypeColourC_Event));
 
                 var fresh = new DeviceWrapper(mgr, 0);
+                fresh.ReadEffects(conn, null, true);
                 fresh.ReadTemplates(conn, null);
+
+                var readFx = fresh.Effects[1];
+                Assert.Equal(2, readFx.Mode);
+                Assert.Equal(2, readFx.Steps.Count);
+                Assert.Same(fresh.ECGs[1], readFx.Steps[0].Item);
+                Assert.Equal(ItemValueEnum.Percent30, readFx.Steps[0].ItemValue);
+                Assert.Equal(TimeSpanEnum.TimeSpan5, readFx.Steps[0].Delay);
+                Assert.Equal(ColourFadeIn.CFadeIn5, readFx.Steps[0].ColorFadeTime);
+                Assert.Same(fresh.Groups[4], readFx.Steps[1].Item);
+                Assert.True(readFx.Steps[1].KeepColor);
+                Assert.Empty(fresh.Effects[0].Steps);
 
                 var readTpl = fresh.Templates[1];
                 Assert.Equal(TplMode.Controlled, readTpl.Mode);
@@ -62,12 +113,44 @@ namespace Dalie64.DcaApp.Tests
             var mgr = TestProject.CreateManager(TestProject.CreateDevice(), out gateway);
             gateway.SetEntry(0, (byte)PropertyType.PropertyTypeScene_ItemValue, 5, new byte[8]);
             gateway.SetEntry(0, (byte)PropertyType.PropertyTypeColourC_Event, 3, new byte[10]);
+            gateway.SetEntry(0, (byte)PropertyType.PropertyTypeEFX_Step, 2, new byte[10]);
+            gateway.SetEntry(0, (byte)PropertyType.PropertyTypeInputTable, 4, new byte[6]);
+            gateway.SetEntry(0, (byte)PropertyType.PropertyTypeInstanceTable, 7, new byte[8]);
             using (var conn = mgr.GetConnection(true))
             {
                 mgr.DaliChannels[0].Upload(conn, null);
                 Assert.Equal(0, conn.ReadPropertyTableSize(PropertyType.PropertyTypeScene_ItemValue));
                 Assert.Equal(0, conn.ReadPropertyTableSize(PropertyType.PropertyTypeColourC_Event));
+                Assert.Equal(0, conn.ReadPropertyTableSize(PropertyType.PropertyTypeEFX_Step));
+                Assert.Equal(0, conn.ReadPropertyTableSize(PropertyType.PropertyTypeInputTable));
+                Assert.Equal(0, conn.ReadPropertyTableSize(PropertyType.PropertyTypeInstanceTable));
             }
+        }
+
+        [Fact]
+        public void UploadWritesTheInputsAndTheirLinkedInstances()
+        {
+            SimulatedGateway gateway;
+            var mgr = TestProject.CreateManager(TestProject.CreateDevice(), out gateway);
+            var channel = mgr.DaliChannels[0];
+            var pbXml = new XmlDocument();
+            pbXml.LoadXml("<BtnInput index='0' fold='2' noi='3'/>");
+            var pb = new BtnInput(channel, 0);
+            pb.InitWithXml(channel, pbXml.DocumentElement);
+            channel.PBs.Add(pb);
+            channel.DevInputs[1].AssignProperty(new ETSParameters.DevInputProp { LongAdr = 0x123456, InstanceCount = 2, StartIdx = 4 });
+            channel.DevInstance(5).UpdateInstance(9, (byte)DevInputInstance.InstanceEnumType.PushButton, 1, 0, pb.InputItems[0]);
+            using (var conn = mgr.GetConnection(true))
+            {
+                channel.Upload(conn, null);
+                Assert.Equal(2, conn.ReadPropertyTableSize(PropertyType.PropertyTypeInputTable));
+                Assert.Equal(6, conn.ReadPropertyTableSize(PropertyType.PropertyTypeInstanceTable));
+            }
+            Assert.Equal(new byte[] { 0x12, 0x34, 0x56, 2, 4, 0 }, gateway.GetEntry(0, (byte)PropertyType.PropertyTypeInputTable, 2));
+            var instance = gateway.GetEntry(0, (byte)PropertyType.PropertyTypeInstanceTable, 6);
+            Assert.Equal(new byte[] { 9, 1, 1 }, new[] { instance[0], instance[1], instance[2] });
+            // Byte 6 carries both counts of the push button: 2 buttons (low nibble), 3 instances.
+            Assert.Equal(0x32, instance[6]);
         }
 
         [Fact]

@@ -375,7 +375,7 @@ namespace Dalie64.DcaApp
                 Resolution = this.Resolution,
                 EtsIndex = (this.mLinkedItem == null) ? EtsInstance.ETS_INST_UNASSIGNED : this.mLinkedItem.EtsIndex,
                 EtsDetail = (byte)((this.mLinkedItem == null) ? 0 : this.mLinkedItem.Detail),
-                EtsInstCount = (byte)((this.mLinkedItem == null) ? 0 : this.mLinkedItem.CodedEtsInstanceCount),
+                EtsInstRef = (byte)((this.mLinkedItem == null) ? 0 : this.mLinkedItem.CodedEtsInstanceCount),
                 Reserved = 0
             };
             return t_Property;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Dalie64.DcaApp.Effects;
 using Dalie64.DcaApp.Scenes;
 using Dalie64.DcaApp.Templates;
 using Dalie64.Localization;
@@ -58,12 +59,42 @@ namespace Dalie64.DcaApp
             WriteVariableTable(theConnection, PropertyType.PropertyTypeScene_ItemValue,
                                Scenes.SelectMany(scene => scene.Items.SelectMany(item => item.ToPropertyBytes(scene.Index))));
 
+            ShowProgress(theIndicator, 55, XmlLangDictionary.Get("PROGRESS_UPLOAD_EFFECTS", "Writing effects..."));
+            WriteVariableTable(theConnection, PropertyType.PropertyTypeEFX_Step,
+                               Effects.SelectMany(effect => effect.Steps.SelectMany(step => step.ToPropertyBytes(effect.Index))));
+            WriteTable(theConnection, PropertyType.PropertyTypeEFX_Mode, Effects.SelectMany(effect => effect.ToPropertyBytes()));
+
             ShowProgress(theIndicator, 70, XmlLangDictionary.Get("PROGRESS_UPLOAD_TEMPLATES", "Writing templates..."));
             WriteVariableTable(theConnection, PropertyType.PropertyTypeColourC_Event,
                                Templates.SelectMany(tpl => tpl.Commands.SelectMany(cmd => cmd.ToPropertyBytes(tpl.Mode, tpl.IsOverwritable, tpl.WantMidnightReset))));
             WriteTable(theConnection, PropertyType.PropertyTypeColourC_Assign, Templates.SelectMany(tpl => tpl.GetMemberBytes()));
 
+            ShowProgress(theIndicator, 85, XmlLangDictionary.Get("PROGRESS_UPLOAD_INPUTS", "Writing inputs..."));
+            UploadInputs(theConnection);
+
             ShowProgress(theIndicator, 100, null);
+        }
+
+        /// <summary>
+        /// Writes the physical inputs up to the last present one (input table) and each input's
+        /// run of instances (instance table), with the tables' sizes.
+        /// </summary>
+        private void UploadInputs(DeviceConnection theConnection)
+        {
+            var inputCount = DevInputs.Select((input, i) => input.LongAddress != 0xFF_FFFF || input.HasInstances ? i + 1 : 0).Max();
+            WriteVariableTable(theConnection, PropertyType.PropertyTypeInputTable, DevInputs.Take(inputCount).SelectMany(input => input.ToPropertyBytes()));
+
+            var instanceCount = 0;
+            foreach (var input in DevInputs.Take(inputCount).Where(input => input.HasInstances))
+            {
+                var instances = input.InstancePropertiesToByteArray();
+                if (!theConnection.WriteProperty(PropertyType.PropertyTypeInstanceTable, instances, (ushort)(input.StartIndex + 1), (ushort)input.NumberOfInstances))
+                {
+                    throw Refused(PropertyType.PropertyTypeInstanceTable);
+                }
+                instanceCount = Math.Max(instanceCount, input.StartIndex + input.NumberOfInstances);
+            }
+            WriteTableSize(theConnection, PropertyType.PropertyTypeInstanceTable, instanceCount);
         }
         #endregion
 
@@ -153,8 +184,8 @@ namespace Dalie64.DcaApp
         /// <summary>
         /// Reads the scenes back from the gateway: fade times, KNX scene numbers and items.
         /// </summary>
-        /// <param name="doOverwrite">True replaces every scene; false keeps the scenes that have
-        /// changes not yet uploaded (IsDirty).</param>
+        /// <param name="doOverwrite">True replaces every scene; false fills only the scenes that
+        /// have no items.</param>
         public void ReadScenes(DeviceConnection theConnection, IProgressIndicator theIndicator, bool doOverwrite)
         {
             ShowProgress(theIndicator, 0, XmlLangDictionary.Get("PROGRESS_READ_SCENES", "Reading scenes..."));
@@ -162,7 +193,7 @@ namespace Dalie64.DcaApp
             var sceneNumbers = ReadTable(theConnection, PropertyType.PropertyTypeScene_KnxMap, Scenes.Length);
             var items = Entries(ReadVariableTable(theConnection, PropertyType.PropertyTypeScene_ItemValue), PropertyType.PropertyTypeScene_ItemValue);
 
-            foreach (var scene in Scenes.Where(s => doOverwrite || !s.IsDirty))
+            foreach (var scene in Scenes.Where(s => doOverwrite || s.Items.Count == 0))
             {
                 scene.ColorFadeTime = (ColourFadeIn)fadeTimes[scene.Index];
                 scene.KnxSceneNumber = sceneNumbers[scene.Index];
@@ -190,7 +221,42 @@ namespace Dalie64.DcaApp
             ShowProgress(theIndicator, 100, null);
         }
 
-        public void ReadEffects(DeviceConnection theConnection, IProgressIndicator theIndicator, bool doOverwrite) => throw new NotImplementedException();
+        /// <summary>
+        /// Reads the effects back from the gateway: modes and steps.
+        /// </summary>
+        /// <param name="doOverwrite">True replaces every effect; false fills only the effects
+        /// that have no steps.</param>
+        public void ReadEffects(DeviceConnection theConnection, IProgressIndicator theIndicator, bool doOverwrite)
+        {
+            ShowProgress(theIndicator, 0, XmlLangDictionary.Get("PROGRESS_READ_EFFECTS", "Reading effects..."));
+            var modes = ReadTable(theConnection, PropertyType.PropertyTypeEFX_Mode, Effects.Length);
+            var steps = Entries(ReadVariableTable(theConnection, PropertyType.PropertyTypeEFX_Step), PropertyType.PropertyTypeEFX_Step);
+
+            foreach (var effect in Effects.Where(fx => doOverwrite || fx.Steps.Count == 0))
+            {
+                effect.Mode = modes[effect.Index];
+                UIAction.DoInvoke(() =>
+                {
+                    effect.Steps.Clear();
+                    foreach (var entry in steps)
+                    {
+                        var prop = Utils.ToStructure<ETSParameters.EffectStepProp>(entry);
+                        var target = ItemOf(prop.ItemIndex);
+                        if (prop.Index == effect.Index && target != null)
+                        {
+                            var step = new EffectStep { Item = target, Value = prop.InitialVal, SettingFlag = (SettingFlags)prop.Flags,
+                                                        Delay = (TimeSpanEnum)prop.Delay, ColorFadeTime = (ColourFadeIn)prop.FadeTime };
+                            if (step.IsColorItem)
+                            {
+                                step.ColorValue.FromRaw(step.ActiveColorType, entry.Skip(3).Take(4).ToArray());
+                            }
+                            effect.Steps.Add(step);
+                        }
+                    }
+                });
+            }
+            ShowProgress(theIndicator, 100, null);
+        }
 
         /// <summary>
         /// Reads the templates back from the gateway: commands, mode, overwritable and midnight
@@ -262,7 +328,7 @@ namespace Dalie64.DcaApp
             var count = data.Length / DeviceConnection.ByteCount(theTable);
             if (count > 0 && !theConnection.WriteProperty(theTable, data, 1, (ushort)count))
             {
-                throw new DcaException(DcaException.Kind.Unknown, string.Format(XmlLangDictionary.Get("ERR_WRITE_TABLE", "The device refused the table {0}."), (int)theTable));
+                throw Refused(theTable);
             }
             return count;
         }
@@ -273,11 +339,20 @@ namespace Dalie64.DcaApp
         /// </summary>
         private static void WriteVariableTable(DeviceConnection theConnection, PropertyType theTable, IEnumerable<byte> theData)
         {
-            var count = WriteTable(theConnection, theTable, theData);
-            if (!theConnection.WritePropertyTableSize(theTable, count))
+            WriteTableSize(theConnection, theTable, WriteTable(theConnection, theTable, theData));
+        }
+
+        private static void WriteTableSize(DeviceConnection theConnection, PropertyType theTable, int theCount)
+        {
+            if (!theConnection.WritePropertyTableSize(theTable, theCount))
             {
-                throw new DcaException(DcaException.Kind.Unknown, string.Format(XmlLangDictionary.Get("ERR_WRITE_TABLE", "The device refused the table {0}."), (int)theTable));
+                throw Refused(theTable);
             }
+        }
+
+        private static DcaException Refused(PropertyType theTable)
+        {
+            return new DcaException(DcaException.Kind.Unknown, string.Format(XmlLangDictionary.Get("ERR_WRITE_TABLE", "The device refused the table {0}."), (int)theTable));
         }
 
         /// <summary>

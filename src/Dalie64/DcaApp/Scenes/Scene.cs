@@ -170,8 +170,9 @@ namespace Dalie64.DcaApp.Scenes
                         mIsDirty = value;
                         NotifyPropertyChanged("IsDirty");
                         NotifyPropertyChanged("CanExecute");
-                        // Invalidate CanExecute on RunSceneCommand
-                        InvalidateRequerySuggested();
+                        // Invalidate CanExecute on RunSceneCommand (commands exist only once the view
+                        // has handed over its dispatcher)
+                        if (UIAction.Dispatcher != null) InvalidateRequerySuggested();
                     }
 
                     // Requires Parent to be set. Only raises the parent flag; clearing IsDirty
@@ -185,8 +186,8 @@ namespace Dalie64.DcaApp.Scenes
         }
 
         /// <summary>
-        /// Kept out of the IsDirty setter, so that the setter needs no WPF input types where they
-        /// are missing (the tests under Mono).
+        /// Kept out of the IsDirty setter and called only with a view, so that editing a scene
+        /// needs no WPF input types where they are missing (the tests under Mono).
         /// </summary>
         private static void InvalidateRequerySuggested()
         {

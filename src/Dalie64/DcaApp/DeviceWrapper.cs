@@ -30,6 +30,7 @@ namespace Dalie64.DcaApp
         private readonly int mObjIndex;
         private readonly DevInputInstance[] mDevInstances;
         private int mTplCmdCount;
+        private bool mCanRestore;
         private bool mIsDisposed;
         #endregion
 
@@ -114,7 +115,18 @@ namespace Dalie64.DcaApp
         /// True when the gateway holds what the project holds (set after a successful upload),
         /// so the device can be restored from the project; persisted in the snapshot.
         /// </summary>
-        public bool CanRestore { get; set; }
+        public bool CanRestore
+        {
+            get { return mCanRestore; }
+            set
+            {
+                if (value != mCanRestore)
+                {
+                    mCanRestore = value;
+                    NotifyPropertyChanged("CanRestore");
+                }
+            }
+        }
 
         /// <summary>
         /// False once the user chose "don't show again" in the group assignment warning.

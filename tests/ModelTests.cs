@@ -186,6 +186,7 @@ namespace Dalie64.DcaApp.Tests
             tpl.Mode = TplMode.Controlled;
             tpl.Description = "Night";
             tpl.Members.Add(channel.Groups[2]);
+            tpl.WantMidnightReset = false;
             tpl.IsDirty = false; // a template without commands always loads clean
             var md = new MdInput(channel, 0);
             channel.MDs.Add(md);
@@ -209,6 +210,7 @@ namespace Dalie64.DcaApp.Tests
             Assert.Same(copy.Groups[2], copy.Scenes[3].Items.Single().Item);
             Assert.Same(copy.ECGs[1], copy.Effects[1].Steps.Single().Item);
             Assert.Equal(new ControllerItem[] { copy.Groups[2] }, copy.Templates[0].Members);
+            Assert.False(copy.Templates[0].WantMidnightReset);
             Assert.Equal("Corridor", copy.MDs[0].Description);
 
             // Clear empties what the snapshot held.

@@ -504,6 +504,10 @@ namespace Dalie64.DcaApp.Templates
 			_attrib.Value = IsOverwritable.ToString();
 			_elemTemplate.Attributes.Append(_attrib);
 
+			_attrib = doc.CreateAttribute("resetOnMidnight");
+			_attrib.Value = WantMidnightReset.ToString();
+			_elemTemplate.Attributes.Append(_attrib);
+
 			_attrib = doc.CreateAttribute("description");
 			_attrib.Value = Description;
 			_elemTemplate.Attributes.Append(_attrib);

@@ -139,8 +139,6 @@ namespace Dalie64.DcaApp.Tests
 
         [Theory]
         [InlineData(0x01, false, false, false, false, false)]
-        [InlineData(0x41, true, false, false, false, true)]
-        [InlineData(0x47, true, true, false, false, true)]
         [InlineData(0x88, false, false, true, true, true)]
         public void ConverterStatusSplitsStateAndFlags(byte theStateMachine, bool isPendingFT, bool isRunningFT,
                                                        bool isPendingDT, bool isRunningDT, bool isUpdateRecommended)

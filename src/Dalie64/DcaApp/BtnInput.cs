@@ -329,7 +329,7 @@ namespace Dalie64.DcaApp {
 
         /// <summary>
         /// Scans backwards from position new-instances × key to the end of the list for the last
-        /// item not commissioned beyond IN_MEMORY, and returns its offset. Returns 255 when the
+        /// item not commissioned beyond NotAssigned, and returns its offset. Returns 255 when the
         /// start is past the end or nothing matches. The incoming instance number is overwritten.
         /// </summary>
         private int findFreeInstanceIndex(int theOldKeyNum, int theInstanceNum) {
@@ -370,7 +370,7 @@ namespace Dalie64.DcaApp {
                     var etmp = new IEtsInput[itemsCount];
                     for (int i=0; i<mItems.Count; ++i) {
                         var item = mItems[i];
-                        // Only items commissioned beyond IN_MEMORY are carried over. All others
+                        // Only items commissioned beyond NotAssigned are carried over. All others
                         // are dropped here and recreated as unassigned below.
                         if (item != null && item.CommissionFlag > ControllerItem.CommissioningFlag.NotAssigned) {
                             var instNum  = i % mOldNumberOfInstances;

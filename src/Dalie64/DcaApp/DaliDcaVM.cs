@@ -90,7 +90,8 @@ namespace Dalie64.DcaApp
         #region IProgressIndicator
         public void LogMessage(string theMessage)
         {
-            Log.Add(DateTime.Now.ToLongTimeString() + " " + theMessage);
+            var line = DateTime.Now.ToLongTimeString() + " " + theMessage;
+            UIAction.DoInvoke(() => Log.Add(line));
         }
 
         public void ShowProgress(int theValue, string theMessage = null)

@@ -133,7 +133,10 @@ namespace Dalie64.DcaApp
         /// </summary>
         public bool AllowNotification { get; set; } = true;
 
-        public bool IsBusy { get; private set; }
+        /// <summary>
+        /// True while the device's module parameters are not yet linked.
+        /// </summary>
+        public bool IsBusy => mManager.IsBusy;
 
         /// <summary>
         /// The 16 DALI groups.

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Dalie64.Localization;
@@ -50,11 +49,11 @@ namespace Dalie64.DcaApp
         {
             var indicator = isSilent ? null : theIndicator;
             var text = XmlLangDictionary.Get("PROGRESS_SYNC", "Reading ECGs...");
-            var props = ReadGatewayTable(theConnection, PropertyType.PropertyTypeEVG_Prop, DevECG.MAX_ECG_COUNT);
+            var props = Entries(ReadTable(theConnection, PropertyType.PropertyTypeEVG_Prop, DevECG.MAX_ECG_COUNT), PropertyType.PropertyTypeEVG_Prop);
             indicator?.ShowProgress(30, text);
-            var statics = ReadGatewayTable(theConnection, PropertyType.PropertyTypeEVG_Static, DevECG.MAX_ECG_COUNT);
+            var statics = Entries(ReadTable(theConnection, PropertyType.PropertyTypeEVG_Static, DevECG.MAX_ECG_COUNT), PropertyType.PropertyTypeEVG_Static);
             indicator?.ShowProgress(60, text);
-            var gtins = ReadGatewayTable(theConnection, PropertyType.PropertyTypeGTIN, DevECG.MAX_ECG_COUNT);
+            var gtins = Entries(ReadTable(theConnection, PropertyType.PropertyTypeGTIN, DevECG.MAX_ECG_COUNT), PropertyType.PropertyTypeGTIN);
             indicator?.ShowProgress(90, text);
 
             foreach (var ecg in ECGs.Where(e => e.DeviceEcg != null))
@@ -112,11 +111,11 @@ namespace Dalie64.DcaApp
         {
             var indicator = isSilent ? null : theIndicator;
             var text = XmlLangDictionary.Get("PROGRESS_COMMISSIONING", "Commissioning ECGs...");
-            WriteGatewayTable(theConnection, PropertyType.PropertyTypeComissionSync, 1, DevECGs.Select(g => g.ToSyncProperty().ToByteArray()));
+            WriteTable(theConnection, PropertyType.PropertyTypeComissionSync, DevECGs.SelectMany(g => g.ToSyncProperty().ToByteArray()));
             indicator?.ShowProgress(50, text);
             foreach (var gear in DevECGs.Where(g => g.IsDummy))
             {
-                WriteGatewayTable(theConnection, PropertyType.PropertyTypeEVG_Prop, gear.Index + 1, new[] { gear.ToPropertyBytes() });
+                WriteTable(theConnection, PropertyType.PropertyTypeEVG_Prop, gear.ToPropertyBytes(), gear.Index + 1);
             }
             indicator?.ShowProgress(100, text);
         }
@@ -132,14 +131,14 @@ namespace Dalie64.DcaApp
         public void UpdateStatusData(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
             var text = XmlLangDictionary.Get("PROGRESS_STATUS", "Reading status...");
-            var props = ReadGatewayTable(theConnection, PropertyType.PropertyTypeEVG_Prop, DevECG.MAX_ECG_COUNT);
-            var statics = ReadGatewayTable(theConnection, PropertyType.PropertyTypeEVG_Static, DevECG.MAX_ECG_COUNT);
-            var states = ReadGatewayTable(theConnection, PropertyType.PropertyTypeEVG_Status, DevECG.MAX_ECG_COUNT);
-            var gtins = ReadGatewayTable(theConnection, PropertyType.PropertyTypeGTIN, DevECG.MAX_ECG_COUNT);
+            var props = Entries(ReadTable(theConnection, PropertyType.PropertyTypeEVG_Prop, DevECG.MAX_ECG_COUNT), PropertyType.PropertyTypeEVG_Prop);
+            var statics = Entries(ReadTable(theConnection, PropertyType.PropertyTypeEVG_Static, DevECG.MAX_ECG_COUNT), PropertyType.PropertyTypeEVG_Static);
+            var states = Entries(ReadTable(theConnection, PropertyType.PropertyTypeEVG_Status, DevECG.MAX_ECG_COUNT), PropertyType.PropertyTypeEVG_Status);
+            var gtins = Entries(ReadTable(theConnection, PropertyType.PropertyTypeGTIN, DevECG.MAX_ECG_COUNT), PropertyType.PropertyTypeGTIN);
             theIndicator?.ShowProgress(40, text);
-            var times = ReadGatewayTable(theConnection, PropertyType.PropertyTypeGroup_Dyn, Group.MAX_GROUP_COUNT + DevECG.MAX_ECG_COUNT);
-            var groupStates = ReadGatewayTable(theConnection, PropertyType.PropertyTypeGroup_Status, Group.MAX_GROUP_COUNT);
-            var failures = ReadGatewayTable(theConnection, PropertyType.PropertyTypeGroup_Failure, Group.MAX_GROUP_COUNT);
+            var times = Entries(ReadTable(theConnection, PropertyType.PropertyTypeGroup_Dyn, Group.MAX_GROUP_COUNT + DevECG.MAX_ECG_COUNT), PropertyType.PropertyTypeGroup_Dyn);
+            var groupStates = Entries(ReadTable(theConnection, PropertyType.PropertyTypeGroup_Status, Group.MAX_GROUP_COUNT), PropertyType.PropertyTypeGroup_Status);
+            var failures = Entries(ReadTable(theConnection, PropertyType.PropertyTypeGroup_Failure, Group.MAX_GROUP_COUNT), PropertyType.PropertyTypeGroup_Failure);
             theIndicator?.ShowProgress(70, text);
 
             for (int i = 0; i < DevECGs.Length; i++)
@@ -202,12 +201,10 @@ namespace Dalie64.DcaApp
                     {
                         throw new DcaException(DcaException.Kind.NoResponse, XmlLangDictionary.Get("ERR_RESTORE_REFUSED", "The device did not prepare the restore."));
                     }
-                    WriteGatewayTable(conn, PropertyType.PropertyTypeEVG_Prop, 1, DevECGs.Select(g => g.ToPropertyBytes()));
-                    WriteGatewayTable(conn, PropertyType.PropertyTypeEVG_Static, 1, DevECGs.Select(g => g.ToStaticProperty().ToByteArray()));
-                    WriteGatewayTable(conn, PropertyType.PropertyTypeEVG_Status, 1, DevECGs.Select(g => g.ToStatusProperty().ToByteArray()));
+                    WriteGearTables(conn);
                     // GTIN: 6 bytes big-endian.
-                    WriteGatewayTable(conn, PropertyType.PropertyTypeGTIN, 1, DevECGs.Select(g => Enumerable.Range(0, 6).Select(b => (byte)(g.GTIN >> ((5 - b) * 8))).ToArray()));
-                    WriteGatewayTable(conn, PropertyType.PropertyTypeComissionSync, 1, DevECGs.Select(g => g.ToSyncProperty().ToByteArray()));
+                    WriteTable(conn, PropertyType.PropertyTypeGTIN, DevECGs.SelectMany(g => Enumerable.Range(0, 6).Select(b => (byte)(g.GTIN >> ((5 - b) * 8)))));
+                    WriteTable(conn, PropertyType.PropertyTypeComissionSync, DevECGs.SelectMany(g => g.ToSyncProperty().ToByteArray()));
                     theIndicator?.ShowProgress(100, XmlLangDictionary.Get("PROGRESS_RESTORE", "Restored"));
                 }
             }
@@ -322,34 +319,6 @@ namespace Dalie64.DcaApp
         }
 
         private static byte ToPercent(byte theKnxValue) => (byte)Math.Round(theKnxValue * 100.0 / 255.0);
-
-        /// <summary>
-        /// Reads the first entries of a gateway table, one array per entry.
-        /// </summary>
-        /// <exception cref="DcaException">NoResponse when the gateway delivers fewer entries.</exception>
-        private static byte[][] ReadGatewayTable(DeviceConnection theConnection, PropertyType theTable, int theCount)
-        {
-            var size = ByteCount(theTable);
-            var data = theConnection.ReadProperty(theTable, 1, (ushort)theCount);
-            if (data.Length < theCount * size)
-            {
-                throw new DcaException(DcaException.Kind.NoResponse, string.Format(XmlLangDictionary.Get("ERR_TABLE_INCOMPLETE", "The device sent table {0} incompletely."), (int)theTable));
-            }
-            return Enumerable.Range(0, theCount).Select(i => data.Skip(i * size).Take(size).ToArray()).ToArray();
-        }
-
-        /// <summary>
-        /// Writes entries to a gateway table from the 1-based index on.
-        /// </summary>
-        /// <exception cref="DcaException">NoResponse when the gateway refuses the write.</exception>
-        private static void WriteGatewayTable(DeviceConnection theConnection, PropertyType theTable, int theIndex, IEnumerable<byte[]> theEntries)
-        {
-            var data = theEntries.SelectMany(e => e).ToArray();
-            if (!theConnection.WriteProperty(theTable, data, (ushort)theIndex, (ushort)(data.Length / ByteCount(theTable))))
-            {
-                throw new DcaException(DcaException.Kind.NoResponse, string.Format(XmlLangDictionary.Get("ERR_TABLE_REFUSED", "The device refused table {0}."), (int)theTable));
-            }
-        }
         #endregion
     }
 }

@@ -42,37 +42,45 @@ namespace Dalie64.DcaApp
         /// <exception cref="DcaException">When the gateway refuses a table or does not answer.</exception>
         public void Upload(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
-            ShowProgress(theIndicator, 0, XmlLangDictionary.Get("PROGRESS_UPLOAD_ECGS", "Writing control gears..."));
-            WriteTable(theConnection, PropertyType.PropertyTypeEVG_Prop, DevECGs.SelectMany(ecg => ecg.ToPropertyBytes()));
-            WriteTable(theConnection, PropertyType.PropertyTypeEVG_Static, DevECGs.SelectMany(ecg => Utils.ToByteArray(ecg.ToStaticProperty())));
-            WriteTable(theConnection, PropertyType.PropertyTypeEVG_Status, DevECGs.SelectMany(ecg => Utils.ToByteArray(ecg.ToStatusProperty())));
+            theIndicator?.ShowProgress(0, XmlLangDictionary.Get("PROGRESS_UPLOAD_ECGS", "Writing control gears..."));
+            WriteGearTables(theConnection);
 
-            ShowProgress(theIndicator, 20, XmlLangDictionary.Get("PROGRESS_UPLOAD_NAMES", "Writing names..."));
+            theIndicator?.ShowProgress(20, XmlLangDictionary.Get("PROGRESS_UPLOAD_NAMES", "Writing names..."));
             WriteEcgNames(theConnection, null);
             WriteGroupNames(theConnection, null);
             WriteInputNames(theConnection, null);
             WriteSceneNames(theConnection, null);
 
-            ShowProgress(theIndicator, 40, XmlLangDictionary.Get("PROGRESS_UPLOAD_SCENES", "Writing scenes..."));
+            theIndicator?.ShowProgress(40, XmlLangDictionary.Get("PROGRESS_UPLOAD_SCENES", "Writing scenes..."));
             WriteTable(theConnection, PropertyType.PropertyTypeScene_DimmTime, Scenes.SelectMany(scene => scene.ToPropertyBytes()));
             WriteTable(theConnection, PropertyType.PropertyTypeScene_KnxMap, Scenes.Select(scene => (byte)scene.KnxSceneNumber));
             WriteVariableTable(theConnection, PropertyType.PropertyTypeScene_ItemValue,
                                Scenes.SelectMany(scene => scene.Items.SelectMany(item => item.ToPropertyBytes(scene.Index))));
 
-            ShowProgress(theIndicator, 55, XmlLangDictionary.Get("PROGRESS_UPLOAD_EFFECTS", "Writing effects..."));
+            theIndicator?.ShowProgress(55, XmlLangDictionary.Get("PROGRESS_UPLOAD_EFFECTS", "Writing effects..."));
             WriteVariableTable(theConnection, PropertyType.PropertyTypeEFX_Step,
                                Effects.SelectMany(effect => effect.Steps.SelectMany(step => step.ToPropertyBytes(effect.Index))));
             WriteTable(theConnection, PropertyType.PropertyTypeEFX_Mode, Effects.SelectMany(effect => effect.ToPropertyBytes()));
 
-            ShowProgress(theIndicator, 70, XmlLangDictionary.Get("PROGRESS_UPLOAD_TEMPLATES", "Writing templates..."));
+            theIndicator?.ShowProgress(70, XmlLangDictionary.Get("PROGRESS_UPLOAD_TEMPLATES", "Writing templates..."));
             WriteVariableTable(theConnection, PropertyType.PropertyTypeColourC_Event,
                                Templates.SelectMany(tpl => tpl.Commands.SelectMany(cmd => cmd.ToPropertyBytes(tpl.Mode, tpl.IsOverwritable, tpl.WantMidnightReset))));
             WriteTable(theConnection, PropertyType.PropertyTypeColourC_Assign, Templates.SelectMany(tpl => tpl.GetMemberBytes()));
 
-            ShowProgress(theIndicator, 85, XmlLangDictionary.Get("PROGRESS_UPLOAD_INPUTS", "Writing inputs..."));
+            theIndicator?.ShowProgress(85, XmlLangDictionary.Get("PROGRESS_UPLOAD_INPUTS", "Writing inputs..."));
             UploadInputs(theConnection);
 
-            ShowProgress(theIndicator, 100, null);
+            theIndicator?.ShowProgress(100, null);
+        }
+
+        /// <summary>
+        /// Writes the gears' EVG_Prop, EVG_Static and EVG_Status entries (upload and restore).
+        /// </summary>
+        private void WriteGearTables(DeviceConnection theConnection)
+        {
+            WriteTable(theConnection, PropertyType.PropertyTypeEVG_Prop, DevECGs.SelectMany(ecg => ecg.ToPropertyBytes()));
+            WriteTable(theConnection, PropertyType.PropertyTypeEVG_Static, DevECGs.SelectMany(ecg => Utils.ToByteArray(ecg.ToStaticProperty())));
+            WriteTable(theConnection, PropertyType.PropertyTypeEVG_Status, DevECGs.SelectMany(ecg => Utils.ToByteArray(ecg.ToStatusProperty())));
         }
 
         /// <summary>
@@ -101,52 +109,52 @@ namespace Dalie64.DcaApp
         #region Names
         public void ReadEcgNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
-            ShowProgress(theIndicator, 0, XmlLangDictionary.Get("PROGRESS_READ_ECGNAMES", "Reading ECG names..."));
+            theIndicator?.ShowProgress(0, XmlLangDictionary.Get("PROGRESS_READ_ECGNAMES", "Reading ECG names..."));
             ReadNames(theConnection, PropertyType.PropertyTypeEVG_Name, ECGs, ECG_NAME_ENTRIES);
         }
 
         public void ReadGroupNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
-            ShowProgress(theIndicator, 25, XmlLangDictionary.Get("PROGRESS_READ_GROUPNAMES", "Reading group names..."));
+            theIndicator?.ShowProgress(25, XmlLangDictionary.Get("PROGRESS_READ_GROUPNAMES", "Reading group names..."));
             ReadNames(theConnection, PropertyType.PropertyTypeGroup_Name, Groups, GROUP_NAME_ENTRIES);
         }
 
         public void ReadInputNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
-            ShowProgress(theIndicator, 50, XmlLangDictionary.Get("PROGRESS_READ_INPUTNAMES", "Reading input names..."));
+            theIndicator?.ShowProgress(50, XmlLangDictionary.Get("PROGRESS_READ_INPUTNAMES", "Reading input names..."));
             ReadNames(theConnection, PropertyType.PropertyTypeInputNames, MDs, INPUT_NAME_ENTRIES);
         }
 
         public void ReadSceneNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
-            ShowProgress(theIndicator, 75, XmlLangDictionary.Get("PROGRESS_READ_SCENENAMES", "Reading scene names..."));
+            theIndicator?.ShowProgress(75, XmlLangDictionary.Get("PROGRESS_READ_SCENENAMES", "Reading scene names..."));
             ReadNames(theConnection, PropertyType.PropertyTypeScene_Name, Scenes, SCENE_NAME_ENTRIES);
-            ShowProgress(theIndicator, 100, null);
+            theIndicator?.ShowProgress(100, null);
         }
 
         public void WriteEcgNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
-            ShowProgress(theIndicator, 0, XmlLangDictionary.Get("PROGRESS_WRITE_ECGNAMES", "Writing ECG names..."));
+            theIndicator?.ShowProgress(0, XmlLangDictionary.Get("PROGRESS_WRITE_ECGNAMES", "Writing ECG names..."));
             WriteNames(theConnection, PropertyType.PropertyTypeEVG_Name, ECGs, ECG_NAME_ENTRIES);
         }
 
         public void WriteGroupNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
-            ShowProgress(theIndicator, 25, XmlLangDictionary.Get("PROGRESS_WRITE_GROUPNAMES", "Writing group names..."));
+            theIndicator?.ShowProgress(25, XmlLangDictionary.Get("PROGRESS_WRITE_GROUPNAMES", "Writing group names..."));
             WriteNames(theConnection, PropertyType.PropertyTypeGroup_Name, Groups, GROUP_NAME_ENTRIES);
         }
 
         public void WriteInputNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
-            ShowProgress(theIndicator, 50, XmlLangDictionary.Get("PROGRESS_WRITE_INPUTNAMES", "Writing input names..."));
+            theIndicator?.ShowProgress(50, XmlLangDictionary.Get("PROGRESS_WRITE_INPUTNAMES", "Writing input names..."));
             WriteNames(theConnection, PropertyType.PropertyTypeInputNames, MDs, INPUT_NAME_ENTRIES);
         }
 
         public void WriteSceneNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
-            ShowProgress(theIndicator, 75, XmlLangDictionary.Get("PROGRESS_WRITE_SCENENAMES", "Writing scene names..."));
+            theIndicator?.ShowProgress(75, XmlLangDictionary.Get("PROGRESS_WRITE_SCENENAMES", "Writing scene names..."));
             WriteNames(theConnection, PropertyType.PropertyTypeScene_Name, Scenes, SCENE_NAME_ENTRIES);
-            ShowProgress(theIndicator, 100, null);
+            theIndicator?.ShowProgress(100, null);
         }
 
         /// <summary>
@@ -188,7 +196,7 @@ namespace Dalie64.DcaApp
         /// have no items.</param>
         public void ReadScenes(DeviceConnection theConnection, IProgressIndicator theIndicator, bool doOverwrite)
         {
-            ShowProgress(theIndicator, 0, XmlLangDictionary.Get("PROGRESS_READ_SCENES", "Reading scenes..."));
+            theIndicator?.ShowProgress(0, XmlLangDictionary.Get("PROGRESS_READ_SCENES", "Reading scenes..."));
             var fadeTimes = ReadTable(theConnection, PropertyType.PropertyTypeScene_DimmTime, Scenes.Length);
             var sceneNumbers = ReadTable(theConnection, PropertyType.PropertyTypeScene_KnxMap, Scenes.Length);
             var items = Entries(ReadVariableTable(theConnection, PropertyType.PropertyTypeScene_ItemValue), PropertyType.PropertyTypeScene_ItemValue);
@@ -218,7 +226,7 @@ namespace Dalie64.DcaApp
                 // The scene now holds what the gateway holds.
                 scene.IsDirty = false;
             }
-            ShowProgress(theIndicator, 100, null);
+            theIndicator?.ShowProgress(100, null);
         }
 
         /// <summary>
@@ -228,7 +236,7 @@ namespace Dalie64.DcaApp
         /// that have no steps.</param>
         public void ReadEffects(DeviceConnection theConnection, IProgressIndicator theIndicator, bool doOverwrite)
         {
-            ShowProgress(theIndicator, 0, XmlLangDictionary.Get("PROGRESS_READ_EFFECTS", "Reading effects..."));
+            theIndicator?.ShowProgress(0, XmlLangDictionary.Get("PROGRESS_READ_EFFECTS", "Reading effects..."));
             var modes = ReadTable(theConnection, PropertyType.PropertyTypeEFX_Mode, Effects.Length);
             var steps = Entries(ReadVariableTable(theConnection, PropertyType.PropertyTypeEFX_Step), PropertyType.PropertyTypeEFX_Step);
 
@@ -255,7 +263,7 @@ namespace Dalie64.DcaApp
                     }
                 });
             }
-            ShowProgress(theIndicator, 100, null);
+            theIndicator?.ShowProgress(100, null);
         }
 
         /// <summary>
@@ -264,7 +272,7 @@ namespace Dalie64.DcaApp
         /// </summary>
         public void ReadTemplates(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
-            ShowProgress(theIndicator, 0, XmlLangDictionary.Get("PROGRESS_READ_TEMPLATES", "Reading templates..."));
+            theIndicator?.ShowProgress(0, XmlLangDictionary.Get("PROGRESS_READ_TEMPLATES", "Reading templates..."));
             var commands = Entries(ReadVariableTable(theConnection, PropertyType.PropertyTypeColourC_Event), PropertyType.PropertyTypeColourC_Event);
             var members = ReadTable(theConnection, PropertyType.PropertyTypeColourC_Assign, Templates.Length);
 
@@ -301,7 +309,7 @@ namespace Dalie64.DcaApp
                 // The template now holds what the gateway holds.
                 tpl.IsDirty = false;
             }
-            ShowProgress(theIndicator, 100, null);
+            theIndicator?.ShowProgress(100, null);
         }
 
         /// <summary>
@@ -319,14 +327,14 @@ namespace Dalie64.DcaApp
 
         #region Tables
         /// <summary>
-        /// Writes entries from element 1 on; nothing is written for no entries.
+        /// Writes entries from the 1-based theIndex on; nothing is written for no entries.
         /// </summary>
         /// <returns>The number of entries written.</returns>
-        private static int WriteTable(DeviceConnection theConnection, PropertyType theTable, IEnumerable<byte> theData)
+        private static int WriteTable(DeviceConnection theConnection, PropertyType theTable, IEnumerable<byte> theData, int theIndex = 1)
         {
             var data = theData.ToArray();
             var count = data.Length / DeviceConnection.ByteCount(theTable);
-            if (count > 0 && !theConnection.WriteProperty(theTable, data, 1, (ushort)count))
+            if (count > 0 && !theConnection.WriteProperty(theTable, data, (ushort)theIndex, (ushort)count))
             {
                 throw Refused(theTable);
             }
@@ -394,11 +402,6 @@ namespace Dalie64.DcaApp
                 entries.Add(entry);
             }
             return entries;
-        }
-
-        private static void ShowProgress(IProgressIndicator theIndicator, int theValue, string theMessage)
-        {
-            theIndicator?.ShowProgress(theValue, theMessage);
         }
         #endregion
     }

@@ -55,14 +55,9 @@ namespace Dalie64.DcaApp.Effects
         /// The effect's entry of EFX_Mode; the steps give their EFX_Step entries through
         /// EffectStep.ToPropertyBytes(Index).
         /// </summary>
-        public virtual ETSParameters.EffectModeProp ToProperty()
-        {
-            return new ETSParameters.EffectModeProp() { Mode = mMode };
-        }
-
         public virtual byte[] ToPropertyBytes()
         {
-            return Utils.ToByteArray(ToProperty());
+            return Utils.ToByteArray(new ETSParameters.EffectModeProp() { Mode = mMode });
         }
         #endregion
 

@@ -88,12 +88,18 @@ namespace Dalie64.DcaApp
         #endregion
 
         #region IProgressIndicator
+        /// <summary>
+        /// Adds a time-stamped line to the log, on the UI thread.
+        /// </summary>
         public void LogMessage(string theMessage)
         {
             var line = DateTime.Now.ToLongTimeString() + " " + theMessage;
             UIAction.DoInvoke(() => Log.Add(line));
         }
 
+        /// <summary>
+        /// Sets the progress (clamped to 0..100) and, unless null, its text, on the UI thread.
+        /// </summary>
         public void ShowProgress(int theValue, string theMessage = null)
         {
             UIAction.DoInvoke(() =>
@@ -106,6 +112,9 @@ namespace Dalie64.DcaApp
             });
         }
 
+        /// <summary>
+        /// Clears progress value and text, on the UI thread.
+        /// </summary>
         public void ResetProgressIndicator()
         {
             UIAction.DoInvoke(() =>
@@ -115,6 +124,9 @@ namespace Dalie64.DcaApp
             });
         }
 
+        /// <summary>
+        /// Shows the message through the add-in's view, captioned with the title unless a caption is given.
+        /// </summary>
         public MessageBoxResult ShowMessageBox(string theMessage, string theCaption = null, MessageBoxButton theButtons = MessageBoxButton.OK, MessageBoxImage theIcon = MessageBoxImage.None)
         {
             return mContext.View.ShowMessageBox(theMessage, theCaption ?? Title, theButtons, theIcon);

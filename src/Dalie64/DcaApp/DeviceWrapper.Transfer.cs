@@ -107,24 +107,36 @@ namespace Dalie64.DcaApp
         #endregion
 
         #region Names
+        /// <summary>
+        /// Reads the ECG descriptions from the EVG_Name table.
+        /// </summary>
         public void ReadEcgNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
             theIndicator?.ShowProgress(0, XmlLangDictionary.Get("PROGRESS_READ_ECGNAMES", "Reading ECG names..."));
             ReadNames(theConnection, PropertyType.PropertyTypeEVG_Name, ECGs, ECG_NAME_ENTRIES);
         }
 
+        /// <summary>
+        /// Reads the group descriptions from the Group_Name table.
+        /// </summary>
         public void ReadGroupNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
             theIndicator?.ShowProgress(25, XmlLangDictionary.Get("PROGRESS_READ_GROUPNAMES", "Reading group names..."));
             ReadNames(theConnection, PropertyType.PropertyTypeGroup_Name, Groups, GROUP_NAME_ENTRIES);
         }
 
+        /// <summary>
+        /// Reads the motion/brightness input descriptions from the InputNames table.
+        /// </summary>
         public void ReadInputNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
             theIndicator?.ShowProgress(50, XmlLangDictionary.Get("PROGRESS_READ_INPUTNAMES", "Reading input names..."));
             ReadNames(theConnection, PropertyType.PropertyTypeInputNames, MDs, INPUT_NAME_ENTRIES);
         }
 
+        /// <summary>
+        /// Reads the scene descriptions from the Scene_Name table.
+        /// </summary>
         public void ReadSceneNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
             theIndicator?.ShowProgress(75, XmlLangDictionary.Get("PROGRESS_READ_SCENENAMES", "Reading scene names..."));
@@ -132,24 +144,36 @@ namespace Dalie64.DcaApp
             theIndicator?.ShowProgress(100, null);
         }
 
+        /// <summary>
+        /// Writes the ECG descriptions to the EVG_Name table.
+        /// </summary>
         public void WriteEcgNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
             theIndicator?.ShowProgress(0, XmlLangDictionary.Get("PROGRESS_WRITE_ECGNAMES", "Writing ECG names..."));
             WriteNames(theConnection, PropertyType.PropertyTypeEVG_Name, ECGs, ECG_NAME_ENTRIES);
         }
 
+        /// <summary>
+        /// Writes the group descriptions to the Group_Name table.
+        /// </summary>
         public void WriteGroupNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
             theIndicator?.ShowProgress(25, XmlLangDictionary.Get("PROGRESS_WRITE_GROUPNAMES", "Writing group names..."));
             WriteNames(theConnection, PropertyType.PropertyTypeGroup_Name, Groups, GROUP_NAME_ENTRIES);
         }
 
+        /// <summary>
+        /// Writes the motion/brightness input descriptions to the InputNames table.
+        /// </summary>
         public void WriteInputNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
             theIndicator?.ShowProgress(50, XmlLangDictionary.Get("PROGRESS_WRITE_INPUTNAMES", "Writing input names..."));
             WriteNames(theConnection, PropertyType.PropertyTypeInputNames, MDs, INPUT_NAME_ENTRIES);
         }
 
+        /// <summary>
+        /// Writes the scene descriptions to the Scene_Name table.
+        /// </summary>
         public void WriteSceneNames(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
             theIndicator?.ShowProgress(75, XmlLangDictionary.Get("PROGRESS_WRITE_SCENENAMES", "Writing scene names..."));

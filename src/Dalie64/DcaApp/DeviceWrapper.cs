@@ -160,10 +160,19 @@ namespace Dalie64.DcaApp
         /// </summary>
         public ObservableCollection<DevECG> DeviceEcgs { get; private set; }
 
+        /// <summary>
+        /// The motion/brightness inputs, created as their module parameters are linked.
+        /// </summary>
         public List<MdInput> MDs { get; private set; }
 
+        /// <summary>
+        /// The push-button inputs, created as their module parameters are linked.
+        /// </summary>
         public List<BtnInput> PBs { get; private set; }
 
+        /// <summary>
+        /// The generic inputs, created as their module parameters are linked.
+        /// </summary>
         public List<GenInput> GIs { get; private set; }
 
         /// <summary>
@@ -172,20 +181,44 @@ namespace Dalie64.DcaApp
         /// </summary>
         public DevInput[] DevInputs { get; private set; }
 
+        /// <summary>
+        /// The MAX_SCENES scenes of the channel.
+        /// </summary>
         public Scene[] Scenes { get; private set; }
 
+        /// <summary>
+        /// The MAX_EFFECTS light effects of the channel.
+        /// </summary>
         public Effect[] Effects { get; private set; }
 
+        /// <summary>
+        /// The MAX_TEMPLATES colour templates of the channel.
+        /// </summary>
         public Tpl[] Templates { get; private set; }
 
+        /// <summary>
+        /// The emergency test report of the channel.
+        /// </summary>
         public Report Report { get; private set; }
 
+        /// <summary>
+        /// The scene that counts as active (Scene.IsActive), or null.
+        /// </summary>
         public Scene ActiveScene { get; set; }
 
+        /// <summary>
+        /// Raised by Scene.IsDirty once a scene has changed; the scenes never clear it.
+        /// </summary>
         public bool HasDirtyScene { get; set; }
 
+        /// <summary>
+        /// The template that counts as active (Tpl.IsActive), or null.
+        /// </summary>
         public Tpl ActiveTemplate { get; set; }
 
+        /// <summary>
+        /// Raised by Tpl.IsDirty once a template has changed; the templates never clear it.
+        /// </summary>
         public bool HasDirtyTemplate { get; set; }
 
         /// <summary>
@@ -200,6 +233,10 @@ namespace Dalie64.DcaApp
         #endregion
 
         #region ETS parameters
+        /// <summary>
+        /// Links a group module parameter to the group theIndex (1-based); returns the parameter the
+        /// group already held under that name, or null.
+        /// </summary>
         public ParameterInstanceRef AddGroupParameter(int theIndex, string theName, ParameterInstanceRef theParameter)
         {
             return Groups[theIndex - 1].AddParameter(theName, theParameter, this);
@@ -224,6 +261,10 @@ namespace Dalie64.DcaApp
             return theExisting;
         }
 
+        /// <summary>
+        /// Links a motion/brightness module parameter to the input theIndex (1-based), creating the
+        /// inputs up to it; returns the parameter the input already held under that name, or null.
+        /// </summary>
         public ParameterInstanceRef AddMdParameter(int theIndex, string theName, ParameterInstanceRef theParameter)
         {
             while (MDs.Count < theIndex)
@@ -233,6 +274,10 @@ namespace Dalie64.DcaApp
             return MDs[theIndex - 1].AddParameter(theName, theParameter, this);
         }
 
+        /// <summary>
+        /// Links a push-button module parameter to the input theIndex (1-based), creating the inputs up
+        /// to it; returns the parameter the input already held under that name, or null.
+        /// </summary>
         public ParameterInstanceRef AddPbParameter(int theIndex, string theName, ParameterInstanceRef theParameter)
         {
             while (PBs.Count < theIndex)
@@ -242,6 +287,10 @@ namespace Dalie64.DcaApp
             return PBs[theIndex - 1].AddParameter(theName, theParameter, this);
         }
 
+        /// <summary>
+        /// Links a generic input module parameter to the input theIndex (1-based), creating the inputs up
+        /// to it; returns the parameter the input already held under that name, or null.
+        /// </summary>
         public ParameterInstanceRef AddGiParameter(int theIndex, string theName, ParameterInstanceRef theParameter)
         {
             while (GIs.Count < theIndex)
@@ -251,6 +300,9 @@ namespace Dalie64.DcaApp
             return GIs[theIndex - 1].AddParameter(theName, theParameter, this);
         }
 
+        /// <summary>
+        /// Sets the mode parameter of the template theIndex (1-based).
+        /// </summary>
         public void AddTemplateParameter(int theIndex, ParameterInstanceRef theParameter)
         {
             Templates[theIndex - 1].EtsParamMode = theParameter;

@@ -49,11 +49,17 @@ namespace Dalie64.DcaApp
         #endregion
 
         #region Reading
+        /// <summary>
+        /// Reads count entries from index 1 on; Is18 makes no difference here.
+        /// </summary>
         public override byte[] ReadProperty(PropertyType type, ushort count, bool Is18)
         {
             return ReadProperty(type, 1, count);
         }
 
+        /// <summary>
+        /// Reads count entries from index 1 on.
+        /// </summary>
         public override byte[] ReadProperty(PropertyType type, ushort count)
         {
             return ReadProperty(type, 1, count);
@@ -108,16 +114,25 @@ namespace Dalie64.DcaApp
         #endregion
 
         #region Writing
+        /// <summary>
+        /// Writes element 0 of the table: the number of valid entries (big-endian).
+        /// </summary>
         public override bool WritePropertyTableSize(PropertyType theProperty, int theSize)
         {
             return Transfer(() => mLink.WriteProperty(ChannelObjId, (byte)theProperty, 0, 1, new byte[] { (byte)(theSize >> 8), (byte)theSize }));
         }
 
+        /// <summary>
+        /// Writes count entries from index 1 on to the channel's interface object.
+        /// </summary>
         public override bool WriteProperty(PropertyType type, byte[] value, ushort count)
         {
             return WriteProperty(ChannelObjId, type, value, 1, count);
         }
 
+        /// <summary>
+        /// Writes count entries from the 1-based index on to the channel's interface object.
+        /// </summary>
         public override bool WriteProperty(PropertyType type, byte[] value, ushort index, ushort count)
         {
             return WriteProperty(ChannelObjId, type, value, index, count);

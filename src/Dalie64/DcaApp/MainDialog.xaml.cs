@@ -13,6 +13,10 @@ namespace Dalie64.DcaApp
     /// </summary>
     public partial class MainDialog : UserControl, IMessageDisplay, IDisposable
     {
+        /// <summary>
+        /// The commands of the buttons; they have no key gesture. Command.RegisterBindings binds each to
+        /// the handler named after it.
+        /// </summary>
         public static readonly Command CmdUpload = Command.Create("CmdUpload", ModifierKeys.None, Key.None);
         public static readonly Command CmdReadNames = Command.Create("CmdReadNames", ModifierKeys.None, Key.None);
         public static readonly Command CmdWriteNames = Command.Create("CmdWriteNames", ModifierKeys.None, Key.None);
@@ -23,6 +27,9 @@ namespace Dalie64.DcaApp
         public static readonly Command CmdInputSettings = Command.Create("CmdInputSettings", ModifierKeys.None, Key.None);
         public static readonly Command CmdHelp = Command.Create("CmdHelp", ModifierKeys.None, Key.None);
 
+        /// <summary>
+        /// Creates the view, hands its dispatcher to UIAction and binds the commands.
+        /// </summary>
         public MainDialog()
         {
             InitializeComponent();

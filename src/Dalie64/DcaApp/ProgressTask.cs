@@ -20,21 +20,33 @@ namespace Dalie64.DcaApp
             WorkerReportsProgress = true;
         }
 
+        /// <summary>
+        /// Forwards the log line to the indicator.
+        /// </summary>
         public void LogMessage(string theMessage)
         {
             mIndicator?.LogMessage(theMessage);
         }
 
+        /// <summary>
+        /// Forwards the progress to the indicator.
+        /// </summary>
         public void ShowProgress(int theValue, string theMessage = null)
         {
             mIndicator?.ShowProgress(theValue, theMessage);
         }
 
+        /// <summary>
+        /// Lets the indicator clear its progress.
+        /// </summary>
         public void ResetProgressIndicator()
         {
             mIndicator?.ResetProgressIndicator();
         }
 
+        /// <summary>
+        /// Shows the message through the indicator; None without one.
+        /// </summary>
         public MessageBoxResult ShowMessageBox(string theMessage, string theCaption = null, MessageBoxButton theButtons = MessageBoxButton.OK, MessageBoxImage theIcon = MessageBoxImage.None)
         {
             return mIndicator != null ? mIndicator.ShowMessageBox(theMessage, theCaption, theButtons, theIcon) : MessageBoxResult.None;

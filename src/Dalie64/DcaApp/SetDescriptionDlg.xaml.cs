@@ -10,6 +10,9 @@ namespace Dalie64.DcaApp
     /// </summary>
     public partial class SetDescriptionDlg : Window
     {
+        /// <summary>
+        /// Creates the dialog with the given title and the current description (null for none).
+        /// </summary>
         public SetDescriptionDlg(string theTitle, string theDescription)
         {
             InitializeComponent();

@@ -46,10 +46,19 @@ namespace Dalie64.DcaApp.Reports
         #endregion
 
         #region Properties
+        /// <summary>
+        /// Group index of the gear.
+        /// </summary>
         public int GroupIndex { get; private set; }
 
+        /// <summary>
+        /// Gear index, 0-63.
+        /// </summary>
         public int Index { get; private set; }
 
+        /// <summary>
+        /// Gear display name.
+        /// </summary>
         public string Name { get; private set; }
 
         /// <summary>
@@ -109,21 +118,33 @@ namespace Dalie64.DcaApp.Reports
             get { return mStatus.HasValue ? mStatus.Value.State : ETSParameters.ConvMachineState.Unknown; }
         }
 
+        /// <summary>
+        /// A function test is pending (converter status flag).
+        /// </summary>
         public bool IsPendingFT
         {
             get { return mStatus.HasValue && (mStatus.Value.Flags & ETSParameters.ConvMachineFlags.FT_Pending) != 0; }
         }
 
+        /// <summary>
+        /// A function test is running.
+        /// </summary>
         public bool IsRunningFT
         {
             get { return State == ETSParameters.ConvMachineState.FT_Running; }
         }
 
+        /// <summary>
+        /// A duration test is pending (converter status flag).
+        /// </summary>
         public bool IsPendingDT
         {
             get { return mStatus.HasValue && (mStatus.Value.Flags & ETSParameters.ConvMachineFlags.DT_Pending) != 0; }
         }
 
+        /// <summary>
+        /// A duration test is running.
+        /// </summary>
         public bool IsRunningDT
         {
             get { return State == ETSParameters.ConvMachineState.DT_Running; }

@@ -147,22 +147,7 @@ namespace WpfColorPicker.Controls
         /// <param name="e"></param>
         private void val_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            TextBox lBox = sender as TextBox;
-
-            if (lBox != null && Keyboard.Modifiers == ModifierKeys.None)
-            {
-                if (e.Key == Key.Enter || e.Key == Key.Return)
-                {
-                    ApplyEntry(lBox);
-                    lBox.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
-                    e.Handled = true;
-                }
-                else if (e.Key != Key.Delete && e.Key != Key.Back && e.Key != Key.Left && e.Key != Key.Right && e.Key != Key.Tab)
-                {
-                    e.Handled = ((e.Key < Key.D0) || (e.Key > Key.D9)) &&
-                                ((e.Key < Key.NumPad0) || (e.Key > Key.NumPad9));
-                }
-            }
+            ColorTemperaturePanel.HandleEntryKey(sender as TextBox, e, ApplyEntry);
         }
 
         /// <summary>

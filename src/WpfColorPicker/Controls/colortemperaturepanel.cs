@@ -61,20 +61,30 @@ namespace WpfColorPicker.Controls
         /// <param name="e"></param>
         private void val_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            TextBox lBox = sender as TextBox;
+            HandleEntryKey(sender as TextBox, e, ApplyEntry);
+        }
 
-            if (lBox != null && Keyboard.Modifiers == ModifierKeys.None)
+        /// <summary>
+        /// The key filter of the colour panels' number boxes: Enter applies the number and moves
+        /// on, digits and editing keys pass, other keys are swallowed.
+        /// </summary>
+        /// <param name="theBox">The entry box.</param>
+        /// <param name="theEvent">The key event.</param>
+        /// <param name="theApply">Applies the box's number.</param>
+        internal static void HandleEntryKey(TextBox theBox, KeyEventArgs theEvent, Action<TextBox> theApply)
+        {
+            if (theBox != null && Keyboard.Modifiers == ModifierKeys.None)
             {
-                if (e.Key == Key.Enter || e.Key == Key.Return)
+                if (theEvent.Key == Key.Enter || theEvent.Key == Key.Return)
                 {
-                    ApplyEntry(lBox);
-                    lBox.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
-                    e.Handled = true;
+                    theApply(theBox);
+                    theBox.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
+                    theEvent.Handled = true;
                 }
-                else if (e.Key != Key.Delete && e.Key != Key.Back && e.Key != Key.Left && e.Key != Key.Right && e.Key != Key.Tab)
+                else if (theEvent.Key != Key.Delete && theEvent.Key != Key.Back && theEvent.Key != Key.Left && theEvent.Key != Key.Right && theEvent.Key != Key.Tab)
                 {
-                    e.Handled = ((e.Key < Key.D0) || (e.Key > Key.D9)) &&
-                                ((e.Key < Key.NumPad0) || (e.Key > Key.NumPad9));
+                    theEvent.Handled = ((theEvent.Key < Key.D0) || (theEvent.Key > Key.D9)) &&
+                                       ((theEvent.Key < Key.NumPad0) || (theEvent.Key > Key.NumPad9));
                 }
             }
         }

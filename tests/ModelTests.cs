@@ -94,10 +94,62 @@ namespace Dalie64.DcaApp.Tests
             channel.Groups[2].Description = "Lobby";
             Assert.Equal("Lobby", groupDesc.Value);
 
-            // After disposal ETS edits no longer reach the items.
+            // After disposal ETS edits no longer reach the items, and a module added later reaches
+            // only the manager of the view opened again.
             mgr.Dispose();
             desc2.Value = "Gone";
             Assert.NotEqual("Gone", ecg2.Description);
+            var mgr2 = Manager(device);
+            LinkModules(mgr2);
+            device.ModuleInstances.Add(EcgModule(3, TestProject.Param("DCE-ECG-" + ETSParameters.ETS_PARAM_DESCRIPTION, "Door")));
+            Assert.Equal("Door", mgr2.DaliChannels[0].ECGs[2].Description);
+        }
+
+        [Fact]
+        public void RemovedModuleReleasesItsSlotForTheModuleAddedAgain()
+        {
+            var text = new ParameterTypeText(160);
+            var oldDesc = new ParameterInstanceRef("M-0001_A-0001-01-0000_ECG-1_P-7_R-1", "DCE-ECG-" + ETSParameters.ETS_PARAM_DESCRIPTION, "Old", text);
+            var device = TestProject.CreateDevice(1);
+            var module = EcgModule(1, oldDesc);
+            device.ModuleInstances.Add(module);
+            var mgr = Manager(device);
+            LinkModules(mgr);
+            var channel = mgr.DaliChannels[0];
+            var ecg = channel.ECGs[0];
+            var gear = Gear(channel, 5);
+            channel.RefreshDeviceEcgs();
+            channel.AssignEcg(ecg, gear);
+
+            device.ModuleInstances.Remove(module);
+            Assert.Null(ecg.DeviceEcg);
+            Assert.Equal(DevECG.UNASSIGNED_ADDR, gear.EtsIndex);
+            Assert.Contains(gear, channel.DeviceEcgs);
+
+            var newDesc = new ParameterInstanceRef("M-0001_A-0001-01-0000_ECG-1_P-8_R-1", "DCE-ECG-" + ETSParameters.ETS_PARAM_DESCRIPTION, "New", text);
+            device.ModuleInstances.Add(EcgModule(1, newDesc));
+            Assert.Equal("New", ecg.Description);
+            newDesc.Value = "Edited";
+            Assert.Equal("Edited", ecg.Description);
+            ecg.Description = "Model";
+            Assert.Equal("Model", newDesc.Value);
+            Assert.Equal("Old", oldDesc.Value);
+        }
+
+        [Fact]
+        public void GroupsFollowTheEtsParametersAfterAClear()
+        {
+            var device = TestProject.CreateDevice(1);
+            device.ModuleInstances.Add(EcgModule(1, TestProject.Param("DCE-ECG-" + ETSParameters.ETS_PARAM_GROUPASSIGN, 0)));
+            var mgr = Manager(device);
+            LinkModules(mgr);
+            var channel = mgr.DaliChannels[0];
+            Assert.Same(channel.Groups[0], channel.ECGs[0].Group);
+
+            // ClearXML clears each channel, then Initialize links the modules again.
+            channel.Clear();
+            LinkModules(mgr);
+            Assert.Same(channel.Groups[0], channel.ECGs[0].Group);
         }
 
         [Fact]

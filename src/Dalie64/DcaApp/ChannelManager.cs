@@ -434,6 +434,10 @@ namespace Dalie64.DcaApp
                     // input lists below are grown up to the removed index.
                     if (ActiveChannel.ECGs.Length >= theIndex && ActiveChannel.ECGs[theIndex - 1] != null)
                     {
+                        // The slot's gear is released and the removed module's parameters dropped,
+                        // so that a module added again links its own parameters.
+                        ActiveChannel.UnassignEcg(ActiveChannel.ECGs[theIndex - 1], true);
+                        ActiveChannel.ECGs[theIndex - 1].ETSParameter.Clear();
                         ActiveChannel.ECGs[theIndex - 1].Init();
                     }
                 }
@@ -451,6 +455,7 @@ namespace Dalie64.DcaApp
                     else
                     {
                         // update MD input properties to default
+                        ActiveChannel.MDs[theIndex - 1].ETSParameter.Clear();
                         ActiveChannel.MDs[theIndex - 1].Init();
                     }
                 }
@@ -468,6 +473,7 @@ namespace Dalie64.DcaApp
                     else
                     {
                         // update push button properties to default
+                        ActiveChannel.PBs[theIndex - 1].ETSParameter.Clear();
                         ActiveChannel.PBs[theIndex - 1].Init();
                     }
                 }
@@ -483,6 +489,7 @@ namespace Dalie64.DcaApp
                     else
                     {
                         // update generic input properties to default
+                        ActiveChannel.GIs[theIndex - 1].ETSParameter.Clear();
                         ActiveChannel.GIs[theIndex - 1].Init();
                     }
                 }
@@ -913,6 +920,15 @@ namespace Dalie64.DcaApp
             if (!mIsDisposed && DaliChannels != null)
             {
                 mIsDisposed = true;
+                // A later view's manager owns the device's events from now on.
+                mEtsDevice.ModuleInstances.CollectionChanged -= ModuleInstances_CollectionChanged;
+                foreach (var theParamRef in new[] { mNumberOfEcgParamRef, mNumberOfMdParamRef, mDeviceNameParamRef, mEnablePushButtonsParamRef, mDisableGenericInputsParamRef })
+                {
+                    if (theParamRef != null)
+                    {
+                        theParamRef.PropertyChanged -= DeviceParamRef_PropertyChanged;
+                    }
+                }
                 foreach (var dev in DaliChannels)
                 {
                     dev.Dispose();

@@ -253,8 +253,9 @@ namespace Dalie64.DcaApp
             var theEcg = ECGs[theIndex - 1];
             var theExisting = theEcg.ETSParameter[theName];
             theEcg.AddParameter(theName, theParameter, this);
-            // The group assignment configured in ETS decides the ECG's group.
-            if ((theExisting == null) && ETSParameters.NORM_PARAM_GROUPASSIGN.Equals(theName))
+            // The group assignment configured in ETS decides the ECG's group, also when the same
+            // parameter is linked again after the channel was cleared.
+            if (((theExisting == null) || (theExisting == theParameter)) && ETSParameters.NORM_PARAM_GROUPASSIGN.Equals(theName))
             {
                 ApplyGroupAssign(theEcg, theParameter);
             }

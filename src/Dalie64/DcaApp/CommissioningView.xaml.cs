@@ -1310,7 +1310,17 @@ namespace Dalie64.DcaApp
                 }
                 if (ecg != null)
                 {
-                    Exec_FuncTest(ecg);
+                    try
+                    {
+                        Exec_FuncTest(ecg);
+                    }
+                    catch (DcaException ex)
+                    {
+                        (DataContext as ChannelManager).Context.View.ShowMessageBox(ex.Message,
+                                                                                    XmlLangDictionary.Get("MSGBOX_TITLE_SYNCERROR", "Sync Error"),
+                                                                                    MessageBoxButton.OK,
+                                                                                    MessageBoxImage.Error);
+                    }
                 }
             }
             e.Handled = true;

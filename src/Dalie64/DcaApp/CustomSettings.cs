@@ -101,8 +101,8 @@ namespace Dalie64.DcaApp
                 {
                     byte bankNo;
                     byte addr;
-                    // Unlike the write, only parsing is guarded here. A failure while sending or
-                    // waiting is not caught.
+                    // Unlike the write, a parse failure returns here, and a device failure while
+                    // sending or waiting is shown below.
                     try
                     {
                         bankNo = Convert.ToByte(this.textBank.Text);
@@ -116,34 +116,44 @@ namespace Dalie64.DcaApp
                     if (bankNo >= 2 &&
                         bankNo <= 199)
                     {
-                        using (var connection = dataContext.GetConnection(true))
+                        try
                         {
-                            dataContext.ActiveChannel.SendCommand(
-                                new ETSParameters.MemoryBankCmd
-                                {
-                                    CmdFunc = ETSParameters.DeviceExtCommand.ReadMemoryBank,
-                                    BankNo = bankNo,
-                                    Addr = addr,
-                                    Result = 128,
-                                    Value = 0,
-                                    Target = 3,
-                                    Index = (byte)this.mDUT.Index
-                                },
-                                connection);
-
-                            // Pauses 100 ms between sending the read command and polling for its
-                            // answer. This blocks the UI thread for that time.
-                            Thread.Sleep(100);
-
-                            byte[] answer = null;
-                            // Waits for the device's reply to the read. A result counts only if
-                            // one arrives that is exactly 8 bytes long, and byte 4 of it is shown
-                            // as the value. Any other reply leaves the Value box as it was.
-                            if (dataContext.ActiveChannel.WaitForExtAnswer(connection, 10, null, out answer, string.Empty)
-                                && answer != null && answer.Length == 8)
+                            using (var connection = dataContext.GetConnection(true))
                             {
-                                this.textValue.Text = Convert.ToString(answer[4]);
+                                dataContext.ActiveChannel.SendCommand(
+                                    new ETSParameters.MemoryBankCmd
+                                    {
+                                        CmdFunc = ETSParameters.DeviceExtCommand.ReadMemoryBank,
+                                        BankNo = bankNo,
+                                        Addr = addr,
+                                        Result = 128,
+                                        Value = 0,
+                                        Target = 3,
+                                        Index = (byte)this.mDUT.Index
+                                    },
+                                    connection);
+
+                                // Pauses 100 ms between sending the read command and polling for its
+                                // answer. This blocks the UI thread for that time.
+                                Thread.Sleep(100);
+
+                                byte[] answer = null;
+                                // Waits for the device's reply to the read. A result counts only if
+                                // one arrives that is exactly 8 bytes long, and byte 4 of it is shown
+                                // as the value. Any other reply leaves the Value box as it was.
+                                if (dataContext.ActiveChannel.WaitForExtAnswer(connection, 10, null, out answer, string.Empty)
+                                    && answer != null && answer.Length == 8)
+                                {
+                                    this.textValue.Text = Convert.ToString(answer[4]);
+                                }
                             }
+                        }
+                        catch (DcaException ex)
+                        {
+                            dataContext.Context.View.ShowMessageBox(ex.Message,
+                                                                    XmlLangDictionary.Get("MSGBOX_TITLE_SYNCERROR", "Sync Error"),
+                                                                    MessageBoxButton.OK,
+                                                                    MessageBoxImage.Error);
                         }
                     }
                 }

@@ -49,6 +49,7 @@ namespace Dalie64.DcaApp
             InitializeComponent();
 
             Loaded += DescriptionEditorView_Loaded;
+            DataContextChanged += DescriptionEditorView_DataContextChanged;
         }
 
         internal ObservableCollection<ControllerItem> EditableItems
@@ -236,6 +237,33 @@ namespace Dalie64.DcaApp
         #endregion
 
         #region Event handler
+        /// <summary>
+        /// Follows the channel manager in the DataContext, so that a channel switch refills the list.
+        /// </summary>
+        private void DescriptionEditorView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (e.OldValue is ChannelManager)
+            {
+                (e.OldValue as ChannelManager).PropertyChanged -= ChannelManager_PropertyChanged;
+            }
+            if (e.NewValue is ChannelManager)
+            {
+                (e.NewValue as ChannelManager).PropertyChanged += ChannelManager_PropertyChanged;
+            }
+        }
+
+        /// <summary>
+        /// A channel switch (ActiveChannelIdx raises ActiveChannel) shows the same list of the new
+        /// channel. Before the first fill, VisibleDescription is NoDescription and nothing changes.
+        /// </summary>
+        private void ChannelManager_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "ActiveChannel")
+            {
+                FillEditableItems(VisibleDescription);
+            }
+        }
+
         private void GroupDescriptions_Click(object sender, RoutedEventArgs e)
         {
             FillEditableItems(DescriptionType.GroupDescription);

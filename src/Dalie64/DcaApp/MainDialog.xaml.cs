@@ -51,6 +51,7 @@ namespace Dalie64.DcaApp
             tabCommissioning.Header = XmlLangDictionary.Get("TAB_COMMISSIONING", "Commissioning");
             tabReport.Header = XmlLangDictionary.Get("TAB_REPORT", "Report");
             tabDescriptions.Header = XmlLangDictionary.Get("TAB_DESCRIPTIONS", "Descriptions");
+            tabNotes.Header = XmlLangDictionary.Get("TAB_NOTES", "Project notes");
         }
 
         /// <summary>

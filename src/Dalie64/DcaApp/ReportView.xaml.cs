@@ -28,6 +28,17 @@ namespace Dalie64.DcaApp
         public ReportView()
         {
             this.InitializeComponent();
+            // Labels of the report's figures beside the grid.
+            this.lblLampCount.Text = Cur.Get("REPORT_LAMPS", "Lamps:");
+            this.lblEcgCount.Text = Cur.Get("REPORT_ECGS", "ECGs:");
+            this.lblConverterCount.Text = Cur.Get("REPORT_CONVERTERS", "Converters:");
+            this.lblLampErrorCount.Text = Cur.Get("REPORT_LAMP_ERRORS", "Lamp errors:");
+            this.lblEcgErrorCount.Text = Cur.Get("REPORT_ECG_ERRORS", "ECG errors:");
+            this.lblConverterErrorCount.Text = Cur.Get("REPORT_CONVERTER_ERRORS", "Converter errors:");
+            this.lblLampFailRate.Text = Cur.Get("REPORT_LAMP_FAILRATE", "Lamp fail rate:");
+            this.lblEcgFailRate.Text = Cur.Get("REPORT_ECG_FAILRATE", "ECG fail rate:");
+            this.lblConverterFailRate.Text = Cur.Get("REPORT_CONVERTER_FAILRATE", "Converter fail rate:");
+            this.lblTotalFailRate.Text = Cur.Get("REPORT_TOTAL_FAILRATE", "Total fail rate:");
             this.Loaded += new RoutedEventHandler(this.ReportView_Loaded);
         }
 

@@ -61,12 +61,12 @@ namespace EtsHost
             for (int i = 1; i <= groups.Length; i++)
             {
                 device.ModuleInstances.Add(Module(ChannelManager.EtsModuleType.ModuleGRP, i,
-                    Param(ETSParameters.ETS_DCA_PREFIX + "-GRP" + i + "-" + ETSParameters.ETS_PARAM_DESCRIPTION, groups[i - 1])));
+                    Param(ETSParameters.ETS_DCA_PREFIX + "-GRP" + i + "-" + ETSParameters.ETS_PARAM_DESCRIPTION, groups[i - 1], mDescriptionType)));
             }
             for (int i = 1; i <= 3; i++)
             {
                 device.ModuleInstances.Add(Module(ChannelManager.EtsModuleType.ModuleECG, i,
-                    Param(ETSParameters.ETS_DCE_PREFIX + "-ECG" + i + "-" + ETSParameters.ETS_PARAM_DESCRIPTION, "Luminaire " + i)));
+                    Param(ETSParameters.ETS_DCE_PREFIX + "-ECG" + i + "-" + ETSParameters.ETS_PARAM_DESCRIPTION, "Luminaire " + i, mDescriptionType)));
             }
             return device;
         }
@@ -82,10 +82,13 @@ namespace EtsHost
             return module;
         }
 
-        /// <summary>A parameter instance named as ETS names it.</summary>
-        private static ParameterInstanceRef Param(string theName, object theValue)
+        /// <summary>The text type of the description parameters (20 characters).</summary>
+        private static readonly Knx.Ets.Sdk.Product.ParameterTypeText mDescriptionType = new Knx.Ets.Sdk.Product.ParameterTypeText(160);
+
+        /// <summary>A parameter instance named as ETS names it, of the given type (null = a plain type).</summary>
+        private static ParameterInstanceRef Param(string theName, object theValue, Knx.Ets.Sdk.Product.ParameterType theType = null)
         {
-            return new ParameterInstanceRef("M-0001_A-0001-01-0000_P-" + (++mNextId) + "_R-1", theName, theValue);
+            return new ParameterInstanceRef("M-0001_A-0001-01-0000_P-" + (++mNextId) + "_R-1", theName, theValue, theType);
         }
     }
 }

@@ -94,7 +94,7 @@ namespace Knx.Ets.Sdk.AddIns.AddInViews
         /// <param name="theProject">The open project.</param>
         /// <param name="theConfiguration">The configuration document (may be null).</param>
         /// <param name="theUserConfiguration">The per-user configuration document (may be null).</param>
-        /// <param name="theHostNotification">The host's services (null gives a <see cref="RecordingHostNotification"/>).</param>
+        /// <param name="theHostNotification">The host's services (null gives a <see cref="SilentHostNotification"/>).</param>
         public InitializationContext(Knx.Ets.Sdk.Project.Project theProject,
                                      XmlDocument theConfiguration = null,
                                      XmlDocument theUserConfiguration = null,
@@ -103,7 +103,7 @@ namespace Knx.Ets.Sdk.AddIns.AddInViews
             Project = theProject;
             Configuration = theConfiguration;
             UserConfiguration = theUserConfiguration;
-            HostNotification = theHostNotification ?? new RecordingHostNotification();
+            HostNotification = theHostNotification ?? new SilentHostNotification();
         }
 
         /// <inheritdoc/>
@@ -119,18 +119,12 @@ namespace Knx.Ets.Sdk.AddIns.AddInViews
         public IHostNotification HostNotification { get; }
     }
 
-    /// <summary>Host services that only count the calls (there is no help to show here).</summary>
-    public class RecordingHostNotification : IHostNotification
+    /// <summary>Host services that do nothing (there is no help to show here).</summary>
+    public class SilentHostNotification : IHostNotification
     {
-        private int mHelpRequests;
-
-        /// <summary>How often <see cref="ShowAppHelp"/> was called.</summary>
-        public int HelpRequests => mHelpRequests;
-
         /// <inheritdoc/>
         public void ShowAppHelp()
         {
-            System.Threading.Interlocked.Increment(ref mHelpRequests);
         }
     }
 }

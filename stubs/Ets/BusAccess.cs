@@ -77,7 +77,6 @@ namespace Knx.Ets.Sdk.Api.Communication
         private readonly object mSync = new object();
         private readonly Dictionary<string, SimulatedGateway> mDevices = new Dictionary<string, SimulatedGateway>(StringComparer.OrdinalIgnoreCase);
         private int mOpenLinks;
-        private int mOpenedLinks;
 
         /// <summary>Puts a gateway on the bus under an individual address (replacing one that had it).</summary>
         /// <param name="theIndividualAddress">The address, e.g. "1.1.10".</param>
@@ -89,17 +88,6 @@ namespace Knx.Ets.Sdk.Api.Communication
             lock (mSync)
             {
                 mDevices[theIndividualAddress.Trim()] = theGateway;
-            }
-        }
-
-        /// <summary>Takes the gateway with the address off the bus.</summary>
-        /// <param name="theIndividualAddress">The address.</param>
-        /// <returns>True when a gateway was removed.</returns>
-        public bool Remove(string theIndividualAddress)
-        {
-            lock (mSync)
-            {
-                return theIndividualAddress != null && mDevices.Remove(theIndividualAddress.Trim());
             }
         }
 
@@ -120,9 +108,6 @@ namespace Knx.Ets.Sdk.Api.Communication
         /// <summary>The number of links open now (opened and not yet disposed).</summary>
         public int OpenLinkCount => Volatile.Read(ref mOpenLinks);
 
-        /// <summary>The number of links opened since the bus was created.</summary>
-        public int OpenedLinkCount => Volatile.Read(ref mOpenedLinks);
-
         /// <inheritdoc/>
         public IPropertyLink Open(string theIndividualAddress, bool isConnectionLess)
         {
@@ -132,8 +117,7 @@ namespace Knx.Ets.Sdk.Api.Communication
                 return null;
             }
             Interlocked.Increment(ref mOpenLinks);
-            Interlocked.Increment(ref mOpenedLinks);
-            return new SimulatedPropertyLink(this, theGateway, theIndividualAddress.Trim(), isConnectionLess);
+            return new SimulatedPropertyLink(this, theGateway, theIndividualAddress.Trim());
         }
 
         private void LinkClosed()
@@ -149,16 +133,12 @@ namespace Knx.Ets.Sdk.Api.Communication
             private readonly string mAddress;
             private int mIsDisposed;
 
-            public SimulatedPropertyLink(SimulatedBus theBus, SimulatedGateway theGateway, string theAddress, bool isConnectionLess)
+            public SimulatedPropertyLink(SimulatedBus theBus, SimulatedGateway theGateway, string theAddress)
             {
                 mBus = theBus;
                 mGateway = theGateway;
                 mAddress = theAddress;
-                IsConnectionLess = isConnectionLess;
             }
-
-            /// <summary>Whether the link was opened connection-less.</summary>
-            public bool IsConnectionLess { get; }
 
             public byte[] ReadProperty(byte theObjectIndex, byte thePropertyId, ushort theStartIndex, byte theCount)
             {
@@ -186,7 +166,7 @@ namespace Knx.Ets.Sdk.Api.Communication
                 {
                     throw new ObjectDisposedException(nameof(IPropertyLink));
                 }
-                // A gateway that stopped answering, or was taken off the bus, makes the request time out.
+                // A gateway that stopped answering, or was replaced on the bus, makes the request time out.
                 if (!mGateway.IsAnswering || !ReferenceEquals(mBus[mAddress], mGateway))
                 {
                     throw new TimeoutException("Device " + mAddress + " does not answer.");

@@ -47,7 +47,7 @@ namespace Knx.Ets.Sdk.Project
             Name = theName;
             AddinData = new AddinDataCollection();
             Devices = new List<Device>();
-            mRoot = new ProjectRoot(this);
+            mRoot = new ProjectRoot();
         }
 
         /// <summary>The project's name.</summary>
@@ -66,18 +66,6 @@ namespace Knx.Ets.Sdk.Project
     /// <summary>The root of a project's object tree.</summary>
     public class ProjectRoot
     {
-        private readonly Project mProject;
-
-        /// <summary>Creates the root of a project.</summary>
-        /// <param name="theProject">The project.</param>
-        internal ProjectRoot(Project theProject)
-        {
-            mProject = theProject;
-        }
-
-        /// <summary>The project this root belongs to.</summary>
-        public Project Project => mProject;
-
         /// <summary>
         /// Whether the host could open a connection to the device: a bus access is set
         /// (<see cref="BusAccess.Current"/>) and the device has an individual address.
@@ -124,34 +112,6 @@ namespace Knx.Ets.Sdk.Project
                 return theKey != null && mItems.TryGetValue(theKey, out theItem) ? theItem : null;
             }
         }
-
-        /// <summary>The number of items.</summary>
-        public int Count => mItems.Count;
-
-        /// <summary>Stores bytes under a key, replacing the bytes of an existing item.</summary>
-        /// <param name="theKey">The key.</param>
-        /// <param name="theData">The bytes.</param>
-        /// <returns>The stored item.</returns>
-        public AddinDataItem Set(string theKey, byte[] theData)
-        {
-            if (theKey == null) throw new ArgumentNullException(nameof(theKey));
-            AddinDataItem theItem;
-            if (mItems.TryGetValue(theKey, out theItem))
-            {
-                theItem.Data = theData;
-            }
-            else
-            {
-                theItem = new AddinDataItem(theKey, theData);
-                mItems.Add(theKey, theItem);
-            }
-            return theItem;
-        }
-
-        /// <summary>Removes the item with the key.</summary>
-        /// <param name="theKey">The key.</param>
-        /// <returns>True when an item was removed.</returns>
-        public bool Remove(string theKey) => theKey != null && mItems.Remove(theKey);
 
         /// <inheritdoc/>
         public IEnumerator<AddinDataItem> GetEnumerator() => mItems.Values.GetEnumerator();
@@ -277,10 +237,6 @@ namespace Knx.Ets.Sdk.Project
 
         /// <summary>The number of blocks.</summary>
         public int Count => mItems.Count;
-
-        /// <summary>Whether a block has the name.</summary>
-        /// <param name="theName">The name.</param>
-        public bool Contains(string theName) => Find(theName) != null;
 
         /// <summary>Adds an empty block.</summary>
         /// <param name="theName">The block's name.</param>

@@ -67,16 +67,6 @@ namespace Stubs.Gateway
             }
         }
 
-        /// <summary>The physical gears of a line.</summary>
-        /// <param name="theChannel">The DALI line, 0-based.</param>
-        public IReadOnlyList<SimulatedGear> GetGears(int theChannel)
-        {
-            lock (mSync)
-            {
-                return LineOf(theChannel).Gears.ToList();
-            }
-        }
-
         /// <summary>The physical gear with the long address, or null.</summary>
         /// <param name="theChannel">The DALI line, 0-based.</param>
         /// <param name="theLongAddress">The long address.</param>
@@ -128,16 +118,6 @@ namespace Stubs.Gateway
                 var theNew = new SimulatedInput(theLongAddress, theInstanceTypes, theGtin);
                 theLine.Inputs.Add(theNew);
                 return theNew;
-            }
-        }
-
-        /// <summary>The physical input devices of a line.</summary>
-        /// <param name="theChannel">The DALI line, 0-based.</param>
-        public IReadOnlyList<SimulatedInput> GetInputs(int theChannel)
-        {
-            lock (mSync)
-            {
-                return LineOf(theChannel).Inputs.ToList();
             }
         }
 

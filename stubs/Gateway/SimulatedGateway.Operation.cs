@@ -18,7 +18,7 @@ namespace Stubs.Gateway
         {
             public const byte None = 0x00, NewInstallation = 0x01, PostInstallation = 0x02, Blink = 0x04,
                 SetGroupValue = 0x08, SetCalibrationValue = 0x09, SetAllEcg = 0x0A, SetEcgValue = 0x0B,
-                EasyReplacement = 0x13, ConverterTest = 0x14, ShortDurationTest = 0x15, LongDurationTest = 0x16,
+                EasyReplacement = 0x13, ConverterTest = 0x14, LongDurationTest = 0x16,
                 BatteryTest = 0x17, RemoveShortAdr = 0x1C, ConverterInhibit = 0x1D, PrepareRestore = 0x21,
                 MDNewInstallation = 0x30, MDPostInstallation = 0x31;
         }
@@ -88,7 +88,6 @@ namespace Stubs.Gateway
                     }
                     break;
                 case Cmd.ConverterTest:
-                case Cmd.ShortDurationTest:
                 case Cmd.LongDurationTest:
                 case Cmd.BatteryTest:
                     StartTest(theLine, theRequest[0], theParam1);
@@ -308,9 +307,8 @@ namespace Stubs.Gateway
                     theGear.LatchedTestFailures = (byte)((theGear.LatchedTestFailures & ~0x40) | (theFailures & 0x40));
                     theGear.FunctionTestDone = true;
                     break;
-                case Cmd.ShortDurationTest:
                 case Cmd.LongDurationTest:
-                    var theRequired = theTest == Cmd.LongDurationTest ? theGear.RatedDurationMinutes : Math.Max(1, theGear.RatedDurationMinutes / 4);
+                    var theRequired = theGear.RatedDurationMinutes;
                     var theAchievable = theGear.BatteryFailure ? 0 : theGear.RatedDurationMinutes * Math.Min((int)theGear.BatteryCharge, 100) / 100;
                     theDuration = (ushort)Math.Min(theRequired, theAchievable);
                     if (theGear.LampFailure) theFailures |= 0x08;
@@ -361,19 +359,6 @@ namespace Stubs.Gateway
             }
         }
 
-        /// <summary>Ends the inhibit state of all emergency gears of a line (as the inhibit time running out).</summary>
-        /// <param name="theChannel">The DALI line, 0-based.</param>
-        public void ReleaseInhibit(int theChannel)
-        {
-            lock (mSync)
-            {
-                foreach (var theGear in LineOf(theChannel).Gears)
-                {
-                    theGear.IsInhibited = false;
-                }
-            }
-        }
-
         /// <summary>The 219 entry of an emergency gear.</summary>
         private static byte[] ConverterStatusOf(SimulatedGear theGear, int theAddress)
         {
@@ -384,7 +369,6 @@ namespace Stubs.Gateway
                 case Cmd.BatteryTest:
                     theState = 7; theFlags = 0x10; theMode = 0x10; // FT_Running, FT_Manual
                     break;
-                case Cmd.ShortDurationTest:
                 case Cmd.LongDurationTest:
                     theState = 8; theFlags = 0x20; theMode = 0x20; // DT_Running, DT_Manual
                     break;
@@ -418,7 +402,7 @@ namespace Stubs.Gateway
         {
             if (theMd > 15) return;
             var theEntry = theLine[Pid.ConstLight].GetEntry(theMd + 1);
-            var theMeasured = (ushort)Math.Min(65535, theLevel * mCalibrationLuxPerLevel);
+            var theMeasured = (ushort)Math.Min(65535, theLevel * CalibrationLuxPerLevel);
             var theOffset = IsMaxSide(theEntry, theLevel) ? 5 : 0;
             theEntry[theOffset] = theLevel;
             theEntry[theOffset + 1] = (byte)(theMeasured >> 8);
@@ -439,34 +423,6 @@ namespace Stubs.Gateway
         }
 
         private static int MemoryKey(byte theInput, byte theBank, byte theAddress) => (theInput << 16) | (theBank << 8) | theAddress;
-
-        /// <summary>The value stored in an input's memory bank cell, or null when never written.</summary>
-        /// <param name="theChannel">The DALI line, 0-based.</param>
-        /// <param name="theInput">The input's index (MemoryBankCmd byte 6).</param>
-        /// <param name="theBank">The bank.</param>
-        /// <param name="theAddress">The cell.</param>
-        public byte? GetMemoryBankValue(int theChannel, byte theInput, byte theBank, byte theAddress)
-        {
-            lock (mSync)
-            {
-                byte theValue;
-                return LineOf(theChannel).MemoryBanks.TryGetValue(MemoryKey(theInput, theBank, theAddress), out theValue) ? theValue : (byte?)null;
-            }
-        }
-
-        /// <summary>Stores a value in an input's memory bank cell (as the device's own content).</summary>
-        /// <param name="theChannel">The DALI line, 0-based.</param>
-        /// <param name="theInput">The input's index.</param>
-        /// <param name="theBank">The bank.</param>
-        /// <param name="theAddress">The cell.</param>
-        /// <param name="theValue">The value.</param>
-        public void SetMemoryBankValue(int theChannel, byte theInput, byte theBank, byte theAddress, byte theValue)
-        {
-            lock (mSync)
-            {
-                LineOf(theChannel).MemoryBanks[MemoryKey(theInput, theBank, theAddress)] = theValue;
-            }
-        }
 
         #endregion
 

@@ -41,8 +41,8 @@
 //                 emMode 0x02 normal, 0x10 FT running, 0x20 DT running; emFailure = SimulatedGear.
 //                 EmergencyFailureBits; converterNum = short address.
 // 221 TestResult  (10 bytes, written when a test completes, entry = short address + 1):
-//                 [0] kind = the test's command code: 0x14 function, 0x15 short duration,
-//                     0x16 long duration, 0x17 battery; 0x00 = no result
+//                 [0] kind = the test's command code: 0x14 function, 0x16 duration,
+//                     0x17 battery; 0x00 = no result
 //                 [1] result: 0 passed, 1 failed
 //                 [2] failure bits of this test: 0x02 battery duration, 0x04 battery, 0x08 lamp,
 //                     0x40 function test failed, 0x80 duration test failed
@@ -82,9 +82,9 @@
 // (P1 group, P2 value) set the gears' KNX value (DALI level = 0 or max(minValue, value·254/255)) and the
 // groups' 208 values. Blink 0x04: P1 = 255 all; addr|0x40 gear; 0..15 group; with 0x80 stop (0x80 alone
 // stops everything, else gear and group of that number). RemoveShortAdr 0x1C (P1 addr): the gear
-// loses its address, the slot is emptied. ConverterInhibit 0x1D: all emergency gears inhibited (until
-// ReleaseInhibit). ConverterTest 0x14 / ShortDurationTest 0x15 / LongDurationTest 0x16 /
-// BatteryTest 0x17 (P1 addr, emergency gears only). SetCalibrationValue 0x09 (P1 md index, P2 level):
+// loses its address, the slot is emptied. ConverterInhibit 0x1D: all emergency gears inhibited.
+// ConverterTest 0x14 / LongDurationTest 0x16 / BatteryTest 0x17 (P1 addr, emergency gears only).
+// SetCalibrationValue 0x09 (P1 md index, P2 level):
 // stores the level and the measured brightness (level × CalibrationLuxPerLevel, lx·100) in 245; the
 // min side is chosen for a level below 128, the max side above 128 (128: min if the max side already
 // holds a higher level), a level equal to a stored side's level goes to that side.
@@ -119,6 +119,9 @@ namespace Stubs.Gateway
 
         /// <summary>The highest element count a property service carries (4 bits).</summary>
         public const int MaxElementCount = 15;
+
+        /// <summary>The brightness an MD measures per calibration level step, in lx·100 (2 lx).</summary>
+        private const ushort CalibrationLuxPerLevel = 200;
 
         /// <summary>Property ids used by the gateway.</summary>
         internal static class Pid
@@ -165,7 +168,6 @@ namespace Stubs.Gateway
         private volatile bool mIsAnswering = true;
         private volatile bool mHoldTests;
         private Func<DateTime> mClock = () => DateTime.Now;
-        private ushort mCalibrationLuxPerLevel = 200;
 
         #endregion
 
@@ -190,9 +192,6 @@ namespace Stubs.Gateway
 
         #region Properties
 
-        /// <summary>The number of DALI lines.</summary>
-        public int ChannelCount => mLines.Length;
-
         /// <summary>Whether the gateway answers on the bus (default true); false makes requests time out.</summary>
         public bool IsAnswering { get => mIsAnswering; set => mIsAnswering = value; }
 
@@ -208,17 +207,6 @@ namespace Stubs.Gateway
             get { lock (mSync) return mClock; }
             set { lock (mSync) mClock = value ?? (() => DateTime.Now); }
         }
-
-        /// <summary>The brightness an MD measures per calibration level step, in lx·100 (default 200 = 2 lx).</summary>
-        public ushort CalibrationLuxPerLevel
-        {
-            get { lock (mSync) return mCalibrationLuxPerLevel; }
-            set { lock (mSync) mCalibrationLuxPerLevel = value; }
-        }
-
-        /// <summary>The interface object index of a DALI line (7 + line).</summary>
-        /// <param name="theChannel">The line, 0-based.</param>
-        public static byte ObjectIndexOf(int theChannel) => (byte)(FirstChannelObjectIndex + theChannel);
 
         #endregion
 
@@ -242,12 +230,6 @@ namespace Stubs.Gateway
                 });
                 mDeviceObject[Pid.Firmware].SetEntry(1, new[] { theMajor, theMiddle, theLow });
             }
-        }
-
-        /// <summary>The packed 2-byte version answered on PID 25.</summary>
-        public byte[] FirmwarePacked
-        {
-            get { lock (mSync) return mDeviceObject[Pid.FirmwarePacked].GetEntry(1); }
         }
 
         #endregion
@@ -361,17 +343,6 @@ namespace Stubs.Gateway
                 if (theIndex < 1 || theIndex > theTable.Capacity) throw new ArgumentOutOfRangeException(nameof(theIndex));
                 if (theData == null || theData.Length != theTable.EntrySize) throw new ArgumentException("One entry of " + theTable.EntrySize + " bytes is needed.", nameof(theData));
                 theTable.Write(theIndex, 1, theData);
-            }
-        }
-
-        /// <summary>The number of valid entries of a table.</summary>
-        /// <param name="theChannel">The DALI line, 0-based.</param>
-        /// <param name="thePropertyId">The PID.</param>
-        public int GetValidCount(int theChannel, byte thePropertyId)
-        {
-            lock (mSync)
-            {
-                return TableOf(LineOf(theChannel), thePropertyId).ValidCount;
             }
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 
 using Color = System.Windows.Media.Color;
 
@@ -52,14 +51,6 @@ namespace WpfColorPicker.Base
 
             /// <summary>Chromaticity y, 0..1.</summary>
             public float Y2;
-
-            /// <summary>
-            /// For example "x=0.3127 y=0.3290 Y=1.0000".
-            /// </summary>
-            public override string ToString()
-            {
-                return string.Format(CultureInfo.InvariantCulture, "x={0:F4} y={1:F4} Y={2:F4}", X, Y2, Y1);
-            }
         }
 
         /// <summary>
@@ -75,14 +66,6 @@ namespace WpfColorPicker.Base
 
             /// <summary>Tristimulus Z.</summary>
             public float Z;
-
-            /// <summary>
-            /// For example "X=0.9505 Y=1.0000 Z=1.0890".
-            /// </summary>
-            public override string ToString()
-            {
-                return string.Format(CultureInfo.InvariantCulture, "X={0:F4} Y={1:F4} Z={2:F4}", X, Y, Z);
-            }
         }
 
         /// <summary>
@@ -101,14 +84,6 @@ namespace WpfColorPicker.Base
 
             /// <summary>White, 0..255.</summary>
             public byte W;
-
-            /// <summary>
-            /// For example "R=255 G=128 B=0 W=0".
-            /// </summary>
-            public override string ToString()
-            {
-                return string.Format(CultureInfo.InvariantCulture, "R={0} G={1} B={2} W={3}", R, G, B, W);
-            }
         }
 
         /// <summary>
@@ -131,14 +106,6 @@ namespace WpfColorPicker.Base
 
             /// <summary>White, 0..255.</summary>
             public byte W;
-
-            /// <summary>
-            /// For example "H=180&#176; S=50% V=100% W=0".
-            /// </summary>
-            public override string ToString()
-            {
-                return string.Format(CultureInfo.InvariantCulture, "H={0:F0}\u00B0 S={1:F0}% V={2:F0}% W={3}", H * 360.0, S * 100.0, B * 100.0, W);
-            }
         }
 
         #endregion

@@ -133,16 +133,6 @@ namespace WpfColorPicker.Base
         }
 
         /// <summary>
-        /// The colour as CIE XYZ tristimulus values, calculated from XY (X = x * Y1 / y,
-        /// Y = Y1, Z = (1 - x - y) * Y1 / y). These are not chromaticity coordinates: with Y1 = 1,
-        /// X and Z can exceed 1.
-        /// </summary>
-        public ColorSpaces.XYZ XYZ
-        {
-            get { return ColorSpaces.XyzConverter.FromYxy(mXY); }
-        }
-
-        /// <summary>
         /// The colour as red, green, blue and white. Setting it also sets HSV (with the same
         /// white) and XY.
         /// </summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using System.Windows.Input;
 
 using Media = System.Windows.Media;
@@ -147,7 +146,7 @@ namespace WpfColorPicker.Controls
         /// <param name="e"></param>
         private void val_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            ColorTemperaturePanel.HandleEntryKey(sender as TextBox, e, ApplyEntry);
+            ColorTemperaturePanel.HandleEntryKey(sender as TextBox, e);
         }
 
         /// <summary>
@@ -157,7 +156,7 @@ namespace WpfColorPicker.Controls
         /// <param name="e"></param>
         private void val_LostFocus(object sender, RoutedEventArgs e)
         {
-            ApplyEntry(sender as TextBox);
+            ColorTemperaturePanel.ApplyEntry(sender as TextBox);
         }
 
         #endregion
@@ -278,35 +277,6 @@ namespace WpfColorPicker.Controls
         #endregion
 
         #region Internal
-
-        /// <summary>
-        /// Moves the slider in the box's Tag to the number in the box, clamped to the slider
-        /// range, and rewrites the box. Text that is not a number is replaced by the current
-        /// value.
-        /// </summary>
-        private void ApplyEntry(TextBox theBox)
-        {
-            Slider lSlider = theBox?.Tag as Slider;
-
-            if (lSlider == null)
-            {
-                return;
-            }
-
-            if (double.TryParse(theBox.Text, System.Globalization.NumberStyles.Float,
-                                System.Globalization.NumberFormatInfo.InvariantInfo, out double lNum))
-            {
-                lNum = Math.Min(Math.Max(Math.Round(lNum), lSlider.Minimum), lSlider.Maximum);
-                if (lSlider.Value != lNum)
-                {
-                    lSlider.Value = lNum;
-                }
-            }
-
-            // The one-way binding only refreshes the box when the slider value changes.
-            BindingExpression lBinding = theBox.GetBindingExpression(TextBox.TextProperty);
-            lBinding?.UpdateTarget();
-        }
 
         private void UpdateRgbSliders()
         {

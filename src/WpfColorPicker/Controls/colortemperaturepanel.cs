@@ -30,6 +30,9 @@ namespace WpfColorPicker.Controls
 
             InitializeComponent();
 
+            // The entry box finds the slider it drives through Tag, as in the RGBW panel.
+            valT.Tag = sliderT;
+
             sliderT.Value = DEFAULT_KELVIN;
             mTemperature = DEFAULT_KELVIN;
             mIgnoreEvents = false;
@@ -61,7 +64,7 @@ namespace WpfColorPicker.Controls
         /// <param name="e"></param>
         private void val_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            HandleEntryKey(sender as TextBox, e, ApplyEntry);
+            HandleEntryKey(sender as TextBox, e);
         }
 
         /// <summary>
@@ -70,14 +73,13 @@ namespace WpfColorPicker.Controls
         /// </summary>
         /// <param name="theBox">The entry box.</param>
         /// <param name="theEvent">The key event.</param>
-        /// <param name="theApply">Applies the box's number.</param>
-        internal static void HandleEntryKey(TextBox theBox, KeyEventArgs theEvent, Action<TextBox> theApply)
+        internal static void HandleEntryKey(TextBox theBox, KeyEventArgs theEvent)
         {
             if (theBox != null && Keyboard.Modifiers == ModifierKeys.None)
             {
                 if (theEvent.Key == Key.Enter || theEvent.Key == Key.Return)
                 {
-                    theApply(theBox);
+                    ApplyEntry(theBox);
                     theBox.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
                     theEvent.Handled = true;
                 }
@@ -87,6 +89,36 @@ namespace WpfColorPicker.Controls
                                        ((theEvent.Key < Key.NumPad0) || (theEvent.Key > Key.NumPad9));
                 }
             }
+        }
+
+        /// <summary>
+        /// Moves the slider in the box's Tag to the number in the box, clamped to the slider
+        /// range, and rewrites the box. Text that is not a number is replaced by the current
+        /// value.
+        /// </summary>
+        /// <param name="theBox">The entry box.</param>
+        internal static void ApplyEntry(TextBox theBox)
+        {
+            Slider lSlider = theBox?.Tag as Slider;
+
+            if (lSlider == null)
+            {
+                return;
+            }
+
+            if (double.TryParse(theBox.Text, System.Globalization.NumberStyles.Float,
+                                System.Globalization.NumberFormatInfo.InvariantInfo, out double lNum))
+            {
+                lNum = Math.Min(Math.Max(Math.Round(lNum), lSlider.Minimum), lSlider.Maximum);
+                if (lSlider.Value != lNum)
+                {
+                    lSlider.Value = lNum;
+                }
+            }
+
+            // The one-way binding only refreshes the box when the slider value changes.
+            BindingExpression lBinding = theBox.GetBindingExpression(TextBox.TextProperty);
+            lBinding?.UpdateTarget();
         }
 
         /// <summary>
@@ -165,32 +197,6 @@ namespace WpfColorPicker.Controls
         #endregion
 
         #region Internal
-
-        /// <summary>
-        /// Moves the slider to the number in the box, clamped to the slider range, and rewrites
-        /// the box. Text that is not a number is replaced by the current value.
-        /// </summary>
-        private void ApplyEntry(TextBox theBox)
-        {
-            if (theBox == null)
-            {
-                return;
-            }
-
-            if (double.TryParse(theBox.Text, System.Globalization.NumberStyles.Float,
-                                System.Globalization.NumberFormatInfo.InvariantInfo, out double lNum))
-            {
-                lNum = Math.Min(Math.Max(Math.Round(lNum), sliderT.Minimum), sliderT.Maximum);
-                if (sliderT.Value != lNum)
-                {
-                    sliderT.Value = lNum;
-                }
-            }
-
-            // The one-way binding only refreshes the box when the slider value changes.
-            BindingExpression lBinding = theBox.GetBindingExpression(TextBox.TextProperty);
-            lBinding?.UpdateTarget();
-        }
 
         private void UpdatePreview()
         {

@@ -91,23 +91,7 @@ namespace Dalie64.DcaApp.Effects
                 Mode = theMode;
             }
 
-            // The step collection is bound to the UI, so it is rebuilt on the UI thread.
-            UIAction.DoInvoke(new Action(() =>
-            {
-                Steps.Clear();
-                foreach (XmlNode theNode in element.ChildNodes)
-                {
-                    if (theNode.Name == typeof(EffectStep).Name)
-                    {
-                        var theStep = new EffectStep();
-                        theStep.InitWithXml(theDevice, (XmlElement)theNode);
-                        if (theStep.Item != null)
-                        {
-                            Steps.Add(theStep);
-                        }
-                    }
-                }
-            }));
+            LoadSteps(theDevice, element, false);
         }
 
         /// <summary>
@@ -117,7 +101,16 @@ namespace Dalie64.DcaApp.Effects
         internal void InitWithOldXml(DeviceWrapper theDevice, XmlElement element)
         {
             base.InitWithXml(theDevice, element);
+            LoadSteps(theDevice, element, true);
+        }
 
+        /// <summary>
+        /// Rebuilds the steps from the element's EffectStep children, dropping those whose target
+        /// cannot be resolved; in the old snapshot a pause step gives its time to the step before it.
+        /// </summary>
+        private void LoadSteps(DeviceWrapper theDevice, XmlElement element, bool isOld)
+        {
+            // The step collection is bound to the UI, so it is rebuilt on the UI thread.
             UIAction.DoInvoke(new Action(() =>
             {
                 Steps.Clear();
@@ -126,12 +119,19 @@ namespace Dalie64.DcaApp.Effects
                     if (theNode.Name == typeof(EffectStep).Name)
                     {
                         var theStep = new EffectStep();
-                        theStep.InitWithOldXml(theDevice, (XmlElement)theNode);
+                        if (isOld)
+                        {
+                            theStep.InitWithOldXml(theDevice, (XmlElement)theNode);
+                        }
+                        else
+                        {
+                            theStep.InitWithXml(theDevice, (XmlElement)theNode);
+                        }
                         if (theStep.Item != null)
                         {
                             Steps.Add(theStep);
                         }
-                        else if ((Steps.Count > 0) && ((XmlElement)theNode).GetAttribute("itemtype").EndsWith("Delay"))
+                        else if (isOld && (Steps.Count > 0) && ((XmlElement)theNode).GetAttribute("itemtype").EndsWith("Delay"))
                         {
                             Steps[Steps.Count - 1].Delay = theStep.Delay;
                         }

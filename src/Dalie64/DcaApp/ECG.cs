@@ -86,7 +86,7 @@ namespace Dalie64.DcaApp
                 if (parameter == null || !parameter.IsActive)
                     return ColorValueType.None;
 
-                // Unknown values, NONE included, give NoColor. This differs from None, which means
+                // Unknown values, NoColor included, give NoColor. This differs from None, which means
                 // the parameter is missing or inactive.
                 switch (Convert.ToUInt32(parameter.Value))
                 {
@@ -120,7 +120,7 @@ namespace Dalie64.DcaApp
             }
             private set
             {
-                // Values above MAX are ignored. DefaultColorType is notified as well, because its
+                // Values above ColorHSVW are ignored. DefaultColorType is notified as well, because its
                 // display depends on the colour setting.
                 if (value != mEtsColorSetting && value <= ETSParameters.EtsColorType.ColorHSVW)
                 {
@@ -903,7 +903,7 @@ namespace Dalie64.DcaApp
                 ParameterInstanceRef theParameter = ETSParameter[ETSParameters.NORM_PARAM_CCT];
                 if (theParameter != null)
                 {
-                    // Only types in the range (NONE, MAX] reach the ETS parameter. Any other value
+                    // Only types in the range (NoColor, ColorHSVW] reach the ETS parameter. Any other value
                     // writes 0.
                     if (theColorType > ETSParameters.EtsColorType.NoColor && theColorType <= ETSParameters.EtsColorType.ColorHSVW)
                         theParameter.Value = (int)theColorType;
@@ -915,7 +915,7 @@ namespace Dalie64.DcaApp
             {
                 mIgnoreParameterChanging = false;
                 // Runs after the guard is cleared, so the cached setting is updated even when the
-                // CCT parameter is missing. The setter rejects values above MAX and keeps the
+                // CCT parameter is missing. The setter rejects values above ColorHSVW and keeps the
                 // previous setting.
                 EtsColorSetting = theColorType;
             }

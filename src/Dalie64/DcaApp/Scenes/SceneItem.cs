@@ -389,7 +389,7 @@ namespace Dalie64.DcaApp.Scenes
             theElem.Attributes.Append(theAttrib);
 
             // Colour is saved only for types from ColorTemperature upward, excluding None;
-            // ColorMode and NoColor items save no colour.
+            // NoColor items save no colour.
             if (mColorValue.CurrentType != ColorValueType.None && mColorValue.CurrentType >= ColorValueType.ColorTemperature)
             {
                 theAttrib = doc.CreateAttribute("color-type");
@@ -597,7 +597,7 @@ namespace Dalie64.DcaApp.Scenes
                         var theCurrentType = mColorValue.CurrentType;
                         mColorValue.CurrentType = theIColorItem.DefaultColorType;
 
-                        // When the target's default becomes ColorMode, the colour is cleared. If a
+                        // When the target's default becomes NoColor, the colour is cleared. If a
                         // real colour was set before, the flags are reset too, which drops
                         // KeepValue, KeepColor and the alternate colour.
                         if (mColorValue.CurrentType == ColorValueType.NoColor)

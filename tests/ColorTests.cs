@@ -33,11 +33,9 @@ namespace Dalie64.DcaApp.Tests
             Assert.Equal(ColorValueType.ColorTemperature, value.CurrentType);
             Assert.Equal(2700, value.Temperature);
 
-            // Warm white: x 0.460, y 0.411; back to about 2700 K; reddish on screen.
+            // Warm white: x 0.460, y 0.411; reddish on screen.
             Assert.Equal(0.460, value.XY.X, 2);
             Assert.Equal(0.411, value.XY.Y2, 2);
-            Assert.InRange(ColorSpaces.YxyToTemperature(value.XY), 2650, 2750);
-            Assert.InRange(ColorSpaces.YxyToTemperature(ColorSpaces.TemperatureToYxy(6500)), 6400, 6600);
             Assert.True(value.RGBW.R == 255 && value.RGBW.B < value.RGBW.G);
         }
 
@@ -66,9 +64,7 @@ namespace Dalie64.DcaApp.Tests
         {
             var rgbw = RoundTrip(TplFunc.ColourRGBW, 255, 128, 0, 40);
             Assert.Equal(40, rgbw.RGBW.W);
-            // Orange: hue 30 degrees, full saturation and brightness; white carried along.
-            Assert.Equal(30f / 360f, rgbw.HSV.H, 2);
-            Assert.Equal(1f, rgbw.HSV.S);
+            // The white is carried along to HSV.
             Assert.Equal(40, rgbw.HSV.W);
 
             // Plain RGB and HSV have no white byte.

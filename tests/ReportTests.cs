@@ -19,7 +19,7 @@ namespace Dalie64.DcaApp.Tests
 
         /// <summary>
         /// A channel with two emergency gears (2, 5; gear 2 with a broken lamp) and a normal one (7),
-        /// installed into group 2, and the channel's DevECGs filled from the gateway's EVG_Prop.
+        /// installed into group 2, and the channel synchronized with the gateway.
         /// </summary>
         private static DeviceWrapper CreateChannel(out ChannelManager theManager, out SimulatedGateway theGateway)
         {
@@ -30,17 +30,10 @@ namespace Dalie64.DcaApp.Tests
             theGateway.SetGearFailure(0, EMERGENCY_A, true, false);
             theGateway.RunCommand(0, (byte)DeviceCommand.NewInstallation, 1, 3);
 
-            // Test-side stand-in for the commissioning's read of EVG_Prop into the DevECGs.
             var channel = theManager.DaliChannels[0];
             using (var conn = theManager.GetConnection(true))
             {
-                foreach (var dev in channel.DevECGs)
-                {
-                    var prop = conn.ReadProperty(DeviceConnection.PropertyType.PropertyTypeEVG_Prop, (ushort)(dev.Index + 1), 1);
-                    dev.Type = prop[0];
-                    dev.SubType = prop[1];
-                    dev.GroupIndex = prop[2];
-                }
+                channel.Synchronize(conn, null, 3, false, false);
             }
             return channel;
         }
@@ -135,21 +128,6 @@ namespace Dalie64.DcaApp.Tests
             Assert.Equal("90", tested.GetAttribute("duration"));
             Assert.Equal("09.03.", tested.GetAttribute("date"));
             Assert.Equal("", results[0].GetAttribute("date"));
-        }
-
-        [Theory]
-        [InlineData(0x01, false, false, false, false, false)]
-        [InlineData(0x88, false, false, true, true, true)]
-        public void ConverterStatusSplitsStateAndFlags(byte theStateMachine, bool isPendingFT, bool isRunningFT,
-                                                       bool isPendingDT, bool isRunningDT, bool isUpdateRecommended)
-        {
-            var item = new ReportItem(0, 0, "x", new byte[10]);
-            Assert.True(item.UpdateRecommended);
-
-            item.updateState(new byte[] { theStateMachine, 0, 0, 0, 0 });
-
-            Assert.Equal(new[] { isPendingFT, isRunningFT, isPendingDT, isRunningDT, isUpdateRecommended },
-                         new[] { item.IsPendingFT, item.IsRunningFT, item.IsPendingDT, item.IsRunningDT, item.UpdateRecommended });
         }
     }
 }

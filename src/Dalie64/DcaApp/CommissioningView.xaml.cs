@@ -1438,11 +1438,19 @@ namespace Dalie64.DcaApp
 
         /// <summary>
         /// Shared by every background action. It re-enables the view that was disabled when the
-        /// action started.
+        /// action started, and shows through the task's indicator an error that the action let
+        /// out (commissioning lets out the errors of the connection and of the gateway).
         /// </summary>
         private void BackgroundWork_Completed(object sender, RunWorkerCompletedEventArgs e)
         {
             IsEnabled = true;
+            if (e.Error != null)
+            {
+                (sender as IProgressIndicator).ShowMessageBox(e.Error.Message,
+                                                              XmlLangDictionary.Get("DIALOG_CAPTION_ERROR", "Error"),
+                                                              MessageBoxButton.OK,
+                                                              MessageBoxImage.Error);
+            }
         }
 
         void StartCommissioning(object sender, System.ComponentModel.DoWorkEventArgs e)

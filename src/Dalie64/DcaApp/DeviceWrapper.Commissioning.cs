@@ -36,7 +36,9 @@ namespace Dalie64.DcaApp
         /// <summary>
         /// Reads the gateway's gears (EVG_Prop, EVG_Static, GTIN) into DevECGs and links the ECG slots
         /// to the gears the gateway has assigned to them. A linked gear takes the group that its ECG
-        /// slot has in ETS; a dummy gear stays where the gateway has no gear.
+        /// slot has in ETS; a dummy gear stays where the gateway has no gear. Reads the gateway's
+        /// inputs (input table) into DevInputs and their instances (instance table) into the device
+        /// instances, each linked to the ETS input that the gateway names for it.
         /// </summary>
         /// <param name="theConnection">The open connection.</param>
         /// <param name="theIndicator">Shows the progress, or null.</param>
@@ -54,6 +56,8 @@ namespace Dalie64.DcaApp
             var statics = Entries(ReadTable(theConnection, PropertyType.PropertyTypeEVG_Static, DevECG.MAX_ECG_COUNT), PropertyType.PropertyTypeEVG_Static);
             indicator?.ShowProgress(60, text);
             var gtins = Entries(ReadTable(theConnection, PropertyType.PropertyTypeGTIN, DevECG.MAX_ECG_COUNT), PropertyType.PropertyTypeGTIN);
+            var inputs = Entries(ReadVariableTable(theConnection, PropertyType.PropertyTypeInputTable), PropertyType.PropertyTypeInputTable);
+            var instances = Entries(ReadVariableTable(theConnection, PropertyType.PropertyTypeInstanceTable), PropertyType.PropertyTypeInstanceTable);
             indicator?.ShowProgress(90, text);
 
             foreach (var ecg in ECGs.Where(e => e.DeviceEcg != null))
@@ -92,6 +96,25 @@ namespace Dalie64.DcaApp
             foreach (var ecg in ECGs.Where(e => e.DeviceEcg == null && e.StateFlag == ControllerItem.CommissioningFlag.Assigned))
             {
                 ecg.StateFlag = ecg.Group != null ? ControllerItem.CommissioningFlag.PlanAssign : ControllerItem.CommissioningFlag.NotAssigned;
+            }
+
+            for (int i = 0; i < DevInputs.Length; i++)
+            {
+                if (i < inputs.Count)
+                {
+                    DevInputs[i].AssignProperty(inputs[i].ToStructure<DevInputProp>());
+                }
+                else
+                {
+                    DevInputs[i].Init();
+                }
+            }
+            for (int i = 0; i < instances.Count; i++)
+            {
+                // ETS index: bits 0-2 the controller type, bits 3-7 its index (see EtsInstance.EtsIndex).
+                var prop = instances[i].ToStructure<DevInstanceProp>();
+                var etsInput = EtsInputInstanceOf(prop.EtsIndex & 0x07, prop.EtsIndex >> 3, prop.EtsDetail, out _);
+                DevInstance(i).UpdateInstance(prop.ShortAdr, prop.InstType, prop.InstNumber, prop.Resolution, etsInput);
             }
             RefreshDeviceEcgs();
             indicator?.ShowProgress(100, text);
@@ -181,9 +204,9 @@ namespace Dalie64.DcaApp
 
         #region Restore and easy replace
         /// <summary>
-        /// Writes the stored gears and their assignment back to the gateway (EVG_Prop, EVG_Static,
-        /// EVG_Status, GTIN, commissioning sync) after the gateway has prepared for it. Does nothing
-        /// when the channel has no stored data.
+        /// Writes the stored channel back to the gateway after the gateway has prepared for it:
+        /// everything that Upload writes, then the GTINs and the commissioning sync table. Does
+        /// nothing when the channel has no stored data.
         /// </summary>
         /// <param name="theIndicator">Shows the progress and errors, or null.</param>
         public void Restore(IProgressIndicator theIndicator)
@@ -201,7 +224,7 @@ namespace Dalie64.DcaApp
                     {
                         throw new DcaException(DcaException.Kind.NoResponse, XmlLangDictionary.Get("ERR_RESTORE_REFUSED", "The device did not prepare the restore."));
                     }
-                    WriteGearTables(conn);
+                    Upload(conn, theIndicator);
                     // GTIN: 6 bytes big-endian.
                     WriteTable(conn, PropertyType.PropertyTypeGTIN, DevECGs.SelectMany(g => Enumerable.Range(0, 6).Select(b => (byte)(g.GTIN >> ((5 - b) * 8)))));
                     WriteTable(conn, PropertyType.PropertyTypeComissionSync, DevECGs.SelectMany(g => g.ToSyncProperty().ToByteArray()));

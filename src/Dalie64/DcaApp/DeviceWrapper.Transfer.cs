@@ -43,7 +43,9 @@ namespace Dalie64.DcaApp
         public void Upload(DeviceConnection theConnection, IProgressIndicator theIndicator)
         {
             theIndicator?.ShowProgress(0, XmlLangDictionary.Get("PROGRESS_UPLOAD_ECGS", "Writing control gears..."));
-            WriteGearTables(theConnection);
+            WriteTable(theConnection, PropertyType.PropertyTypeEVG_Prop, DevECGs.SelectMany(ecg => ecg.ToPropertyBytes()));
+            WriteTable(theConnection, PropertyType.PropertyTypeEVG_Static, DevECGs.SelectMany(ecg => Utils.ToByteArray(ecg.ToStaticProperty())));
+            WriteTable(theConnection, PropertyType.PropertyTypeEVG_Status, DevECGs.SelectMany(ecg => Utils.ToByteArray(ecg.ToStatusProperty())));
 
             theIndicator?.ShowProgress(20, XmlLangDictionary.Get("PROGRESS_UPLOAD_NAMES", "Writing names..."));
             WriteEcgNames(theConnection, null);
@@ -71,16 +73,6 @@ namespace Dalie64.DcaApp
             UploadInputs(theConnection);
 
             theIndicator?.ShowProgress(100, null);
-        }
-
-        /// <summary>
-        /// Writes the gears' EVG_Prop, EVG_Static and EVG_Status entries (upload and restore).
-        /// </summary>
-        private void WriteGearTables(DeviceConnection theConnection)
-        {
-            WriteTable(theConnection, PropertyType.PropertyTypeEVG_Prop, DevECGs.SelectMany(ecg => ecg.ToPropertyBytes()));
-            WriteTable(theConnection, PropertyType.PropertyTypeEVG_Static, DevECGs.SelectMany(ecg => Utils.ToByteArray(ecg.ToStaticProperty())));
-            WriteTable(theConnection, PropertyType.PropertyTypeEVG_Status, DevECGs.SelectMany(ecg => Utils.ToByteArray(ecg.ToStatusProperty())));
         }
 
         /// <summary>

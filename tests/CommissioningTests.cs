@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Dalie64.DcaApp.Scenes;
 using Stubs.Gateway;
 using Xunit;
 using static Dalie64.DcaApp.ETSParameters;
@@ -145,6 +146,34 @@ namespace Dalie64.DcaApp.Tests
         }
 
         [Fact]
+        public void SynchronizeReadsTheGatewaysInputsWhichUploadWritesBack()
+        {
+            mGateway.AddInput(0, 0x400000, new byte[] { 3, 4 }, 4012345000073);
+            mGateway.AddInput(0, 0x400001, new byte[] { 1 }, 4012345000080);
+            var inputEntry = mGateway.GetEntry(0, 230, 2);
+            var instanceEntry = mGateway.GetEntry(0, 231, 3);
+
+            NewInstall(0, 0);
+
+            var sensor = mChannel.DevInputs[0];
+            var button = mChannel.DevInputs[1];
+            Assert.Equal(new[] { 0x400000, 2, 0 }, new[] { (int)sensor.LongAddress, sensor.NumberOfInstances, sensor.StartIndex });
+            Assert.Equal(new[] { 0x400001, 1, 2 }, new[] { (int)button.LongAddress, button.NumberOfInstances, button.StartIndex });
+            Assert.Equal(DevInputInstance.InstanceEnumType.BrightnessSensor, sensor[1].InstanceType);
+            Assert.Equal(new[] { 1, 0 }, new int[] { button[0].ShortAddress, button[0].InstanceNumber });
+            Assert.False(mChannel.DevInputs[2].HasInstances);
+
+            Run(conn =>
+            {
+                mChannel.Upload(conn, null);
+                Assert.Equal(2, conn.ReadPropertyTableSize(DeviceConnection.PropertyType.PropertyTypeInputTable));
+                Assert.Equal(3, conn.ReadPropertyTableSize(DeviceConnection.PropertyType.PropertyTypeInstanceTable));
+            });
+            Assert.Equal(inputEntry, mGateway.GetEntry(0, 230, 2));
+            Assert.Equal(instanceEntry, mGateway.GetEntry(0, 231, 3));
+        }
+
+        [Fact]
         public void CommissioningWritesSlotsGroupsAndDummiesToTheGateway()
         {
             NewInstall(0, 0);
@@ -163,12 +192,24 @@ namespace Dalie64.DcaApp.Tests
         }
 
         [Fact]
+        public void CommissioningLetsTheGatewaysSilenceOutToTheView()
+        {
+            // As StartCommissioning runs it; BackgroundWork_Completed shows the error through the
+            // indicator (WPF, which doesn't run under Mono).
+            var error = Assert.Throws<DcaException>(() => Run(conn =>
+            {
+                mGateway.IsAnswering = false;
+                mChannel.Commissioning(conn, null, false);
+            }));
+            Assert.Equal(DcaException.Kind.NoResponse, error.Reason);
+        }
+
+        [Fact]
         public void StatusReadsGearsGroupsFailuresAndInputs()
         {
             NewInstall(0, 3);
-            mGateway.AddInput(0, 0x400000, new byte[] { 0, 1 }, 4012345000073);
-            mGateway.RunCommand(0, (byte)DeviceCommand.MDNewInstallation, 0, 0);
-            mGateway.SetEntry(0, 233, 2, new byte[] { 0x01, 0x2C, 0x01, 0, 0 });
+            mGateway.AddInput(0, 0x400000, new byte[] { 0, 1 }, 4012345000073).InstanceValues[1] = 300;
+            mGateway.AddInput(0, 0x400001, new byte[] { 3 }, 4012345000080).IsAnswering = false;
             mGateway.RunCommand(0, (byte)DeviceCommand.SetAllEcg, 255, 0);
             mGateway.AdvanceRunTime(TimeSpan.FromHours(5));
             mGateway.SetGearFailure(0, LED, true, false);
@@ -186,7 +227,7 @@ namespace Dalie64.DcaApp.Tests
             Assert.Equal(100, group.Value);
             Assert.Equal("5", group.OperationHours);
             Assert.Equal(new[] { "3 (1)", "3 (1)", "1 (0)" }, new[] { group.LampInfo, group.EcgInfo, group.ConverterInfo });
-            Assert.Equal(new[] { 1, 300 }, new[] { (int)mChannel.DevInstance(1).Error, mChannel.DevInstance(1).Status });
+            Assert.Equal(new[] { 0, 300, 1 }, new[] { (int)mChannel.DevInstance(1).Error, mChannel.DevInstance(1).Status, (int)mChannel.DevInstance(2).Error });
         }
 
         [Fact]
@@ -194,6 +235,9 @@ namespace Dalie64.DcaApp.Tests
         {
             NewInstall(0, 0);
             Assign(4, 2, 2);
+            // Names and scenes that the gateway has never held, as on a replaced gateway.
+            mChannel.Groups[2].Description = "Office";
+            mChannel.Scenes[1].Items.Add(new SceneItem { Item = mChannel.Groups[2], ItemValue = ItemValueEnum.Percent50 });
 
             mChannel.Restore(null);
             Assert.Equal(new byte[] { 1, 0, 0x20, 0xFF }, mGateway.GetEntry(0, 203, 3));
@@ -205,6 +249,14 @@ namespace Dalie64.DcaApp.Tests
             Assert.Equal(new byte[] { 0x10, 0x00, 0x03 }, mGateway.GetEntry(0, 204, 3).Take(3).ToArray());
             Assert.Equal(new byte[] { 4, 2 }, mGateway.GetEntry(0, 224, 3));
             Assert.Equal(4012345000011UL, Utils.ToUInt64(mGateway.GetEntry(0, 237, 1), 0, 6));
+            var fresh = new DeviceWrapper(mManager, 0);
+            Run(conn =>
+            {
+                fresh.ReadGroupNames(conn, null);
+                fresh.ReadScenes(conn, null, true);
+            });
+            Assert.Equal("Office", fresh.Groups[2].Description);
+            Assert.Same(fresh.Groups[2], fresh.Scenes[1].Items.Single().Item);
         }
 
         [Fact]

@@ -31,6 +31,8 @@ namespace EtsHost
             gateway.AddGear(0, 0xFF, 6, 0, 0x123402, 4012345000001UL);
             gateway.AddGear(0, 0xFF, 8, 0, 0x123403, 4012345000002UL, 1, 2700, 6500);
             gateway.AddGear(0, 0xFF, 1, 0, 0x123404, 4012345000003UL, 1, 0, 0, true);
+            // A DALI motion/brightness sensor: a synchronize brings it into the model (Input settings).
+            gateway.AddInput(0, 0x123501, new byte[] { 3, 4 }, 4012345000004UL);
             var bus = new SimulatedBus();
             bus.Add(Address, gateway);
             BusAccess.Current = bus;

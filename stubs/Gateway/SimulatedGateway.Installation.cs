@@ -1,6 +1,6 @@
 // STAND-IN for the DALI gateway device, not the real thing: the physical gear and input lists of the
 // simulated gateway and the installation commands (new/post installation, easy replacement, removal
-// of short addresses, input installation). Conventions: see SimulatedGateway.cs.
+// of short addresses). Conventions: see SimulatedGateway.cs.
 
 using System;
 using System.Collections.Generic;
@@ -108,7 +108,11 @@ namespace Stubs.Gateway
             }
         }
 
-        /// <summary>Adds a physical input device (not addressed) to a DALI line.</summary>
+        /// <summary>
+        /// Adds a physical input device to a DALI line, installed there as the gateway keeps its inputs:
+        /// the lowest short address that no input of the line has, an entry appended to 230, its
+        /// instances appended to 231, its GTIN in 237 entry 65 + short address.
+        /// </summary>
         /// <param name="theChannel">The DALI line, 0-based.</param>
         /// <param name="theLongAddress">The 24-bit random address (unique among the line's inputs).</param>
         /// <param name="theInstanceTypes">One type per instance (0 generic, 1 push button, 2 value, 3 motion, 4 brightness).</param>
@@ -125,8 +129,28 @@ namespace Stubs.Gateway
                 {
                     throw new ArgumentException("An input with this long address exists already.", nameof(theLongAddress));
                 }
-                var theNew = new SimulatedInput(theLongAddress, theInstanceTypes, theGtin);
+                var theInputTable = theLine[Pid.InputTable];
+                var theInstances = theLine[Pid.InstanceTable];
+                var theAddress = FreeAddress(new HashSet<int>(theLine.Inputs.Select(theInput => (int)theInput.ShortAddress)));
+                var theStart = theInstances.ValidCount;
+                if (theAddress < 0 || theInputTable.ValidCount >= theInputTable.Capacity || theStart + theInstanceTypes.Length > theInstances.Capacity)
+                {
+                    throw new InvalidOperationException("The line has no room for another input.");
+                }
+                var theNew = new SimulatedInput(theLongAddress, theInstanceTypes, theGtin) { ShortAddress = (byte)theAddress };
                 theLine.Inputs.Add(theNew);
+                theInputTable.Write(theInputTable.ValidCount + 1, 1, new[]
+                {
+                    (byte)(theLongAddress >> 16), (byte)(theLongAddress >> 8), (byte)theLongAddress,
+                    (byte)theInstanceTypes.Length, (byte)theStart, (byte)(theStart >> 8)
+                });
+                for (var i = 0; i < theInstanceTypes.Length; i++)
+                {
+                    var theType = theInstanceTypes[i];
+                    var theResolution = theType == 1 ? (byte)1 : theType == 3 ? (byte)2 : theType == 4 ? (byte)16 : (byte)8;
+                    theInstances.Write(theStart + i + 1, 1, new byte[] { (byte)theAddress, theType, (byte)i, theResolution, 0xFF, 0, 0, 0 });
+                }
+                theLine[Pid.Gtin].SetEntry(65 + theAddress, GtinBytes(theGtin));
                 return theNew;
             }
         }
@@ -391,79 +415,6 @@ namespace Stubs.Gateway
                 ClearSlot(theLine, i);
                 theLine[Pid.ComissionSync].SetEntry(i + 1, new byte[] { 0xFF, 0xFF });
             }
-        }
-
-        /// <summary>
-        /// MDNewInstallation (isNew) / MDPostInstallation: addresses the answering inputs and enters them
-        /// into 230-233 and 237 (65..128). New: all tables rebuilt, answer P1 = inputs, P2 = instances.
-        /// Post: inputs not in 230 yet are appended, answer P1 = 0, P2 = inputs found.
-        /// </summary>
-        private void InputInstallation(Line theLine, bool isNew, out byte theP1, out byte theP2)
-        {
-            var theInputTable = theLine[Pid.InputTable];
-            var theInstances = theLine[Pid.InstanceTable];
-            var theAnswering = theLine.Inputs.Where(theInput => theInput.IsAnswering).OrderBy(theInput => theInput.LongAddress).ToList();
-            var theKnown = new HashSet<uint>();
-            var theUsed = new HashSet<int>();
-            if (isNew)
-            {
-                theInputTable.SetValidCount(0);
-                theInstances.SetValidCount(0);
-                theLine[Pid.InputCommissioning].SetValidCount(0);
-                theLine[Pid.InputStatus].SetValidCount(0);
-                for (var i = 65; i <= 128; i++)
-                {
-                    theLine[Pid.Gtin].SetEntry(i, new byte[6]);
-                }
-                foreach (var theInput in theAnswering)
-                {
-                    theInput.ShortAddress = 0xFF;
-                }
-            }
-            else
-            {
-                for (var i = 1; i <= theInputTable.ValidCount; i++)
-                {
-                    var theEntry = theInputTable.GetEntry(i);
-                    theKnown.Add((uint)((theEntry[0] << 16) | (theEntry[1] << 8) | theEntry[2]));
-                }
-                foreach (var theInput in theLine.Inputs.Where(theInput => theInput.ShortAddress < 64))
-                {
-                    theUsed.Add(theInput.ShortAddress);
-                }
-            }
-
-            int theFound = 0, theInstanceCount = 0;
-            foreach (var theInput in theAnswering.Where(theInput => !theKnown.Contains(theInput.LongAddress)))
-            {
-                var theAddress = theInput.ShortAddress < 64 ? theInput.ShortAddress : FreeAddress(theUsed);
-                var theStart = theInstances.ValidCount;
-                if (theAddress < 0 || theInputTable.ValidCount >= theInputTable.Capacity ||
-                    theStart + theInput.InstanceTypes.Length > theInstances.Capacity)
-                {
-                    break;
-                }
-                theInput.ShortAddress = (byte)theAddress;
-                theUsed.Add(theAddress);
-                theInputTable.Write(theInputTable.ValidCount + 1, 1, new[]
-                {
-                    (byte)(theInput.LongAddress >> 16), (byte)(theInput.LongAddress >> 8), (byte)theInput.LongAddress,
-                    (byte)theInput.InstanceTypes.Length, (byte)theStart, (byte)(theStart >> 8)
-                });
-                for (var i = 0; i < theInput.InstanceTypes.Length; i++)
-                {
-                    var theType = theInput.InstanceTypes[i];
-                    var theResolution = theType == 1 ? (byte)1 : theType == 3 ? (byte)2 : theType == 4 ? (byte)16 : (byte)8;
-                    theInstances.Write(theStart + i + 1, 1, new byte[] { (byte)theAddress, theType, (byte)i, theResolution, 0xFF, 0, 0, 0 });
-                    theLine[Pid.InputCommissioning].Write(theStart + i + 1, 1, new byte[] { 0xFF, 0, 0 });
-                    theLine[Pid.InputStatus].Write(theStart + i + 1, 1, new byte[5]);
-                }
-                theLine[Pid.Gtin].SetEntry(65 + theAddress, GtinBytes(theInput.Gtin));
-                theFound++;
-                theInstanceCount += theInput.InstanceTypes.Length;
-            }
-            theP1 = isNew ? (byte)theFound : (byte)0;
-            theP2 = isNew ? (byte)Math.Min(255, theInstanceCount) : (byte)theFound;
         }
 
         #endregion

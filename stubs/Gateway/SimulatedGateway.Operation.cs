@@ -1,6 +1,6 @@
 // STAND-IN for the DALI gateway device, not the real thing: command dispatch and the operating
 // reactions of the simulated gateway (switching, blinking, emergency tests, inhibit, MD calibration,
-// memory banks, commissioning sync) and the status tables computed from the gears.
+// memory banks, commissioning sync) and the status tables computed from the gears and inputs.
 // Conventions and layouts: see SimulatedGateway.cs.
 
 using System;
@@ -19,8 +19,7 @@ namespace Stubs.Gateway
             public const byte None = 0x00, NewInstallation = 0x01, PostInstallation = 0x02, Blink = 0x04,
                 SetGroupValue = 0x08, SetCalibrationValue = 0x09, SetAllEcg = 0x0A, SetEcgValue = 0x0B,
                 EasyReplacement = 0x13, ConverterTest = 0x14, ShortDurationTest = 0x15, LongDurationTest = 0x16,
-                BatteryTest = 0x17, RemoveShortAdr = 0x1C, ConverterInhibit = 0x1D, PrepareRestore = 0x21,
-                MDNewInstallation = 0x30, MDPostInstallation = 0x31;
+                BatteryTest = 0x17, RemoveShortAdr = 0x1C, ConverterInhibit = 0x1D, PrepareRestore = 0x21;
         }
 
         /// <summary>The extended command codes (PID 227 byte 0) the gateway reacts to.</summary>
@@ -62,12 +61,6 @@ namespace Stubs.Gateway
                     break;
                 case Cmd.PrepareRestore:
                     PrepareRestore(theLine);
-                    break;
-                case Cmd.MDNewInstallation:
-                    InputInstallation(theLine, true, out theP1, out theP2);
-                    break;
-                case Cmd.MDPostInstallation:
-                    InputInstallation(theLine, false, out theP1, out theP2);
                     break;
                 case Cmd.SetAllEcg:
                     SetAllValues(theLine, theParam1);
@@ -504,7 +497,7 @@ namespace Stubs.Gateway
 
         #region Status tables
 
-        /// <summary>Recomputes 205, 206, 208 (CT range), 209, 210 and 219 from the slots and the gears.</summary>
+        /// <summary>Recomputes 205, 206, 208 (CT range), 209, 210 and 219 from the slots and the gears, 233 from the inputs.</summary>
         private static void RefreshStatus(Line theLine)
         {
             var theGroupCounts = new int[16, 6];
@@ -596,6 +589,21 @@ namespace Stubs.Gateway
                 RateOf(theTotals[3], theTotals[0]), RateOf(theTotals[4], theTotals[1]), RateOf(theTotals[5], theTotals[2]),
                 RateOf(theTotals[3] + theTotals[4] + theTotals[5], theTotals[0] + theTotals[1] + theTotals[2])
             });
+
+            // 233: one entry per 231 entry, from the input at the entry's short address.
+            var theInstances = theLine[Pid.InstanceTable];
+            theLine[Pid.InputStatus].SetValidCount(theInstances.ValidCount);
+            for (var i = 1; i <= theInstances.ValidCount; i++)
+            {
+                var theInstance = theInstances.GetEntry(i);
+                var theInput = theLine.Inputs.FirstOrDefault(theItem => theItem.ShortAddress == theInstance[0]);
+                var isAnswering = theInput != null && theInput.IsAnswering;
+                var theValue = isAnswering && theInstance[2] < theInput.InstanceValues.Length ? theInput.InstanceValues[theInstance[2]] : 0;
+                theLine[Pid.InputStatus].SetEntry(i, new[]
+                {
+                    (byte)(isAnswering ? 0 : 1), (byte)theValue, (byte)(theValue >> 8), (byte)(theValue >> 16), (byte)(theValue >> 24)
+                });
+            }
         }
 
         private static byte RateOf(int theErrors, int theCount)

@@ -52,8 +52,12 @@
 //                 [8] day of month (1..31), [9] month (1..12) of the test
 // 230 InputTable  [LA2][LA1][LA0] big-endian [instanceCount][start u16] (start = 0-based 231 index).
 // 231 InstanceTable [short][type][instNumber][resolution][etsIndex FF][detail 0][instRef 0][0].
-// 232 [FF][0][0], 233 [error 0][status u32 0] per instance. 237 GTIN 6 bytes big-endian:
-//                 entries 1..64 gears by short address, 65..128 inputs by short address.
+//                 AddInput appends an input to 230 and its instances to 231.
+// 233 InputStatus [error][status u32] per 231 entry, from the input at the entry's short address:
+//                 error 0x01 when it does not answer, else status = SimulatedInput.InstanceValues
+//                 at the entry's instance number.
+// 237 GTIN        6 bytes big-endian: entries 1..64 gears by short address, 65..128 inputs by short
+//                 address.
 // 245 ConstLightTable [valMin][measMin][brightMin][valMax][measMax][brightMax], u16s BIG-endian.
 //
 // ===== Commands and the COMPLETION CONVENTION ======================================================
@@ -64,7 +68,6 @@
 //   EasyReplacement 0x13   P1 = EasyReplaceResponse (0 OK, 7 no failure, 8 several failures,
 //                          9 no new gear, 0x0A wrong type, 0x0B several new gears),
 //                          P2 = short address of the replaced slot when OK, else 0
-//   MDNewInstallation 0x30 P1 = inputs found, P2 = instances;  MDPostInstallation 0x31 P1 = 0, P2 = found
 //   every other command    P1 = P2 = 0
 // A command still running would keep byte 0 = the command; this simulation always completes before
 // the write returns, so a poller sees byte 0 = 0 on its first read. Emergency tests may be "held"
@@ -149,10 +152,11 @@ namespace Stubs.Gateway
             (Pid.GenericIn, 5, 16, false), (Pid.ConstLight, 10, 16, false),
         };
 
-        /// <summary>PIDs whose contents the gateway recomputes from its gears before they are read.</summary>
+        /// <summary>PIDs whose contents the gateway recomputes from its gears and inputs before they are read.</summary>
         private static readonly HashSet<byte> sStatusPids = new HashSet<byte>
         {
-            Pid.EvgStatus, Pid.GroupDyn, Pid.GroupStatus, Pid.GroupFailure, Pid.GeneralFailure, Pid.ConverterStatus
+            Pid.EvgStatus, Pid.GroupDyn, Pid.GroupStatus, Pid.GroupFailure, Pid.GeneralFailure, Pid.ConverterStatus,
+            Pid.InputStatus
         };
 
         #endregion

@@ -143,6 +143,7 @@ namespace Stubs.Gateway
         {
             LongAddress = theLongAddress;
             InstanceTypes = (byte[])theInstanceTypes.Clone();
+            InstanceValues = new int[theInstanceTypes.Length];
             Gtin = theGtin;
             ShortAddress = 0xFF;
         }
@@ -155,6 +156,9 @@ namespace Stubs.Gateway
 
         /// <summary>The instance types (0 generic, 1 push button, 2 value, 3 motion, 4 brightness), one per instance.</summary>
         public byte[] InstanceTypes { get; }
+
+        /// <summary>The current value of each instance (the status the gateway reports in 233), set by the host.</summary>
+        public int[] InstanceValues { get; }
 
         /// <summary>The 48-bit GTIN.</summary>
         public ulong Gtin { get; }

@@ -461,18 +461,14 @@ namespace WpfColorPicker.Base
         }
 
         /// <summary>
-        /// Parses field theIndex as a number with '.' or ',' as decimal separator.
+        /// Parses field theIndex as a number with '.' or ',' as decimal separator (the template
+        /// CSV export writes its numbers in the user's culture).
         /// </summary>
         private static bool TryParseField(string[] theValues, int theIndex, out double theNumber)
         {
             theNumber = 0.0;
-            if (theIndex >= theValues.Length || string.IsNullOrWhiteSpace(theValues[theIndex]))
-            {
-                return false;
-            }
-            string lText = theValues[theIndex].Trim().Replace(',', '.');
-            return double.TryParse(lText, NumberStyles.Float, CultureInfo.InvariantCulture, out theNumber) &&
-                   !double.IsNaN(theNumber) && !double.IsInfinity(theNumber);
+            return theIndex < theValues.Length &&
+                   double.TryParse(theValues[theIndex].Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out theNumber);
         }
 
         private static double Clamp(double theValue, double theMin, double theMax)

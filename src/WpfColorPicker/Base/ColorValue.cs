@@ -282,96 +282,47 @@ namespace WpfColorPicker.Base
                 return;
             }
 
-            double lNum;
+            // A field that is missing or unreadable keeps the previous value.
+            float Unit(int theIndex, float thePrevious) => TryParseField(theValues, theIndex, out double lNum) ? (float)ColorSpaces.Clamp01(lNum) : thePrevious;
+            byte Byte(int theIndex, byte thePrevious) => TryParseField(theValues, theIndex, out double lNum) ? ClampByte(lNum) : thePrevious;
+
             switch (mCurrentType)
             {
                 case ColorValueType.ColorTemperature:
-                    if (TryParseField(theValues, 0, out lNum))
+                    if (TryParseField(theValues, 0, out double lKelvin))
                     {
-                        this.Temperature = (ushort)Math.Round(Clamp(lNum, 0.0, ushort.MaxValue));
+                        this.Temperature = (ushort)Math.Round(Clamp(lKelvin, 0.0, ushort.MaxValue));
                     }
                     break;
 
                 case ColorValueType.ColorXY:
-                    {
-                        ColorSpaces.YXY lXY = mXY;
-                        if (TryParseField(theValues, 0, out lNum))
-                        {
-                            lXY.X = (float)ColorSpaces.Clamp01(lNum);
-                        }
-                        if (TryParseField(theValues, 1, out lNum))
-                        {
-                            lXY.Y2 = (float)ColorSpaces.Clamp01(lNum);
-                        }
-                        if (TryParseField(theValues, 2, out lNum))
-                        {
-                            lXY.Y1 = (float)ColorSpaces.Clamp01(lNum);
-                        }
-                        this.XY = lXY;
-                    }
+                    this.XY = new ColorSpaces.YXY { X = Unit(0, mXY.X), Y2 = Unit(1, mXY.Y2), Y1 = Unit(2, mXY.Y1) };
                     break;
 
                 case ColorValueType.ColorRGB:
                 case ColorValueType.ColorRGBW:
+                    this.RGBW = new ColorSpaces.RGBW
                     {
-                        ColorSpaces.RGBW lRgbw = mRGBW;
-                        if (TryParseField(theValues, 0, out lNum))
-                        {
-                            lRgbw.R = ClampByte(lNum);
-                        }
-                        if (TryParseField(theValues, 1, out lNum))
-                        {
-                            lRgbw.G = ClampByte(lNum);
-                        }
-                        if (TryParseField(theValues, 2, out lNum))
-                        {
-                            lRgbw.B = ClampByte(lNum);
-                        }
-                        if (mCurrentType == ColorValueType.ColorRGB)
-                        {
-                            lRgbw.W = 0;
-                        }
-                        else if (TryParseField(theValues, 3, out lNum))
-                        {
-                            lRgbw.W = ClampByte(lNum);
-                        }
-                        this.RGBW = lRgbw;
-                    }
+                        R = Byte(0, mRGBW.R),
+                        G = Byte(1, mRGBW.G),
+                        B = Byte(2, mRGBW.B),
+                        W = mCurrentType == ColorValueType.ColorRGB ? (byte)0 : Byte(3, mRGBW.W),
+                    };
                     break;
 
                 case ColorValueType.ColorHSV:
                 case ColorValueType.ColorHSVW:
+                    this.HSV = new ColorSpaces.HSB
                     {
-                        ColorSpaces.HSB lHsb = mHSV;
-                        if (TryParseField(theValues, 0, out lNum))
-                        {
-                            lHsb.H = (float)ColorSpaces.Clamp01(lNum);
-                        }
-                        if (TryParseField(theValues, 1, out lNum))
-                        {
-                            lHsb.S = (float)ColorSpaces.Clamp01(lNum);
-                        }
-                        if (TryParseField(theValues, 2, out lNum))
-                        {
-                            lHsb.B = (float)ColorSpaces.Clamp01(lNum);
-                        }
-                        if (mCurrentType == ColorValueType.ColorHSV)
-                        {
-                            lHsb.W = 0;
-                        }
-                        else if (TryParseField(theValues, 3, out lNum))
-                        {
-                            lHsb.W = ClampByte(lNum);
-                        }
-                        this.HSV = lHsb;
-                    }
+                        H = Unit(0, mHSV.H),
+                        S = Unit(1, mHSV.S),
+                        B = Unit(2, mHSV.B),
+                        W = mCurrentType == ColorValueType.ColorHSV ? (byte)0 : Byte(3, mHSV.W),
+                    };
                     break;
 
                 default:
-                    if (TryParseField(theValues, 0, out lNum))
-                    {
-                        mScaleVal = ClampByte(lNum);
-                    }
+                    mScaleVal = Byte(0, mScaleVal);
                     break;
             }
         }

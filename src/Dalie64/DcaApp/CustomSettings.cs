@@ -57,7 +57,8 @@ namespace Dalie64.DcaApp
                     try
                     {
                         // Convert.ToByte throws on empty, non-numeric or out-of-range text such as
-                        // "256". The catch below ignores that, so nothing is written.
+                        // "256". The last catch below ignores that, so nothing is written; a device
+                        // failure while connecting or sending is shown.
                         byte bankNo = Convert.ToByte(this.textBank.Text);
                         byte addr = Convert.ToByte(this.textAddr.Text);
                         byte value = Convert.ToByte(this.textValue.Text);
@@ -85,6 +86,13 @@ namespace Dalie64.DcaApp
                             }
                         }
                     }
+                    catch (DcaException ex)
+                    {
+                        dataContext.Context.View.ShowMessageBox(ex.Message,
+                                                                XmlLangDictionary.Get("MSGBOX_TITLE_SYNCERROR", "Sync Error"),
+                                                                MessageBoxButton.OK,
+                                                                MessageBoxImage.Error);
+                    }
                     catch
                     {
                     }
@@ -101,7 +109,7 @@ namespace Dalie64.DcaApp
                 {
                     byte bankNo;
                     byte addr;
-                    // Unlike the write, a parse failure returns here, and a device failure while
+                    // As in the write, a parse failure does nothing, and a device failure while
                     // sending or waiting is shown below.
                     try
                     {

@@ -130,12 +130,14 @@ namespace Dalie64.DcaApp
 
             // Index 0 is "Off" and index 1 is "On". The handler is attached after the index is set
             // so that this initial selection sends no blink command.
+            cbAutoBlink.SelectionChanged -= new SelectionChangedEventHandler(CbAutoBlink_SelectionChanged);
             cbAutoBlink.SelectedIndex = 0;
             cbAutoBlink.SelectionChanged += new SelectionChangedEventHandler(CbAutoBlink_SelectionChanged);
 
             // Add dummy ecgs
             mDummiesWanted = 0;
             var ecgSlots = ((DataContext as ChannelManager).ActiveChannel).FreeDevEcgSlots;
+            dummyEcgsWanted.TextChanged -= DummyEcgsWanted_TextChanged;
             dummyEcgsWanted.Text = mDummiesWanted.ToString();
             dummyEcgsWanted.TextChanged += DummyEcgsWanted_TextChanged;
 

@@ -897,7 +897,7 @@ namespace Dalie64.DcaApp
 
                     task.DoWork += delegate (object worker, DoWorkEventArgs param)
                     {
-                        (worker as IProgressIndicator).LogMessage(XmlLangDictionary.Get("LOG_EXEC_RESTORE", "Replacing device data"));
+                        (worker as IProgressIndicator).LogMessage(XmlLangDictionary.Get("LOG_EXEC_REPLACE", "Replacing device data"));
                         mgr.ActiveChannel.EasyReplace(worker as IProgressIndicator);
                     };
                     task.RunWorkerCompleted += BackgroundWork_Completed;

@@ -140,12 +140,20 @@ namespace Dalie64.DcaApp
             }
         }
         /// <summary>
-        /// Shared completion handler for every background job started from this view; it only
-        /// restores input.
+        /// Shared completion handler for every background job started from this view; it restores
+        /// input and shows through the task's indicator an error that the job let out (the export
+        /// lets out a failure to serialize or write the file).
         /// </summary>
         private void BackgroundWork_Completed(object sender, RunWorkerCompletedEventArgs e)
         {
             this.IsEnabled = true;
+            if (e.Error != null)
+            {
+                (sender as IProgressIndicator).ShowMessageBox(e.Error.Message,
+                    Cur.Get("DIALOG_CAPTION_ERROR","Error"),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Hand);
+            }
         }
 
         /// <summary>
@@ -186,8 +194,8 @@ namespace Dalie64.DcaApp
         }
 
         /// <summary>
-        /// Reads the converter status of one item in the background. Unlike the other jobs, this
-        /// one does not disable the view.
+        /// Reads the converter status of one item in the background. Like the other jobs, it
+        /// disables the view until BackgroundWork_Completed, so no test starts while it reads.
         /// </summary>
         private void RetrieveReportStatus(ReportItem theItem)
         {
@@ -226,6 +234,7 @@ namespace Dalie64.DcaApp
                     });
                     backgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.BackgroundWork_Completed);
                     backgroundWorker.RunWorkerAsync(this.DataContext);
+                    this.IsEnabled = false;
                 }
             }
         }

@@ -214,6 +214,21 @@ namespace Dalie64.DcaApp.Tests
         }
 
         [Fact]
+        public void DisposedSceneItemAndEffectStepLeaveTheirTargetsToTheChannel()
+        {
+            var channel = Manager(TestProject.CreateDevice(1)).DaliChannels[0];
+            channel.Groups[2].AddECG(channel.ECGs[0]);
+            var item = new SceneItem { Item = channel.ECGs[0] };
+            var step = new EffectStep { Item = channel.Groups[2] };
+
+            item.Dispose();
+            step.Dispose();
+
+            Assert.Same(channel.Groups[2], channel.ECGs[0].Group);
+            Assert.Equal(new[] { channel.ECGs[0] }, channel.Groups[2].ECGList);
+        }
+
+        [Fact]
         public void SnapshotSurvivesTheProjectBlob()
         {
             var device = TestProject.CreateDevice(1);

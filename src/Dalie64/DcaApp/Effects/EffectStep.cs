@@ -679,14 +679,13 @@ namespace Dalie64.DcaApp.Effects
         }
         #endregion
         /// <summary>
-        /// Besides unsubscribing, this disposes the assigned item itself.
+        /// Unsubscribes from the assigned item; the item belongs to the device and stays.
         /// </summary>
         public override void Dispose()
         {
             if(mItem != null)
             {
                 mItem.PropertyChanged -= ItemPropertyChanged;
-                mItem.Dispose();
                 mItem = null;
             }
             base.Dispose();

@@ -637,8 +637,7 @@ namespace Dalie64.DcaApp.Scenes
             if (mItem != null)
             {
                 mItem.PropertyChanged -= ItemPropertyChanged;
-                // The scene item disposes its target as well, not just its subscription.
-                mItem.Dispose();
+                // Only the subscription goes; the target belongs to the device and stays.
                 mItem = null;
             }
             base.Dispose();

@@ -293,6 +293,26 @@ namespace Dalie64.DcaApp.Tests
         }
 
         [Fact]
+        public void TemplateWithAnUnknownModeOrFunctionNameLoadsTheRest()
+        {
+            var channel = Manager(TestProject.CreateDevice(1)).DaliChannels[0];
+            var doc = new XmlDocument();
+            doc.LoadXml("<templates><Tpl index='0' mode='Later' description='Night'/>" +
+                        "<Tpl index='1' isOverwritable='True'><Commands><TplCmd func='Later'/><TplCmd func='SetValue' time='07:30'/></Commands></Tpl></templates>");
+            var first = channel.Templates[0];
+            var second = channel.Templates[1];
+
+            first.InitWithXml(channel, (XmlElement)doc.DocumentElement.ChildNodes[0]);
+            second.InitWithXml(channel, (XmlElement)doc.DocumentElement.ChildNodes[1]);
+
+            Assert.Equal("Night", first.Description);
+            Assert.Equal(TplFunc.SetValue, second.Commands.Single().CmdFunc);
+            Assert.True(second.IsOverwritable);
+            first.WantMidnightReset = false;
+            Assert.True(first.IsDirty);
+        }
+
+        [Fact]
         public void OldSnapshotGoesToTheOldReadersAndUnknownElementsAreSkipped()
         {
             var doc = new XmlDocument();

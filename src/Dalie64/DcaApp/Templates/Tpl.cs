@@ -556,9 +556,10 @@ namespace Dalie64.DcaApp.Templates
 				theDevice.UpdateTplCmdCount(-_cmdCount, false);
 
 				XmlAttribute _attrib = element.Attributes["mode"];
-				if ((_attrib != null) && !string.IsNullOrEmpty(_attrib.Value))
+				TplMode _mode;
+				if ((_attrib != null) && !string.IsNullOrEmpty(_attrib.Value) && Enum.TryParse(_attrib.Value, true, out _mode))
 				{
-					Mode = (TplMode)Enum.Parse(typeof(TplMode), _attrib.Value, true);
+					Mode = _mode;
 				}
 
 				_attrib = element.Attributes["description"];
@@ -621,10 +622,10 @@ namespace Dalie64.DcaApp.Templates
 									XmlAttribute _attribFunc = _cmds.Attributes["func"];
 									// Loading stops with a message once the device reports that
 									// the template command limit is exceeded; later commands are
-									// dropped.
-									if ((_attribFunc != null) && !String.IsNullOrEmpty(_attribFunc.Value) && !theDevice.TemplateCountExceeds)
+									// dropped. A command with an unknown function name is skipped.
+									TplFunc _fnc;
+									if ((_attribFunc != null) && !String.IsNullOrEmpty(_attribFunc.Value) && !theDevice.TemplateCountExceeds && Enum.TryParse(_attribFunc.Value, true, out _fnc))
 									{
-										TplFunc _fnc = (TplFunc)Enum.Parse(typeof(TplFunc), _attribFunc.Value, true);
 										TplCmd _cmd = new TplCmd(this, _fnc);
 										_cmd.InitWithXml(theDevice, _cmds);
 										Commands.Add(_cmd);

@@ -82,7 +82,8 @@ namespace Dalie64.DcaApp.Templates
                         case TplFunc.SetMinValue:
                         case TplFunc.SetMaxValue:
                         case TplFunc.SetMaxOnValue:
-                            mValue.CurrentType = WpfColorPicker.Base.ColorValueType.NoColor;
+                            mValue.SupportedTypes =
+                                mValue.CurrentType = WpfColorPicker.Base.ColorValueType.NoColor;
                             if (tOldIsCFn) // V has wider range than C: scale C value to V
                                 mFadeIn.VFadeTime = TplUtils.Index2VEnum(TplUtils.CEnum2Index(mFadeIn.CFadeTime));
                             if (value == TplFunc.SetMaxOnValue)
@@ -199,10 +200,11 @@ namespace Dalie64.DcaApp.Templates
                 {
                     if (value != (mValue.ScaleVal + 1))
                     {
-                        // Values above 16 are capped at 16. A value of 0 wraps to 255 in the byte
-                        // cast.
+                        // Values above 16 are capped at 16, a value of 0 is raised to 1.
                         if (value > 16)
                             value = 16;
+                        else if (value < 1)
+                            value = 1;
                         mValue.ScaleVal = (byte)(value - 1);
                         NotifyPropertyChanged("MappedScaleValue");
                     }

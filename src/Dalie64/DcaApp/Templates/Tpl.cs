@@ -824,7 +824,7 @@ namespace Dalie64.DcaApp.Templates
 					NotifyPropertyChanged("HasCommands");
 				}
 			}
-			else if (e.Action == NotifyCollectionChangedAction.Remove)
+			else if ((e.Action == NotifyCollectionChangedAction.Remove) || (e.Action == NotifyCollectionChangedAction.Reset))
 			{
 				if (Commands.Count == 0)
 				{

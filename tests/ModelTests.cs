@@ -214,6 +214,21 @@ namespace Dalie64.DcaApp.Tests
         }
 
         [Fact]
+        public void DisposedSceneItemAndEffectStepLeaveTheirTargetsToTheChannel()
+        {
+            var channel = Manager(TestProject.CreateDevice(1)).DaliChannels[0];
+            channel.Groups[2].AddECG(channel.ECGs[0]);
+            var item = new SceneItem { Item = channel.ECGs[0] };
+            var step = new EffectStep { Item = channel.Groups[2] };
+
+            item.Dispose();
+            step.Dispose();
+
+            Assert.Same(channel.Groups[2], channel.ECGs[0].Group);
+            Assert.Equal(new[] { channel.ECGs[0] }, channel.Groups[2].ECGList);
+        }
+
+        [Fact]
         public void SnapshotSurvivesTheProjectBlob()
         {
             var device = TestProject.CreateDevice(1);
@@ -275,6 +290,26 @@ namespace Dalie64.DcaApp.Tests
             Assert.Empty(copy.Effects[1].Steps);
             Assert.Empty(copy.Templates[0].Members);
             Assert.False(copy.CanRestore);
+        }
+
+        [Fact]
+        public void TemplateWithAnUnknownModeOrFunctionNameLoadsTheRest()
+        {
+            var channel = Manager(TestProject.CreateDevice(1)).DaliChannels[0];
+            var doc = new XmlDocument();
+            doc.LoadXml("<templates><Tpl index='0' mode='Later' description='Night'/>" +
+                        "<Tpl index='1' isOverwritable='True'><Commands><TplCmd func='Later'/><TplCmd func='SetValue' time='07:30'/></Commands></Tpl></templates>");
+            var first = channel.Templates[0];
+            var second = channel.Templates[1];
+
+            first.InitWithXml(channel, (XmlElement)doc.DocumentElement.ChildNodes[0]);
+            second.InitWithXml(channel, (XmlElement)doc.DocumentElement.ChildNodes[1]);
+
+            Assert.Equal("Night", first.Description);
+            Assert.Equal(TplFunc.SetValue, second.Commands.Single().CmdFunc);
+            Assert.True(second.IsOverwritable);
+            first.WantMidnightReset = false;
+            Assert.True(first.IsDirty);
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Runtime.InteropServices;
 using Dalie64.DcaApp;
 using Knx.Ets.Sdk.Api.Communication;
 using Stubs.Gateway;
@@ -28,6 +30,13 @@ namespace Dalie64.DcaApp.Tests
         private static CommandProp Cmd(DeviceCommand theCmd, byte theParam1, byte theParam2 = 0)
         {
             return new CommandProp { Cmd = theCmd, Param1 = theParam1, Param2 = theParam2 };
+        }
+
+        /// <summary>An entry with a text field, marshalled as a pointer.</summary>
+        private struct NamedEntry
+        {
+            public string Name;
+            public byte Index;
         }
 
         [Fact]
@@ -132,6 +141,17 @@ namespace Dalie64.DcaApp.Tests
             mgr = TestProject.CreateManager(TestProject.CreateDevice(), out gateway);
             gateway.SetFirmware(2, 2, 0);
             Assert.True(mgr.GetFirmware().HasMdKeep);
+        }
+
+        [Fact]
+        public void EntryWithTextConvertsToItsMarshalledBytes()
+        {
+            // A table of entries as the uploads build them; each fresh buffer holds no old entry,
+            // so nothing in it may be freed.
+            var size = Marshal.SizeOf(typeof(NamedEntry));
+            var table = Enumerable.Range(0, 64).SelectMany(i => new NamedEntry { Index = (byte)i, Name = "Hall " + i }.ToByteArray()).ToArray();
+            Assert.Equal(64 * size, table.Length);
+            Assert.Equal(63, table[63 * size + IntPtr.Size]);
         }
 
         [Fact]

@@ -109,7 +109,7 @@ namespace Dalie64.DcaApp
 			// Allocation d'un buffer non managé
 			IntPtr buffer = Marshal.AllocHGlobal(length);
 			// Conversion structure managée en non managée
-			Marshal.StructureToPtr(theObject, buffer, true);
+			Marshal.StructureToPtr(theObject, buffer, false);
 			// Copie du buffer non managé dans le buffer managé
 			Marshal.Copy(buffer, theBuffer, 0, length);
 			// Libération de la mémoire non gérée

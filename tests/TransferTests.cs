@@ -107,6 +107,17 @@ namespace Dalie64.DcaApp.Tests
         }
 
         [Fact]
+        public void TemplateTimeSetAfterTheFlagsKeepsThem()
+        {
+            var prop = new ETSParameters.TemplateProp { Mode = 2, Overwritable = true, MidnightReset = false };
+            prop.Minute = 45;
+            Assert.Equal(45, prop.Minute);
+            Assert.Equal(2, prop.Mode);
+            Assert.True(prop.Overwritable);
+            Assert.False(prop.MidnightReset);
+        }
+
+        [Fact]
         public void UploadOfAnEmptyChannelEmptiesTheVariableTables()
         {
             SimulatedGateway gateway;

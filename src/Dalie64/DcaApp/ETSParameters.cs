@@ -976,9 +976,9 @@ namespace Dalie64.DcaApp
                 {
                     // Bits above 5 of the minute are dropped, limiting it to 0..63.
                     this.HM = (byte)((this.HM & 0X1F) | ((value << 2) & 0XE0));
-                    // MM bits 3 and 4 are cleared here along with bit 5; Overwritable therefore
-                    // reads false after every Minute set, and MidnightReset reads true.
-                    this.MM = (byte)((this.MM & 0xC0) | (value & 0x07));
+                    // Only MM bits 0..2 are replaced; Mode, Overwritable and MidnightReset keep
+                    // their bits.
+                    this.MM = (byte)((this.MM & 0xF8) | (value & 0x07));
                 }
             }
 

@@ -278,6 +278,11 @@ namespace Dalie64.DcaApp
                         {
                             var theType = GetModuleTypeOf(mod);
                             var index = GetModuleIndex(mod, theType);
+                            // As in LinkModuleParameter, a module without a usable index is skipped.
+                            if (index == 0)
+                            {
+                                continue;
+                            }
                             ParseModuleParameters(mod, index, theType);
                         }
                     }

@@ -748,11 +748,16 @@ namespace Dalie64.DcaApp
 
                 if (TheConnection != null)
                 {
-                    mFirmware.buildFromArray(TheConnection.ReadFirmwareProperty());
-
-                    if (!isExternConnection)
+                    try
                     {
-                        TheConnection.Dispose();
+                        mFirmware.buildFromArray(TheConnection.ReadFirmwareProperty());
+                    }
+                    finally
+                    {
+                        if (!isExternConnection)
+                        {
+                            TheConnection.Dispose();
+                        }
                     }
                 }
             }

@@ -780,7 +780,7 @@ namespace Dalie64.DcaApp
 
         public void SetNumOfMd(long theValue)
         {
-            if ((theValue >= 0) && (theValue <= DevECG.MAX_ECG_COUNT))
+            if ((theValue >= 0) && (theValue <= MdInput.MAX_MD_COUNT))
             {
                 // As with the ECG count, the parameter is only raised and never lowered.
                 if ((mNumberOfMdParamRef != null) && (Convert.ToInt64(mNumberOfMdParamRef.Value) < theValue))

@@ -822,7 +822,7 @@ namespace Dalie64.DcaApp
             if(theRefParam != null && theRefParam != theParameter && theChannelIndex == 0 && DaliChannels.Count > 1)
             {
                 // Groups are configured in pairs i.e. the param ID of both parameters share the same prefix 
-                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')))
+                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theRefParam.UniqueId.LastIndexOf('-')))
                 {
                     DaliChannels[theChannelIndex + 1].AddGroupParameter(theGroupIndex, theNormName, theParameter);
                 }
@@ -847,7 +847,7 @@ namespace Dalie64.DcaApp
             if (theRefParam != null && theRefParam != theParameter && theChannelIndex == 0 && DaliChannels.Count > 1)
             {
                 // ECGs are configured in pairs i.e. the param ID of both parameters share the same prefix 
-                if(theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')))
+                if(theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theRefParam.UniqueId.LastIndexOf('-')))
                 {
                     DaliChannels[theChannelIndex + 1].AddEcgParameter(theEcgIndex, theNormName, theParameter);
                 }
@@ -872,7 +872,7 @@ namespace Dalie64.DcaApp
             if (theRefParam != null && theRefParam != theParameter && theChannelIndex == 0 && DaliChannels.Count > 1)
             {
                 // Motion detectors are configured in pairs i.e. the param ID of both parameters share the same prefix 
-                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')))
+                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theRefParam.UniqueId.LastIndexOf('-')))
                 {
                     DaliChannels[theChannelIndex + 1].AddMdParameter(theMdIndex, theNormName, theParameter);
                 }
@@ -898,7 +898,7 @@ namespace Dalie64.DcaApp
             if (theRefParam != null && theRefParam != theParameter && theChannelIndex == 0 && DaliChannels.Count > 1)
             {
                 // push buttons are configured in pairs i.e. the param ID of both parameters share the same prefix 
-                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')))
+                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theRefParam.UniqueId.LastIndexOf('-')))
                 {
                     DaliChannels[theChannelIndex + 1].AddPbParameter(thePbIndex, theNormName, theParameter);
                 }
@@ -916,7 +916,7 @@ namespace Dalie64.DcaApp
             if (theRefParam != null && theRefParam != theParameter && theChannelIndex == 0 && DaliChannels.Count > 1)
             {
                 // generic inputs are configured in pairs i.e. the param ID of both parameters share the same prefix 
-                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')))
+                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theRefParam.UniqueId.LastIndexOf('-')))
                 {
                     DaliChannels[theChannelIndex + 1].AddGiParameter(theGiIndex, theNormName, theParameter);
                 }

@@ -49,7 +49,7 @@ namespace Dalie64.DcaApp
                 // that prefix, return the existing entry silently.
                 if (mPropertyMap.TryGetValue(cName, out cExisting)
                     && !ReferenceEquals(cExisting, theParameter)
-                    && (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) != cExisting.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-'))))
+                    && (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) != cExisting.UniqueId.Substring(0, cExisting.UniqueId.LastIndexOf('-'))))
                 {
                     mTrace.WriteLine(string.Format(XmlLangDictionary.Get("ERR_PARAM_EXISTS", "Internal error: Parameter {0} already exists {1}/{2}."), cName, cExisting.UniqueId, theParameter.UniqueId));
                 }

@@ -88,8 +88,9 @@ namespace Dalie64.DcaApp
             set
             {
                 // The setter never replaces an existing entry: Add keeps the first parameter
-                // registered under a name and ignores the new value.
-                Add(theName, value);
+                // registered under a name and ignores the new value. The name is stored lower-cased,
+                // as the getter looks it up.
+                Add(theName?.ToLower(), value);
             }
         }
 

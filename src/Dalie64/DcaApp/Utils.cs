@@ -94,8 +94,9 @@ namespace Dalie64.DcaApp
 			if (theParameter != null && theParameter.Value.IsNumeric())
 			{
 				// The new value keeps the current runtime type of Value. A Value that was a byte
-				// gets back only the first byte of theBytes.
-				theParameter.Value = SetNumericBytes(theParameter.Value.GetType(), theBytes);
+				// gets back only the first byte of theBytes. A decimal, which has no byte form,
+				// keeps its value.
+				theParameter.Value = SetNumericBytes(theParameter.Value.GetType(), theBytes) ?? theParameter.Value;
 			}
 		}
 

@@ -278,6 +278,11 @@ namespace Dalie64.DcaApp
                         {
                             var theType = GetModuleTypeOf(mod);
                             var index = GetModuleIndex(mod, theType);
+                            // As in LinkModuleParameter, a module without a usable index is skipped.
+                            if (index == 0)
+                            {
+                                continue;
+                            }
                             ParseModuleParameters(mod, index, theType);
                         }
                     }
@@ -743,11 +748,16 @@ namespace Dalie64.DcaApp
 
                 if (TheConnection != null)
                 {
-                    mFirmware.buildFromArray(TheConnection.ReadFirmwareProperty());
-
-                    if (!isExternConnection)
+                    try
                     {
-                        TheConnection.Dispose();
+                        mFirmware.buildFromArray(TheConnection.ReadFirmwareProperty());
+                    }
+                    finally
+                    {
+                        if (!isExternConnection)
+                        {
+                            TheConnection.Dispose();
+                        }
                     }
                 }
             }
@@ -770,7 +780,7 @@ namespace Dalie64.DcaApp
 
         public void SetNumOfMd(long theValue)
         {
-            if ((theValue >= 0) && (theValue <= DevECG.MAX_ECG_COUNT))
+            if ((theValue >= 0) && (theValue <= MdInput.MAX_MD_COUNT))
             {
                 // As with the ECG count, the parameter is only raised and never lowered.
                 if ((mNumberOfMdParamRef != null) && (Convert.ToInt64(mNumberOfMdParamRef.Value) < theValue))
@@ -812,7 +822,7 @@ namespace Dalie64.DcaApp
             if(theRefParam != null && theRefParam != theParameter && theChannelIndex == 0 && DaliChannels.Count > 1)
             {
                 // Groups are configured in pairs i.e. the param ID of both parameters share the same prefix 
-                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')))
+                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theRefParam.UniqueId.LastIndexOf('-')))
                 {
                     DaliChannels[theChannelIndex + 1].AddGroupParameter(theGroupIndex, theNormName, theParameter);
                 }
@@ -837,7 +847,7 @@ namespace Dalie64.DcaApp
             if (theRefParam != null && theRefParam != theParameter && theChannelIndex == 0 && DaliChannels.Count > 1)
             {
                 // ECGs are configured in pairs i.e. the param ID of both parameters share the same prefix 
-                if(theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')))
+                if(theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theRefParam.UniqueId.LastIndexOf('-')))
                 {
                     DaliChannels[theChannelIndex + 1].AddEcgParameter(theEcgIndex, theNormName, theParameter);
                 }
@@ -862,7 +872,7 @@ namespace Dalie64.DcaApp
             if (theRefParam != null && theRefParam != theParameter && theChannelIndex == 0 && DaliChannels.Count > 1)
             {
                 // Motion detectors are configured in pairs i.e. the param ID of both parameters share the same prefix 
-                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')))
+                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theRefParam.UniqueId.LastIndexOf('-')))
                 {
                     DaliChannels[theChannelIndex + 1].AddMdParameter(theMdIndex, theNormName, theParameter);
                 }
@@ -888,7 +898,7 @@ namespace Dalie64.DcaApp
             if (theRefParam != null && theRefParam != theParameter && theChannelIndex == 0 && DaliChannels.Count > 1)
             {
                 // push buttons are configured in pairs i.e. the param ID of both parameters share the same prefix 
-                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')))
+                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theRefParam.UniqueId.LastIndexOf('-')))
                 {
                     DaliChannels[theChannelIndex + 1].AddPbParameter(thePbIndex, theNormName, theParameter);
                 }
@@ -906,7 +916,7 @@ namespace Dalie64.DcaApp
             if (theRefParam != null && theRefParam != theParameter && theChannelIndex == 0 && DaliChannels.Count > 1)
             {
                 // generic inputs are configured in pairs i.e. the param ID of both parameters share the same prefix 
-                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')))
+                if (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) == theRefParam.UniqueId.Substring(0, theRefParam.UniqueId.LastIndexOf('-')))
                 {
                     DaliChannels[theChannelIndex + 1].AddGiParameter(theGiIndex, theNormName, theParameter);
                 }

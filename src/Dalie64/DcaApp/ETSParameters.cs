@@ -49,7 +49,7 @@ namespace Dalie64.DcaApp
                 // that prefix, return the existing entry silently.
                 if (mPropertyMap.TryGetValue(cName, out cExisting)
                     && !ReferenceEquals(cExisting, theParameter)
-                    && (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) != cExisting.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-'))))
+                    && (theParameter.UniqueId.Substring(0, theParameter.UniqueId.LastIndexOf('-')) != cExisting.UniqueId.Substring(0, cExisting.UniqueId.LastIndexOf('-'))))
                 {
                     mTrace.WriteLine(string.Format(XmlLangDictionary.Get("ERR_PARAM_EXISTS", "Internal error: Parameter {0} already exists {1}/{2}."), cName, cExisting.UniqueId, theParameter.UniqueId));
                 }
@@ -88,8 +88,9 @@ namespace Dalie64.DcaApp
             set
             {
                 // The setter never replaces an existing entry: Add keeps the first parameter
-                // registered under a name and ignores the new value.
-                Add(theName, value);
+                // registered under a name and ignores the new value. The name is stored lower-cased,
+                // as the getter looks it up.
+                Add(theName?.ToLower(), value);
             }
         }
 
@@ -976,9 +977,9 @@ namespace Dalie64.DcaApp
                 {
                     // Bits above 5 of the minute are dropped, limiting it to 0..63.
                     this.HM = (byte)((this.HM & 0X1F) | ((value << 2) & 0XE0));
-                    // MM bits 3 and 4 are cleared here along with bit 5; Overwritable therefore
-                    // reads false after every Minute set, and MidnightReset reads true.
-                    this.MM = (byte)((this.MM & 0xC0) | (value & 0x07));
+                    // Only MM bits 0..2 are replaced; Mode, Overwritable and MidnightReset keep
+                    // their bits.
+                    this.MM = (byte)((this.MM & 0xF8) | (value & 0x07));
                 }
             }
 

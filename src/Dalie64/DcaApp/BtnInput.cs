@@ -328,19 +328,20 @@ namespace Dalie64.DcaApp {
 		}
 
         /// <summary>
-        /// Scans backwards from position new-instances × key to the end of the list for the last
-        /// item not commissioned beyond NotAssigned, and returns its offset. Returns 255 when the
-        /// start is past the end or nothing matches. The incoming instance number is overwritten.
+        /// Scans the key's first new-instances items of the old list (from position old-instances
+        /// × key) backwards for the last item not commissioned beyond NotAssigned, and returns its
+        /// offset, which is the instance it keeps under the new count. Returns 255 when the start
+        /// is past the end or nothing matches. The incoming instance number is overwritten.
         /// </summary>
         private int findFreeInstanceIndex(int theOldKeyNum, int theInstanceNum) {
             int result = Byte.MaxValue;
 
             int itemsCount = mItems.Count;
-            int ipi = mNumberOfInstances * theOldKeyNum;
+            int ipi = mOldNumberOfInstances * theOldKeyNum;
 
             // Newold index
             if (ipi < itemsCount) {
-                theInstanceNum = itemsCount - ipi;
+                theInstanceNum = Math.Min(mNumberOfInstances, itemsCount - ipi);
 
                 while (--theInstanceNum >= 0) {
                     if (mItems[ipi + theInstanceNum].CommissionFlag <= ControllerItem.CommissioningFlag.NotAssigned) {

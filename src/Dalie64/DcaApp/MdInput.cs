@@ -264,15 +264,15 @@ namespace Dalie64.DcaApp
         }
 
         /// <summary>
-        /// Unlike the min setter, an unchanged value returns early, so writing the current value
-        /// again does not clear flags.
+        /// An unchanged value returns early, but 0 and 0xffff always clear the max calibration
+        /// flags, as in the min setter.
         /// </summary>
         public ushort MaxMeasuredValue
         {
             get => mMaxMeasuredValue;
             set
             {
-                if (mMaxMeasuredValue != value)
+                if (mMaxMeasuredValue != value || value == 0 || value == 0xffff)
                 {
                     if ((value == 0) || (value == 0xffff))
                     {
@@ -293,7 +293,7 @@ namespace Dalie64.DcaApp
             get => mMaxBrightnessValue;
             set
             {
-                if (mMaxBrightnessValue != value)
+                if (mMaxBrightnessValue != value || value == 0 || value == 0xffff)
                 {
                     if ((value == 0) || (value == 0xffff))
                     {
@@ -498,10 +498,10 @@ namespace Dalie64.DcaApp
             // Cleanup exceeding mBrightnessCount elements
             if (mNumberOfBrightness < mBrightnessCount)
             {
-                for (i = mNumberOfBrightness; i < mBrightnessCount && i + mNumberOfPresence < mItems.Count; i++)
+                for (i = mNumberOfBrightness; i < mBrightnessCount && i + mPresenceCount < mItems.Count; i++)
                 {
                     // Check-in the address
-                    EtsInstance theInstance = mItems[mNumberOfPresence + i] as EtsInstance;
+                    EtsInstance theInstance = mItems[mPresenceCount + i] as EtsInstance;
                     if (theInstance != null && theInstance.LinkedItem != null)
                         theInstance.LinkedItem.Unlink();
                 }
@@ -993,10 +993,10 @@ namespace Dalie64.DcaApp
             if (withDiagExport)
             {
                 childAttr = doc.CreateAttribute("motion-flags");
-                childAttr.Value = this.MinMeasuredValue.ToString();
+                childAttr.Value = this.mMotionDiag?.MovementFlags.ToString() ?? "N/A";
                 childElement.Attributes.Append(childAttr);
                 childAttr = doc.CreateAttribute("brightness-flags");
-                childAttr.Value = this.MinMeasuredValue.ToString();
+                childAttr.Value = this.mMotionDiag?.BrightnessFlags.ToString() ?? "N/A";
                 childElement.Attributes.Append(childAttr);
             }
             // Now commence with the instances

@@ -204,7 +204,7 @@ namespace Dalie64.DcaApp
           // Assigned?
           if (value == false)
             GroupIndex = Group.GROUP_UNASSIGNED | dummyFlag;
-          else if (mGroupIndex == Group.GROUP_UNASSIGNED)
+          else if ((mGroupIndex & Group.GROUP_MASK) == Group.GROUP_UNASSIGNED)
           {
             // Keep dummy flag
             GroupIndex = Group.GROUP_SINGLE | dummyFlag;
@@ -308,9 +308,9 @@ namespace Dalie64.DcaApp
     /// </summary>
     public bool HasError
     {
-      // Relies on the enum order: values 0x01..0x07 are lamp, gear or converter faults, while
-      // Lifetime (0x08) and any state with ConverterOff (0x80) do not count as errors.
-      get { return (mDeviceState > DeviceStates.OK) && (mDeviceState < DeviceStates.Lifetime); }
+      // A lamp, gear or converter fault counts as an error, also alongside Lifetime (0x08) or
+      // ConverterOff (0x80); those two alone do not.
+      get { return (mDeviceState & (DeviceStates.ErrorLamp | DeviceStates.ErrorECG | DeviceStates.ErrorConverter)) != DeviceStates.OK; }
     }
 
     public DeviceStates State
@@ -342,6 +342,8 @@ namespace Dalie64.DcaApp
           NotifyPropertyChanged("State");
           NotifyPropertyChanged("FailState");
           NotifyPropertyChanged("ErrorMarkVisibility");
+          // Depends on the error mark too, so it changes even when the lifetime flag does not.
+          NotifyPropertyChanged("LifetimeExceededVisibility");
           NotifyPropertyChanged("ColorPropVisibility");
           NotifyPropertyChanged("HasError");
         }
@@ -466,6 +468,9 @@ namespace Dalie64.DcaApp
         {
           NotifyPropertyChanged("SubType");
           NotifyPropertyChanged("SubTypeText");
+          NotifyPropertyChanged("ImagePath");
+          NotifyPropertyChanged("BigImagePath");
+          NotifyPropertyChanged("ColorPropVisibility");
         }
       }
     }
@@ -498,10 +503,9 @@ namespace Dalie64.DcaApp
             if ((sdt & (byte)SubTypeFlags.TC) != 0) str += ",TC";
             if ((sdt & (byte)SubTypeFlags.PC) != 0) str += ",PC";
             if ((sdt & (byte)SubTypeFlags.RGBW) != 0) str += ",RGBW";
-            // Drops the leading comma. This is reached only when sdt is above zero, but a value
-            // with no colour bits, such as 0x20, leaves str empty, and Substring(1) on an empty
-            // string throws.
-            str = str.Substring(1);
+            // Drops the leading comma. A value with no colour bits, such as 0x20, leaves str
+            // empty.
+            str = str.TrimStart(',');
           }
         }
         else if (Type == (byte)LampType.Emergency)
@@ -756,10 +760,8 @@ namespace Dalie64.DcaApp
       NotifyPropertyChanged("GroupIndex");
       NotifyPropertyChanged("Type");
       NotifyPropertyChanged("SubType");
-      // These names differ from TypeText and SubTypeText, so those bindings are not refreshed by
-      // this call.
-      NotifyPropertyChanged("TypeString");
-      NotifyPropertyChanged("SubTypeString");
+      NotifyPropertyChanged("TypeText");
+      NotifyPropertyChanged("SubTypeText");
       NotifyPropertyChanged("State");
       NotifyPropertyChanged("FailState");
       NotifyPropertyChanged("MinValue");
@@ -903,11 +905,12 @@ namespace Dalie64.DcaApp
       }
 
       attr = element.Attributes["gtin"];
-      // Writes the field directly, so only GTIN is notified and GTINCode is not; a failed parse
+      // Writes the field directly, so GTIN and GTINCode are notified here; a failed parse
       // leaves it at 0.
       if ((attr != null) && (!string.IsNullOrEmpty(attr.Value)) && UInt64.TryParse(attr.Value, out mGTIN))
       {
         NotifyPropertyChanged("GTIN");
+        NotifyPropertyChanged("GTINCode");
       }
     }
 

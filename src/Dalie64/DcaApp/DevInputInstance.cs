@@ -77,9 +77,9 @@ namespace Dalie64.DcaApp
             Index = theIndex;
             ShortAddress = theAddress;
             InstanceNumber = theNumber;
-            // Only types 0..4 are kept. Event (6) and anything above 4 become Undefined here,
-            // unlike UpdateInstance, which casts without a check.
-            InstanceType = (theType <= (byte)InstanceEnumType.BrightnessSensor) ? ((InstanceEnumType)theType) : InstanceEnumType.Undefined;
+            // Only types 0..4 and Event (6) are kept. The undefined 5 and anything above 6 become
+            // Undefined here, unlike UpdateInstance, which casts without a check.
+            InstanceType = (theType <= (byte)InstanceEnumType.BrightnessSensor || theType == (byte)InstanceEnumType.EventingSensor) ? ((InstanceEnumType)theType) : InstanceEnumType.Undefined;
             Resolution = theResolution;
             Error = 0;
             Status = 0;

@@ -405,7 +405,7 @@ namespace Dalie64.DcaApp
             // Before writing, a reference in 0..253 is kept only if the device instance still
             // points back to this object; otherwise the reference and flag are reset so the saved
             // state does not hold a one-sided link.
-            if (mRefIndex < ETS_INST_EMPTY)
+            if (mRefIndex >= 0 && mRefIndex < ETS_INST_EMPTY)
             {
                 DevInputInstance ldi = LinkedItem;
                 if (ldi == null || ldi.LinkedItem != this)

@@ -180,12 +180,9 @@ namespace Dalie64.DcaApp
                     {
                         param.Value = (int)mColorMode;
                     }
-                    // Only a slave's display name depends on the mode, so DisplayName is raised
-                    // only when the mode becomes Slave.
-                    if (mColorMode == GroupCMode.Slave)
-                    {
-                        NotifyPropertyChanged("DisplayName");
-                    }
+                    // Only a slave's display name depends on the mode, so DisplayName changes
+                    // when the mode becomes Slave and when it leaves Slave.
+                    NotifyPropertyChanged("DisplayName");
                     NotifyPropertyChanged("ColorMode");
                     NotifyPropertyChanged("IsSlave");
                     NotifyPropertyChanged("ImagePath");
@@ -820,6 +817,7 @@ namespace Dalie64.DcaApp
             mConverterFailCount = 0;
             mEcgCount = 0;
             mEcgFailCount = 0;
+            mFailRate = 0;
             Value = 0;
             mColorMode = GroupCMode.Normal;
             mEtsColorSetting = EtsColorType.NoColor;

@@ -214,6 +214,72 @@ namespace Dalie64.DcaApp.Tests
         }
 
         [Fact]
+        public void GearTextsErrorsAndDummyAssignment()
+        {
+            var channel = Manager(TestProject.CreateDevice(1)).DaliChannels[0];
+            var gear = Gear(channel, 3);
+            gear.Type = (int)DevECG.LampType.Coloured;
+            gear.SubType = (byte)DevECG.SubTypeFlags.DT51;
+            Assert.Equal("DT51", gear.SubTypeText);
+
+            gear.State = DevECG.DeviceStates.ErrorLamp | DevECG.DeviceStates.Lifetime;
+            Assert.True(gear.HasError);
+
+            channel.CreateDummyEcg();
+            var dummy = channel.DevECGs[0];
+            dummy.IsAssigned = true;
+            Assert.Equal(Group.GROUP_SINGLE | Group.GROUP_DUMMY, dummy.GroupIndex);
+        }
+
+        [Fact]
+        public void InputsKeepTheirLinkedInstancesWhenTheCountsShrink()
+        {
+            var channel = Manager(TestProject.CreateDevice(1)).DaliChannels[0];
+            var pbXml = new XmlDocument();
+            pbXml.LoadXml("<BtnInput index='0' fold='1' noi='3'/>");
+            var pb = new BtnInput(channel, 0);
+            pb.InitWithXml(channel, pbXml.DocumentElement);
+            pb.InitProperties();
+            // Key 1, instance 2 is linked; under two instances it moves to the key's free instance 1.
+            var button = pb.InputItems[5];
+            channel.DevInstance(5).UpdateInstance(9, (byte)DevInputInstance.InstanceEnumType.PushButton, 2, 0, button);
+            pb.NumberOfInstances = 2;
+            Assert.Same(button, pb.InputItems[3]);
+            Assert.Same(button, channel.DevInstance(5).LinkedItem);
+
+            // 2 motion + 3 brightness become 1 + 1: the first brightness instance stays linked,
+            // the third one is released.
+            var md = new MdInput(channel, 0);
+            md.SetCodedInstanceCount(0x32);
+            var kept = md.InputItems[2];
+            channel.DevInstance(10).UpdateInstance(9, (byte)DevInputInstance.InstanceEnumType.BrightnessSensor, 0, 0, kept);
+            channel.DevInstance(11).UpdateInstance(9, (byte)DevInputInstance.InstanceEnumType.BrightnessSensor, 2, 0, md.InputItems[4]);
+            md.SetCodedInstanceCount(0x11);
+            Assert.Same(kept, md.InputItems[1]);
+            Assert.Same(kept, channel.DevInstance(10).LinkedItem);
+            Assert.Null(channel.DevInstance(11).LinkedItem);
+        }
+
+        [Fact]
+        public void InputInstancesKeepTheirTypeAndTheNotPresentFlag()
+        {
+            var eventing = new DevInputInstance(0, 1, (byte)DevInputInstance.InstanceEnumType.EventingSensor, 0, 0, null);
+            Assert.Equal(DevInputInstance.InstanceEnumType.EventingSensor, eventing.InstanceType);
+
+            // A clear marks the push button instances not present, and saving keeps that flag.
+            var channel = Manager(TestProject.CreateDevice(1)).DaliChannels[0];
+            var pbXml = new XmlDocument();
+            pbXml.LoadXml("<BtnInput index='0' fold='1' noi='1'/>");
+            var pb = new BtnInput(channel, 0);
+            pb.InitWithXml(channel, pbXml.DocumentElement);
+            channel.PBs.Add(pb);
+            channel.Clear();
+            var saved = channel.Serialize(false);
+            Assert.Equal(ControllerItem.CommissioningFlag.NotPresent, pb.InputItems[0].CommissionFlag);
+            Assert.Equal("0", ((XmlElement)saved.SelectSingleNode("//EtsInstance")).GetAttribute("flags"));
+        }
+
+        [Fact]
         public void SnapshotSurvivesTheProjectBlob()
         {
             var device = TestProject.CreateDevice(1);

@@ -250,10 +250,7 @@ namespace Dalie64.DcaApp.Tests
         public void InputsKeepTheirLinkedInstancesWhenTheCountsShrink()
         {
             var channel = Manager(TestProject.CreateDevice(1)).DaliChannels[0];
-            var pbXml = new XmlDocument();
-            pbXml.LoadXml("<BtnInput index='0' fold='1' noi='3'/>");
-            var pb = new BtnInput(channel, 0);
-            pb.InitWithXml(channel, pbXml.DocumentElement);
+            var pb = TestProject.Button(channel, 1, 3);
             pb.InitProperties();
             // Key 1, instance 2 is linked; under two instances it moves to the key's free instance 1.
             var button = pb.InputItems[5];
@@ -283,10 +280,7 @@ namespace Dalie64.DcaApp.Tests
 
             // A clear marks the push button instances not present, and saving keeps that flag.
             var channel = Manager(TestProject.CreateDevice(1)).DaliChannels[0];
-            var pbXml = new XmlDocument();
-            pbXml.LoadXml("<BtnInput index='0' fold='1' noi='1'/>");
-            var pb = new BtnInput(channel, 0);
-            pb.InitWithXml(channel, pbXml.DocumentElement);
+            var pb = TestProject.Button(channel, 1, 1);
             channel.PBs.Add(pb);
             channel.Clear();
             var saved = channel.Serialize(false);

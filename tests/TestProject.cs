@@ -1,3 +1,4 @@
+using System.Xml;
 using Dalie64.DcaApp;
 using Knx.Ets.Sdk.Api.Communication;
 using Knx.Ets.Sdk.Project;
@@ -49,6 +50,16 @@ namespace Dalie64.DcaApp.Tests
             BusAccess.Current = bus;
             // No ContextItem: it holds the WPF main view, which doesn't load under Mono.
             return new ChannelManager(theDevice, null);
+        }
+
+        /// <summary>The channel's first push button input, loaded as the project saves it.</summary>
+        public static BtnInput Button(DeviceWrapper theChannel, int theButtons, int theInstances)
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml($"<BtnInput index='0' fold='{theButtons}' noi='{theInstances}'/>");
+            var pb = new BtnInput(theChannel, 0);
+            pb.InitWithXml(theChannel, doc.DocumentElement);
+            return pb;
         }
     }
 }

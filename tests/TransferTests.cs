@@ -1,4 +1,3 @@
-using System.Xml;
 using Dalie64.DcaApp;
 using Dalie64.DcaApp.Effects;
 using Dalie64.DcaApp.Scenes;
@@ -144,10 +143,7 @@ namespace Dalie64.DcaApp.Tests
             SimulatedGateway gateway;
             var mgr = TestProject.CreateManager(TestProject.CreateDevice(), out gateway);
             var channel = mgr.DaliChannels[0];
-            var pbXml = new XmlDocument();
-            pbXml.LoadXml("<BtnInput index='0' fold='2' noi='3'/>");
-            var pb = new BtnInput(channel, 0);
-            pb.InitWithXml(channel, pbXml.DocumentElement);
+            var pb = TestProject.Button(channel, 2, 3);
             channel.PBs.Add(pb);
             channel.DevInputs[1].AssignProperty(new ETSParameters.DevInputProp { LongAdr = 0x123456, InstanceCount = 2, StartIdx = 4 });
             channel.DevInstance(5).UpdateInstance(9, (byte)DevInputInstance.InstanceEnumType.PushButton, 1, 0, pb.InputItems[0]);
